@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Il2CppInterop.Runtime;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.PlayerScripts;
-using Il2CppSystem.Reflection;
 using MelonLoader;
 using Schedule2;
 using UnityEngine;

@@ -21,12 +21,12 @@ internal static class Shapes
         return go;
     }
 
-    public static GameObject MeshObj(Transform parent, string name, Mesh mesh, Material[] mats, bool collider)
+    public static GameObject MeshObj(Transform parent, string name, Mesh mesh, Material[] mats, bool kit = true)
     {
         GameObject go = Obj(parent, name);
         go.AddComponent<MeshFilter>().sharedMesh = mesh;
         go.AddComponent<MeshRenderer>().sharedMaterials = mats;
-        if (collider) go.AddComponent<MeshCollider>().sharedMesh = mesh;
+        if (kit) go.AddComponent<MeshCollider>().sharedMesh = mesh;
         return go;
     }
 
@@ -68,9 +68,9 @@ internal static class Shapes
     }
 
     public static GameObject Box(Transform parent, Vector3 pos, Vector3 size, Material m,
-        float yaw = 0f, bool solid = false, string name = "box") =>
+        float yaw = 0f, bool kit = false, string kitTag = "box") =>
         S2_BS.PrivonorCommon.FortifyApi.Part(parent, PrimitiveType.Cube, pos, size, m,
-            new Vector3(0f, yaw, 0f), solid, name);
+            new Vector3(0f, yaw, 0f), kit, kitTag);
 
     /// <summary>
     /// The cylinder primitive is 1 unit wide and 2 tall: radius 0.3, height 4 gives scale (0.6, 2,

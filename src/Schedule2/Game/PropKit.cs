@@ -36,7 +36,7 @@ internal static class PropKit
     internal const string Prefix = "ws_bs_";
     internal static bool DevAllOwned;
 
-    public static void SetDock(string code, Vector3 local, float yaw)
+    public static void SetDock(string code, Vector3 local, float yaw = 0f)
     {
         // Takes the code with or without the prefix. A code not yet registered is ignored, so
         // Register must come first.

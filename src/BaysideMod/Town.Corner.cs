@@ -1,0 +1,52 @@
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace BaysideMod;
+
+internal static partial class Town
+{
+    /// <summary>
+    /// Where the drive's pavement on side e (line, 4.5 m out from the drive's points after the
+    /// bridge) turns onto the ring's outer pavement: a kerb of radius JR round a centre JR out
+    /// from both. The line is cut where the curve leaves it, the curve is laid from there to the
+    /// ring's pavement, and the ring angle where it lands goes into _jA for BuildRing.
+    /// </summary>
+    private static void Corner(Transform parent, List<Vector3> after, float e, List<Vector3> line)
+    {
+        const float off = 4.5f;              // the ring's outer pavement, out from its centre line
+        // The curve leaves the line where the line is JR further out than the ring's pavement.
+        if (!Meet(line, off + JR, out int seg, out float t, out float ang))
+            throw new InvalidOperationException("the drive's pavement on the " + (e < 0 ? "left" : "right") + " never reaches the ring");
+        Vector3 p1 = Vector3.Lerp(line[seg], line[seg + 1], t);
+        Vector3 dir = after[seg + 1] - after[seg]; dir.y = 0;
+        if (dir.sqrMagnitude < 1e-6f) throw new InvalidOperationException("the drive has no heading where it meets the ring");
+        dir.Normalize();
+        // The centre lies JR to the pavement's own side of the line, away from the road.
+        Vector3 c = p1 + new Vector3(dir.z, 0, -dir.x) * (e * JR);
+        // The curve lands where a line from the centre in towards the ring crosses its pavement.
+        var probe = new List<Vector3> { c, c - Island.RingNormal(ang) * (JR * 2f) };
+        if (!Meet(probe, off, out _, out _, out float ang2))
+            throw new InvalidOperationException("the corner on the " + (e < 0 ? "left" : "right") + " doesn't reach the ring's pavement");
+        Vector3 p2 = Island.RingAt(ang2, p1.y) + Island.RingNormal(ang2) * off;
+
+        // The line ends where the curve starts.
+        line.RemoveRange(seg + 1, line.Count - seg - 1);
+        line.Add(p1);
+
+        // The curve turns about c from p1 to p2, its radius running evenly between the two ends,
+        // a piece every 10 degrees or so.
+        Vector3 d1 = p1 - c, d2 = p2 - c; d1.y = 0; d2.y = 0;
+        float a1 = Mathf.Atan2(d1.z, d1.x);
+        float turn = Mathf.DeltaAngle(a1 * Mathf.Rad2Deg, Mathf.Atan2(d2.z, d2.x) * Mathf.Rad2Deg) * Mathf.Deg2Rad;
+        int steps = Mathf.Max(2, Mathf.CeilToInt(Mathf.Abs(turn) * Mathf.Rad2Deg / 10f));
+        var arc = new List<Vector3>(steps + 1);
+        for (int k = 0; k <= steps; k++)
+        {
+            float f = k / (float)steps, a = a1 + turn * f, r = Mathf.Lerp(d1.magnitude, d2.magnitude, f);
+            arc.Add(new Vector3(c.x + Mathf.Cos(a) * r, Mathf.Lerp(p1.y, p2.y, f), c.z + Mathf.Sin(a) * r));
+        }
+        StripObj(parent, "PavementCorner", arc, 2f, 0.4f, false, _curb, true);
+        if (_jN < _jA.Length) _jA[_jN++] = ang2;
+    }
+}

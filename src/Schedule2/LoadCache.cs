@@ -1,0 +1,58 @@
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using MelonLoader;
+using UnityEngine;
+
+namespace Schedule2;
+
+// A small key=value file under UserData that keeps a choice from one load to the next. It is
+// read once and written whenever a value changes.
+internal static class LoadCache
+{
+    private static Dictionary<string, string> _map;
+    // The file the map was read from: a different UserData folder reads afresh.
+    private static string _from;
+
+    private static string FilePath => Path.Combine(MelonEnvironment.UserDataDirectory, "Schedule2.LoadCache.txt");
+
+    private static Dictionary<string, string> Map()
+    {
+        string path = FilePath;
+        if (_map != null && _from == path) return _map;
+        _map = new Dictionary<string, string>();
+        _from = path;
+        try
+        {
+            // A line splits at its first '=', so a key holds none and a value may.
+            if (File.Exists(path))
+                foreach (string line in File.ReadAllLines(path))
+                {
+                    int eq = line.IndexOf('=');
+                    if (eq > 0) _map[line.Substring(0, eq)] = line.Substring(eq + 1);
+                }
+        }
+        catch { }
+        return _map;
+    }
+
+    public static bool Get(string key, out string value) => Map().TryGetValue(key, out value);
+
+    public static void Put(string key, string value)
+    {
+        var map = Map();
+        if (map.TryGetValue(key, out string had) && had == value) return;
+        map[key] = value;
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(_from));
+            var lines = new List<string>();
+            foreach (var kv in map) lines.Add(kv.Key + "=" + kv.Value);
+            File.WriteAllLines(_from, lines);
+        }
+        catch { }
+    }
+
+    // A vector as a key: tenths of a metre, the same on every machine.
+    public static string V(Vector3 v) => string.Format(CultureInfo.InvariantCulture, "{0:0.0},{1:0.0},{2:0.0}", v.x, v.y, v.z);
+}

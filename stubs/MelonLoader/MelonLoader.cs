@@ -1,0 +1,108 @@
+// Stand-in for MelonLoader (MelonMod, MelonLogger, MelonInfo/MelonGame, MelonDebug, MelonEnvironment): plain, for running the mod outside the game.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+
+namespace MelonLoader
+{
+    public abstract class MelonMod
+    {
+        internal static readonly List<MelonMod> Registered = new List<MelonMod>();
+        private MelonInfoAttribute _info;
+
+        public MelonLogger.Instance LoggerInstance { get; set; }
+        public HarmonyLib.Harmony HarmonyInstance { get; set; }
+        public MelonInfoAttribute Info
+        {
+            get => _info;
+            set { _info = value; lock (Registered) if (!Registered.Contains(this)) Registered.Add(this); }
+        }
+
+        public virtual void OnInitializeMelon() { }
+        public virtual void OnUpdate() { }
+        public virtual void OnGUI() { }
+    }
+
+    public static class MelonLogger
+    {
+        private static readonly object Gate = new object();
+
+        internal static void Write(string name, string kind, string text)
+        {
+            string line = "[" + DateTime.Now.ToString("HH:mm:ss.fff") + "] " + (string.IsNullOrEmpty(name) ? "" : "[" + name + "] ") + kind + text;
+            lock (Gate) Console.Out.WriteLine(line);
+        }
+
+        // A static call is named after the melon whose assembly made it, as MelonLoader does.
+        private static string NameOf(Assembly caller)
+        {
+            lock (MelonMod.Registered)
+                foreach (MelonMod m in MelonMod.Registered)
+                    if (m.GetType().Assembly == caller) return m.Info?.Name;
+            return null;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Msg(string txt) => Write(NameOf(Assembly.GetCallingAssembly()), "", txt);
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Msg(object obj) => Write(NameOf(Assembly.GetCallingAssembly()), "", obj?.ToString() ?? "null");
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Warning(string txt) => Write(NameOf(Assembly.GetCallingAssembly()), "[WARNING] ", txt);
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Error(string txt) => Write(NameOf(Assembly.GetCallingAssembly()), "[ERROR] ", txt);
+
+        public class Instance
+        {
+            public readonly string Name;
+            public Instance(string name) { Name = name; }
+            public void Msg(string txt) => Write(Name, "", txt);
+            public void Msg(object obj) => Write(Name, "", obj?.ToString() ?? "null");
+            public void Warning(string txt) => Write(Name, "[WARNING] ", txt);
+            public void Error(string txt) => Write(Name, "[ERROR] ", txt);
+            public void Error(string txt, Exception ex) => Write(Name, "[ERROR] ", txt + "\n" + ex);
+        }
+    }
+
+    [AttributeUsage(AttributeTargets.Assembly)]
+    public sealed class MelonInfoAttribute : Attribute
+    {
+        public MelonInfoAttribute(Type type, string name, string version, string author, string downloadLink = null)
+        { SystemType = type; Name = name; Version = version; Author = author; DownloadLink = downloadLink; }
+        public Type SystemType { get; }
+        public string Name { get; }
+        public string Version { get; }
+        public string Author { get; }
+        public string DownloadLink { get; }
+    }
+
+    [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
+    public sealed class MelonGameAttribute : Attribute
+    {
+        public MelonGameAttribute(string developer = null, string name = null) { Developer = developer; Name = name; }
+        public string Developer { get; }
+        public string Name { get; }
+        public bool Universal => string.IsNullOrEmpty(Developer);
+    }
+
+    public static class MelonLaunchOptions
+    {
+        public static class Core
+        {
+            public static bool IsDebug { get; set; }
+        }
+    }
+
+    public static class MelonDebug
+    {
+        public static bool IsEnabled() => MelonLaunchOptions.Core.IsDebug;
+    }
+
+    public static class MelonEnvironment
+    {
+        public static string UserDataDirectory => Path.Combine(Environment.CurrentDirectory, "UserData");
+    }
+}
+
+// In the global namespace, so it is found wherever the mod calls it, as MelonLoader's Harmony's own PatchAll(Type) is.
+public static class HarmonyExtensions
+{
+    public static void PatchAll(this HarmonyLib.Harmony harmony, Type type) => harmony.CreateClassProcessor(type).Patch();
+}
