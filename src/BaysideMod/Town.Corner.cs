@@ -8,34 +8,30 @@ internal static partial class Town
 {
     /// <summary>
     /// Where the drive's pavement on side e (line, 4.5 m out from the drive's points after the
-    /// bridge) turns onto the ring's outer pavement: a kerb of radius JR round a centre JR out
+    /// bridge) turns onto the ring's outer pavement: a kerb of radius JR about a centre JR out
     /// from both. The line is cut where the curve leaves it, the curve is laid from there to the
     /// ring's pavement, and the ring angle where it lands goes into _jA for BuildRing.
     /// </summary>
     private static void Corner(Transform parent, List<Vector3> after, float e, List<Vector3> line)
     {
         const float off = 4.5f;              // the ring's outer pavement, out from its centre line
-        // The curve leaves the line where the line is JR further out than the ring's pavement.
-        if (!Meet(line, off + JR, out int seg, out float t, out float ang))
+        // The centre: where the line JR further out from the drive than the pavement crosses the
+        // curve JR further out than the ring's pavement. Both lines are offsets of the same
+        // points, so the same segment and fraction on the pavement give the foot of the curve.
+        var outer = Offset(after, e * (4.5f + JR), false, 0.12f);
+        if (!Meet(outer, off + JR, out int seg, out float t, out float ang))
             throw new InvalidOperationException("the drive's pavement on the " + (e < 0 ? "left" : "right") + " never reaches the ring");
+        Vector3 c = Vector3.Lerp(outer[seg], outer[seg + 1], t);
         Vector3 p1 = Vector3.Lerp(line[seg], line[seg + 1], t);
-        Vector3 dir = after[seg + 1] - after[seg]; dir.y = 0;
-        if (dir.sqrMagnitude < 1e-6f) throw new InvalidOperationException("the drive has no heading where it meets the ring");
-        dir.Normalize();
-        // The centre lies JR to the pavement's own side of the line, away from the road.
-        Vector3 c = p1 + new Vector3(dir.z, 0, -dir.x) * (e * JR);
-        // The curve lands where a line from the centre in towards the ring crosses its pavement.
-        var probe = new List<Vector3> { c, c - Island.RingNormal(ang) * (JR * 2f) };
-        if (!Meet(probe, off, out _, out _, out float ang2))
-            throw new InvalidOperationException("the corner on the " + (e < 0 ? "left" : "right") + " doesn't reach the ring's pavement");
-        Vector3 p2 = Island.RingAt(ang2, p1.y) + Island.RingNormal(ang2) * off;
+        // The ring's pavement runs parallel to the curve the centre is on, so the curve lands at
+        // the same ring angle.
+        Vector3 p2 = Island.RingAt(ang, p1.y) + Island.RingNormal(ang) * off;
 
         // The line ends where the curve starts.
         line.RemoveRange(seg + 1, line.Count - seg - 1);
         line.Add(p1);
 
-        // The curve turns about c from p1 to p2, its radius running evenly between the two ends,
-        // a piece every 10 degrees or so.
+        // The curve turns about c from p1 to p2, the short way, a piece every 10 degrees or so.
         Vector3 d1 = p1 - c, d2 = p2 - c; d1.y = 0; d2.y = 0;
         float a1 = Mathf.Atan2(d1.z, d1.x);
         float turn = Mathf.DeltaAngle(a1 * Mathf.Rad2Deg, Mathf.Atan2(d2.z, d2.x) * Mathf.Rad2Deg) * Mathf.Deg2Rad;
@@ -43,10 +39,11 @@ internal static partial class Town
         var arc = new List<Vector3>(steps + 1);
         for (int k = 0; k <= steps; k++)
         {
+            // The radius runs evenly from one end's to the other's, so both ends are met exactly.
             float f = k / (float)steps, a = a1 + turn * f, r = Mathf.Lerp(d1.magnitude, d2.magnitude, f);
             arc.Add(new Vector3(c.x + Mathf.Cos(a) * r, Mathf.Lerp(p1.y, p2.y, f), c.z + Mathf.Sin(a) * r));
         }
         StripObj(parent, "PavementCorner", arc, 2f, 0.4f, false, _curb, true);
-        if (_jN < _jA.Length) _jA[_jN++] = ang2;
+        if (_jN < _jA.Length) _jA[_jN++] = ang;
     }
 }

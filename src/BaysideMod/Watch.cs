@@ -14,10 +14,10 @@ namespace BaysideMod;
 // Ctrl+Shift+1 the nearest resident to their routine stop.
 internal static class Watch
 {
-    // Standing still: moved less than StillDist in StillFor seconds.
+    // Standing still: on the way somewhere, but moved less than StillDist in StillFor seconds.
     private const float StillDist = 0.5f, StillFor = 4f;
     private static float _checkAt;
-    private static readonly Dictionary<nint, (Vector3 pos, float since)> _still = new();
+    private static readonly Dictionary<nint, (Vector3 pos, Vector3 dest, float since)> _still = new();
     private static readonly HashSet<nint> _seen = new();
 
     public static void Reset()
@@ -39,23 +39,26 @@ internal static class Watch
             try
             {
                 NavMeshAgent agent = w.Agent;
-                if (agent == null || w.Move == null) continue;
-                Vector3 pos = agent.transform.position;
+                // Only a walker that has somewhere to go can be stuck.
+                if (agent == null || w.Move == null || !w.Move.IsMoving) continue;
+                Vector3 pos = agent.transform.position, dest = agent.destination;
                 _seen.Add(w.Key);
-                if (!_still.TryGetValue(w.Key, out var rec) || (rec.pos - pos).sqrMagnitude > StillDist * StillDist)
+                // Moving off, or a new destination, starts the clock again.
+                if (!_still.TryGetValue(w.Key, out var rec) || (rec.pos - pos).sqrMagnitude > StillDist * StillDist
+                    || (rec.dest - dest).sqrMagnitude > 1f)
                 {
-                    _still[w.Key] = (pos, now);
+                    _still[w.Key] = (pos, dest, now);
                     continue;
                 }
                 if (now - rec.since < StillFor || Nav.IsCrossing(w.Key)) continue;
                 Nav.Way way = Nav.WayFor(agent.agentTypeID);
-                if (way == null || Nav.IslandSide(pos, way) == Nav.IslandSide(agent.destination, way)) continue;
+                if (way == null || Nav.IslandSide(pos, way) == Nav.IslandSide(dest, way)) continue;
                 Nav.ForgetFor(w.Move);
                 // The clock starts again, so one still standing there is helped again only after
                 // another StillFor seconds.
-                _still[w.Key] = (pos, now);
+                _still[w.Key] = (pos, dest, now);
                 if (FortifyApi.DevKeys)
-                    BaysideCore.Log.Msg($"Bayside: {w.Name} stood still at {Island.Fmt(pos)} across the way from {Island.Fmt(agent.destination)}; old routes forgotten.");
+                    BaysideCore.Log.Msg($"Bayside: {w.Name} stood still at {Island.Fmt(pos)} across the way from {Island.Fmt(dest)}; old routes forgotten.");
             }
             catch { }
         }

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using MelonLoader;
+using MelonLoader.Utils;
 using UnityEngine;
 
 namespace Schedule2;

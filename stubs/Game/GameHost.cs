@@ -21,6 +21,7 @@ namespace Il2CppScheduleOne
         public const int NewTime = 900;
         public const float NewBank = 30000f, NewCash = 5000f;
         private static readonly HashSet<(IntPtr, IntPtr)> Inside = new();
+        private static readonly List<WaterCollider> Water = new();
 
         private static void Reset()
         {
@@ -29,6 +30,7 @@ namespace Il2CppScheduleOne
             NPCMovement.cachedClosestReachablePoints.Clear(); NPCMovement.cachedClosestPointKeys.Clear();
             NavMeshUtility.ClearCache();
             Inside.Clear();
+            Water.Clear();
         }
 
         // Builds the main scene and loads the save in saveFolder (a new save when it has none).
@@ -39,6 +41,7 @@ namespace Il2CppScheduleOne
             Reset();
             EngineHost.LoadScene("Main");
             MainScene.Build();
+            Water.AddRange(UnityEngine.Object.FindObjectsOfType<WaterCollider>(true));
             saveFolder = Path.GetFullPath(saveFolder);
             Directory.CreateDirectory(saveFolder);
             string game = Path.Combine(saveFolder, "Game.txt");
@@ -126,8 +129,9 @@ namespace Il2CppScheduleOne
             if (pl != null && pl.gameObject.activeInHierarchy) { var c = pl.GetComponent<Collider>(); if (c != null) movers.Add(c); }
             foreach (var npc in npcs)
                 if (npc != null && npc.gameObject.activeInHierarchy) { var c = npc.GetComponent<Collider>(); if (c != null) movers.Add(c); }
-            foreach (var w in UnityEngine.Object.FindObjectsOfType<WaterCollider>())
+            foreach (var w in Water)
             {
+                if (w == null) continue;
                 var tc = w.GetComponent<Collider>();
                 if (tc == null || !tc.enabled || !tc.isTrigger || !w.isActiveAndEnabled) continue;
                 var b = tc.bounds;

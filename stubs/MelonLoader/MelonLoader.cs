@@ -95,6 +95,10 @@ namespace MelonLoader
         public static bool IsEnabled() => MelonLaunchOptions.Core.IsDebug;
     }
 
+}
+
+namespace MelonLoader.Utils
+{
     public static class MelonEnvironment
     {
         public static string UserDataDirectory => Path.Combine(Environment.CurrentDirectory, "UserData");
