@@ -171,9 +171,10 @@ namespace Il2CppFishNet
     // One player who hosts.
     public static class InstanceFinder
     {
-        public static bool IsServer => true;
+        // One player who hosts; only a test's own call makes the player a guest.
+        public static bool IsServer { get; set; } = true;
         public static bool IsClient => true;
-        public static bool IsHost => true;
+        public static bool IsHost => IsServer;
         public static bool IsServerOnly => false;
         public static Managing.NetworkManager NetworkManager { get; } = new();
         public static Managing.Server.ServerManager ServerManager => NetworkManager.ServerManager;

@@ -186,6 +186,7 @@ namespace S2_BS.PrivonorCommon
         private static Vector3 _camPos;
         private static Quaternion _camRot;
         private static bool _viewing;
+        private static Camera _viewCam;
 
         /// <summary>The main camera looks from one point at another, until DevViewEnd.</summary>
         public static void DevView(Vector3 from, Vector3 at)
@@ -193,7 +194,8 @@ namespace S2_BS.PrivonorCommon
             Camera cam = Camera.main;
             if (cam == null) return;
             Transform t = cam.transform;
-            if (!_viewing) { _camParent = t.parent; _camPos = t.localPosition; _camRot = t.localRotation; _viewing = true; }
+            // A camera of a new scene starts a new view.
+            if (!_viewing || _viewCam != cam) { _viewCam = cam; _camParent = t.parent; _camPos = t.localPosition; _camRot = t.localRotation; _viewing = true; }
             t.SetParent(null, true);
             t.SetPositionAndRotation(from, Quaternion.LookRotation(at - from, Vector3.up));
         }
