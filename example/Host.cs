@@ -115,6 +115,13 @@ public sealed class Host
             sb.Append($"{path} at {V(t.position)} rot {V(t.eulerAngles)}{(g.activeInHierarchy ? "" : " inactive")}");
             var r = g.GetComponent<Renderer>();
             if (r != null && r.sharedMaterial != null) sb.Append(" material " + r.sharedMaterial.name);
+            var parts = g.GetComponentsInChildren<Renderer>();
+            if (r == null && parts.Length > 0)
+            {
+                var b = parts[0].bounds;
+                foreach (var part in parts) b.Encapsulate(part.bounds);
+                sb.Append(" seen at " + V(b.center));
+            }
             var light = g.GetComponent<Light>();
             if (light != null) sb.Append(light.enabled && g.activeInHierarchy ? " light on" : " light off");
             var tmp = g.GetComponent<TextMeshPro>();
