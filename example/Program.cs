@@ -3,7 +3,9 @@ var host = Host.Start(args.Contains("--melonloader.debug"));
 string line;
 while ((line = Console.ReadLine()) != null)
 {
-    var answer = host.Run(line);
+    string answer;
+    try { answer = host.Run(line); }
+    catch (Exception e) { answer = "can't do that: " + (e.InnerException ?? e).Message; }
     if (answer == null) break;
     Console.WriteLine(answer);
 }

@@ -1,7 +1,6 @@
 // Stand-in for the game (Schedule I: singletons, player, money, clock, notifications, FishNet): plain, so the mod runs outside the game.
 using System;
 using System.Collections.Generic;
-using Il2CppScheduleOne.GameTime;
 using UnityEngine;
 using UnityEngine.AI;
 
@@ -79,7 +78,6 @@ namespace Il2CppScheduleOne.PlayerScripts
         {
             get { if (_local == null) _local = UnityEngine.Object.FindObjectOfType<Player>(); return _local; }
         }
-        public string PlayerName = "Player";
     }
 
     public class PlayerMovement : Il2CppScheduleOne.DevUtilities.PlayerSingleton<PlayerMovement>
@@ -106,7 +104,7 @@ namespace Il2CppScheduleOne.Money
             Transactions.Add($"{_transaction_Name}: {_unit_Amount * _quantity:0.##} ({_transaction_Note})");
         }
 
-        public void ChangeCashBalance(float change, bool visualizeChange = true, bool playCashSound = false)
+        public void ChangeCashBalance(float change, bool visualizeChange, bool playCashSound)
         {
             cashBalance = Mathf.Max(0f, cashBalance + change);
         }
@@ -122,11 +120,10 @@ namespace Il2CppScheduleOne.GameTime
     {
         public int CurrentTime = 900;
         public int ElapsedDays;
-        public EDay CurrentDay => (EDay)(ElapsedDays % 7);
         public bool IsNight => CurrentTime >= 1800 || CurrentTime < 600;
         private float _seconds;
 
-        public void SetTime(int time, bool local = false) { CurrentTime = time; _seconds = 0f; }
+        public void SetTime(int time) { CurrentTime = time; _seconds = 0f; }
 
         public static int AddMinutes(int hhmm, int minutes)
         {
@@ -155,12 +152,9 @@ namespace Il2CppScheduleOne.UI
 {
     public class NotificationsManager : Il2CppScheduleOne.DevUtilities.PersistentSingleton<NotificationsManager>
     {
-        public static List<string> Shown = new();
-
-        public void SendNotification(string title, string subtitle, Sprite icon, float duration = 5f, bool playSound = true)
+        public void SendNotification(string title, string subtitle, Sprite icon)
         {
             string line = title + ": " + subtitle;
-            Shown.Add(line);
             Console.WriteLine("[Notification] " + line);
         }
     }
@@ -175,25 +169,13 @@ namespace Il2CppFishNet
         public static bool IsServer { get; set; } = true;
         public static bool IsClient => true;
         public static bool IsHost => IsServer;
-        public static bool IsServerOnly => false;
-        public static Managing.NetworkManager NetworkManager { get; } = new();
-        public static Managing.Server.ServerManager ServerManager => NetworkManager.ServerManager;
+        public static Managing.Server.ServerManager ServerManager { get; } = new();
     }
 }
 
 namespace Il2CppFishNet.Connection
 {
-    public class NetworkConnection { public int ClientId; }
-}
-
-namespace Il2CppFishNet.Managing
-{
-    public class NetworkManager
-    {
-        public Server.ServerManager ServerManager { get; } = new();
-        public bool IsServer => true;
-        public bool IsHost => true;
-    }
+    public class NetworkConnection { }
 }
 
 namespace Il2CppFishNet.Managing.Server
@@ -202,8 +184,8 @@ namespace Il2CppFishNet.Managing.Server
     {
         internal static readonly HashSet<Il2CppFishNet.Object.NetworkObject> Spawned = new();
 
-        public void Spawn(Il2CppFishNet.Object.NetworkObject nob, Il2CppFishNet.Connection.NetworkConnection ownerConnection = null,
-            UnityEngine.SceneManagement.Scene scene = default)
+        public void Spawn(Il2CppFishNet.Object.NetworkObject nob, Il2CppFishNet.Connection.NetworkConnection ownerConnection,
+            UnityEngine.SceneManagement.Scene scene)
         {
             if (nob == null) throw new ArgumentNullException(nameof(nob));
             Spawned.RemoveWhere(o => o == null);
@@ -217,22 +199,20 @@ namespace Il2CppFishNet.Object
     public class NetworkObject : MonoBehaviour
     {
         public ulong _SceneId_k__BackingField;
-        public ulong SceneId => _SceneId_k__BackingField;
         public bool IsSpawned => Il2CppFishNet.Managing.Server.ServerManager.Spawned.Contains(this);
-        public bool IsServer => true;
     }
 }
 
 namespace Il2CppTMPro
 {
-    public enum TextAlignmentOptions { TopLeft = 257, Top = 258, TopRight = 260, Left = 513, Center = 514, Right = 516, BottomLeft = 1025, Bottom = 1026, BottomRight = 1028 }
+    public enum TextAlignmentOptions { TopLeft = 257, Center = 514 }
 
-    [Flags] public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32, Strikethrough = 64 }
+    [Flags] public enum FontStyles { Bold = 1 }
 
     public class TextMeshPro : MonoBehaviour
     {
         public string text = "";
-        public float fontSize = 36f, fontSizeMin = 18f, fontSizeMax = 72f;
+        public float fontSizeMin = 18f, fontSizeMax = 72f;
         public bool enableAutoSizing;
         public TextAlignmentOptions alignment = TextAlignmentOptions.TopLeft;
         public FontStyles fontStyle;

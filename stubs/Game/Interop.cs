@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Threading;
 
-// Every object stands for an Il2Cpp object: Pointer (a stable id), TryCast, Cast and GetIl2CppType work on any of them.
+// Every object stands for an Il2Cpp object: Pointer (a stable id), TryCast and GetIl2CppType work on any of them.
 public static class Il2CppObjectExtensions
 {
     private sealed class Box { public System.IntPtr Id; }
@@ -20,27 +20,7 @@ public static class Il2CppObjectExtensions
     }
 
     public static T TryCast<T>(this object o) where T : class => o as T;
-    public static T Cast<T>(this object o) where T : class =>
-        o as T ?? throw new System.InvalidCastException($"{o?.GetType().Name} is not {typeof(T).Name}");
     public static Il2CppSystem.Type GetIl2CppType(this object o) => Il2CppSystem.Type.Of(o.GetType());
-}
-
-namespace Il2CppInterop.Runtime
-{
-    public static class Il2CppType
-    {
-        public static Il2CppSystem.Type Of<T>() => Il2CppSystem.Type.Of(typeof(T));
-    }
-}
-
-namespace Il2CppInterop.Runtime.InteropTypes
-{
-    public class Il2CppObjectBase
-    {
-        public System.IntPtr Pointer => Il2CppObjectExtensions.PointerOf(this);
-        public T TryCast<T>() where T : class => this as T;
-        public T Cast<T>() where T : class => Il2CppObjectExtensions.Cast<T>(this);
-    }
 }
 
 namespace Il2CppInterop.Runtime.InteropTypes.Arrays
@@ -50,20 +30,15 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         protected readonly T[] Items;
         public Il2CppArrayBase(T[] items) { Items = items ?? System.Array.Empty<T>(); }
         public int Length => Items.Length;
-        public int Count => Items.Length;
         public T this[int i] { get => Items[i]; set => Items[i] = value; }
         public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)Items).GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => Items.GetEnumerator();
-        public T[] ToArray() => (T[])Items.Clone();
         public static implicit operator T[](Il2CppArrayBase<T> a) => a?.Items;
-        public static implicit operator Il2CppArrayBase<T>(T[] a) => a == null ? null : new Il2CppArrayBase<T>(a);
     }
 
     public class Il2CppStructArray<T> : Il2CppArrayBase<T>
     {
-        public Il2CppStructArray(long size) : base(new T[size]) { }
         public Il2CppStructArray(T[] items) : base(items) { }
-        public static implicit operator Il2CppStructArray<T>(T[] a) => a == null ? null : new Il2CppStructArray<T>(a);
     }
 
     public class Il2CppReferenceArray<T> : Il2CppArrayBase<T>
@@ -72,18 +47,10 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         public Il2CppReferenceArray(T[] items) : base(items) { }
         public static implicit operator Il2CppReferenceArray<T>(T[] a) => a == null ? null : new Il2CppReferenceArray<T>(a);
     }
-
-    public class Il2CppStringArray : Il2CppArrayBase<string>
-    {
-        public Il2CppStringArray(long size) : base(new string[size]) { }
-        public Il2CppStringArray(string[] items) : base(items) { }
-        public static implicit operator Il2CppStringArray(string[] a) => a == null ? null : new Il2CppStringArray(a);
-    }
 }
 
 namespace Il2CppSystem
 {
-    public delegate void Action();
     public delegate void Action<T>(T obj);
 
     public class Type
@@ -91,9 +58,7 @@ namespace Il2CppSystem
         private static readonly ConditionalWeakTable<System.Type, Type> Known = new();
         public System.Type Managed { get; private init; }
         public string Name => Managed.Name;
-        public string FullName => Managed.FullName;
         public static Type Of(System.Type t) => Known.GetValue(t, k => new Type { Managed = k });
-        public override string ToString() => FullName;
     }
 }
 

@@ -115,7 +115,7 @@ namespace Il2CppScheduleOne
             var p = root.AddComponent<Prop>();
             p.propertyCode = "storageunit"; p.propertyName = "Storage Unit"; p.Price = 5000f;
             p.IsOwnedVariable = "StorageUnit_Owned"; p.EmployeeCapacity = 1;
-            root.AddComponent<NetworkObject>()._SceneId_k__BackingField = 0x1001;
+            root.AddComponent<NetworkObject>();
 
             var wall = Mat("StorageUnit_Wall", new Color(0.55f, 0.55f, 0.5f));
             var shell = Make("Shell", root.transform);
@@ -142,9 +142,7 @@ namespace Il2CppScheduleOne
             var dockGo = Make("LoadingDock", root.transform, new Vector3(0f, 0f, -8f));
             var dock = dockGo.AddComponent<LoadingDock>();
             dock.BakedGUID = "9b1f3c1e-0000-4000-8000-00000000d001"; dock.ParentProperty = p;
-            var lot = Make("ParkingLot", dockGo.transform, new Vector3(0f, 0f, -4f)).AddComponent<ParkingLot>();
-            lot.BakedGUID = "9b1f3c1e-0000-4000-8000-00000000e001";
-            dock.Parking = lot;
+            Make("ParkingLot", dockGo.transform, new Vector3(0f, 0f, -4f)).AddComponent<ParkingLot>().BakedGUID = "9b1f3c1e-0000-4000-8000-00000000e001";
             p.LoadingDocks = new[] { dock };
 
             p.propertyBoundsColliders = new[] { Box(Make("Bounds", root.transform), new Vector3(0f, 1.6f, 0f), new Vector3(8f, 3.2f, 6f), true) };
@@ -201,7 +199,7 @@ namespace Il2CppScheduleOne
             var av = Make("Avatar", go.transform).AddComponent<Avatar>();
             av.LoadAvatarSettings(new AvatarSettings { Gender = first == "Jessi" ? 1f : 0f });
             npc.Avatar = av;
-            go.AddComponent<Customer>().customerData.PreferredOrderDay = (Il2CppScheduleOne.GameTime.EDay)(first.Length % 7);
+            go.AddComponent<Customer>();
             var sched = go.AddComponent<NPCScheduleManager>();
             foreach (var (time, to) in plan) sched.ActionList.Add(new NPCSignal_WalkToLocation { StartTime = time, Destination = to });
             sched.EnableSchedule();

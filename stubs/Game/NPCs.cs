@@ -1,8 +1,6 @@
 // Stand-in for the game (Schedule I: NPCs, customers, relations, schedules, looks, map, contacts): plain, so the mod runs outside the game.
-using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
-using Il2CppScheduleOne.Economy;
 using Il2CppScheduleOne.Map;
 using Il2CppScheduleOne.NPCs.Relation;
 using UnityEngine;
@@ -42,7 +40,6 @@ namespace Il2CppScheduleOne.NPCs
             if (Movement == null) Movement = GetComponent<NPCMovement>();
             if (Movement != null) Movement.npc = this;
             if (Avatar == null) Avatar = GetComponentInChildren<Il2CppScheduleOne.AvatarFramework.Avatar>();
-            RelationData.NPC = this;
             NPCManager.NPCRegistry.RemoveAll(n => n == null);
             if (!NPCManager.NPCRegistry.Contains(this)) NPCManager.NPCRegistry.Add(this);
         }
@@ -61,7 +58,7 @@ namespace Il2CppScheduleOne.NPCs
     // Walks straight to its destination at a walking pace.
     public class NPCMovement : MonoBehaviour
     {
-        public enum WalkResult { Failed, Interrupted, Stuck, Partial, Success }
+        public enum WalkResult { Interrupted, Success }
 
         public static Il2CppSystem.Collections.Generic.Dictionary<Vector3, Vector3> cachedClosestReachablePoints = new();
         public static Il2CppSystem.Collections.Generic.List<Vector3> cachedClosestPointKeys = new();
@@ -75,7 +72,6 @@ namespace Il2CppScheduleOne.NPCs
         public bool IsMoving { get; private set; }
         public Vector3 CurrentDestination { get; private set; }
         private Il2CppSystem.Action<WalkResult> _callback;
-        private float _successThreshold = 1f;
 
         public bool CanMove() => npc == null || (npc.IsConscious && !npc.IsInVehicle);
 
@@ -100,16 +96,8 @@ namespace Il2CppScheduleOne.NPCs
             if (!known) _pathCache.Paths.Add(new NPCPathCache.PathCache(from, to));
             CurrentDestination = to;
             _callback = callback;
-            _successThreshold = successThreshold;
             IsMoving = true;
             if (_agent != null) _agent.destination = to;
-        }
-
-        public void Stop()
-        {
-            IsMoving = false;
-            if (_agent != null) _agent.ResetPath();
-            if (_callback != null) { var cb = _callback; _callback = null; cb(WalkResult.Interrupted); }
         }
 
         public void Warp(Vector3 position)
@@ -165,7 +153,6 @@ namespace Il2CppScheduleOne.NPCs.Relation
     {
         public enum EUnlockType { Recommendation, DirectApproach }
 
-        public NPC NPC;
         public float RelationDelta = 2f;
         public bool Unlocked;
         public EUnlockType UnlockType = EUnlockType.Recommendation;
@@ -176,8 +163,6 @@ namespace Il2CppScheduleOne.NPCs.Relation
             foreach (var c in Connections) if (c != null && c.RelationData != null && c.RelationData.Unlocked) return true;
             return false;
         }
-
-        public void Unlock(EUnlockType type) { Unlocked = true; UnlockType = type; }
     }
 }
 
@@ -203,7 +188,6 @@ namespace Il2CppScheduleOne.NPCs.Schedules
         public bool ScheduleEnabled;
 
         public void EnableSchedule() => ScheduleEnabled = true;
-        public void DisableSchedule() => ScheduleEnabled = false;
 
         // Called by the host for each minute the clock passes.
         public void MinutePassed(int time)
@@ -241,12 +225,12 @@ namespace Il2CppScheduleOne.AvatarFramework
 
 namespace Il2CppScheduleOne.Product
 {
-    public enum EDrugType { Marijuana, Methamphetamine, Cocaine, MDMA, Shrooms, Heroin }
+    public enum EDrugType { Marijuana, Methamphetamine, Cocaine }
 }
 
 namespace Il2CppScheduleOne.Economy
 {
-    public enum ECustomerStandard { VeryLow, Low, Moderate, High, VeryHigh }
+    public enum ECustomerStandard { Low, Moderate, High }
 
     public class ProductTypeAffinity
     {
@@ -290,7 +274,6 @@ namespace Il2CppScheduleOne.Economy
             var go = new GameObject("PotentialCustomerPoI");
             go.transform.SetParent(transform, false);
             var poi = go.AddComponent<NPCPoI>();
-            poi.npc = NPC;
             poi.enabled = false;
             _potentialCustomerPoI_k__BackingField = poi;
         }
@@ -308,12 +291,9 @@ namespace Il2CppScheduleOne.Economy
 
 namespace Il2CppScheduleOne.Map
 {
-    public enum EMapRegion { Northtown, Westville, Downtown, Docks, Suburbia, Uptown }
+    public enum EMapRegion { Northtown, Westville }
 
-    public class NPCPoI : MonoBehaviour
-    {
-        public Il2CppScheduleOne.NPCs.NPC npc;
-    }
+    public class NPCPoI : MonoBehaviour { }
 
     public class ParkingLot : MonoBehaviour
     {
@@ -346,10 +326,9 @@ namespace Il2CppScheduleOne.UI.Relations
     public class RelationCircle : MonoBehaviour
     {
         public Il2CppScheduleOne.NPCs.NPC AssignedNPC;
-        public string AssignedNPC_ID = "";
         public bool Blackout = true;
 
-        public void AssignNPC(Il2CppScheduleOne.NPCs.NPC npc) { AssignedNPC = npc; AssignedNPC_ID = npc.ID; UpdateBlackout(); }
+        public void AssignNPC(Il2CppScheduleOne.NPCs.NPC npc) { AssignedNPC = npc; UpdateBlackout(); }
 
         // Unknown faces are blacked out: neither the NPC nor anyone they know is known to the player.
         public void UpdateBlackout()
@@ -409,10 +388,8 @@ namespace Il2CppScheduleOne.Instancing
     public class InstancingManager : Il2CppScheduleOne.DevUtilities.Singleton<InstancingManager>
     {
         public Il2CppSystem.Collections.Generic.List<InstanceObjectData> BackedInstanceObjects = new();
-        public bool InstancingEnabled = true;
-        public int Restarts;
 
-        public void EnableInstancing() { if (!InstancingEnabled) Restarts++; InstancingEnabled = true; }
-        public void DisableInstancing() => InstancingEnabled = false;
+        public void EnableInstancing() { }
+        public void DisableInstancing() { }
     }
 }

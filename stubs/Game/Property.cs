@@ -8,7 +8,6 @@ using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.EntityFramework;
 using Il2CppScheduleOne.Persistence.Datas;
-using Il2CppScheduleOne.Tiles;
 using Grid = Il2CppScheduleOne.Tiles.Grid;
 using UnityEngine;
 
@@ -22,7 +21,6 @@ namespace Il2CppScheduleOne.Property
 
         public string propertyCode = "", propertyName = "";
         public string PropertyCode => propertyCode;
-        public string PropertyName => propertyName;
         public float Price;
         public bool OwnedByDefault;
         public string IsOwnedVariable = "";
@@ -38,8 +36,6 @@ namespace Il2CppScheduleOne.Property
         public Il2CppSystem.Collections.Generic.List<Grid> Grids = new();
         public Il2CppSystem.Collections.Generic.List<BuildableItem> BuildableItems = new();
 
-        public void SetOwned() => RecieveOwned();
-
         public void RecieveOwned()
         {
             _IsOwned_k__BackingField = true;
@@ -47,8 +43,6 @@ namespace Il2CppScheduleOne.Property
             if (ListingPoster != null) ListingPoster.gameObject.SetActive(false);
             if (!OwnedProperties.Contains(this)) OwnedProperties.Add(this);
             UnownedProperties.Remove(this);
-            var vars = NetworkSingleton<Il2CppScheduleOne.Variables.VariableDatabase>.Instance;
-            if (vars != null && IsOwnedVariable.Length > 0) vars.SetVariableValue(IsOwnedVariable, "true");
         }
 
         // A property's save record: its code and its objects.
@@ -79,7 +73,7 @@ namespace Il2CppScheduleOne.Property
         {
             var p = GetProperty(propertyData.PropertyCode);
             if (p == null) { Debug.LogWarning("LoadProperty: no property " + propertyData.PropertyCode); return; }
-            if (!p.IsOwned) p.SetOwned();
+            if (!p.IsOwned) p.RecieveOwned();
             var lm = Singleton<Il2CppScheduleOne.Persistence.LoadManager>.Instance;
             if (propertyData.Objects == null) return;
             foreach (var o in propertyData.Objects)
@@ -93,12 +87,10 @@ namespace Il2CppScheduleOne.Tiles
     public class Tile : MonoBehaviour
     {
         public int x, y;
-        public float AvailableOffset;
-        public Grid OwnerGrid;
 
         public void InitializePropertyTile(int _x, int _y, float _available_Offset, Grid _ownerGrid)
         {
-            x = _x; y = _y; AvailableOffset = _available_Offset; OwnerGrid = _ownerGrid;
+            x = _x; y = _y;
         }
     }
 
@@ -125,8 +117,6 @@ namespace Il2CppScheduleOne.Tiles
             _coordinateToTile.Clear();
             foreach (var t in Tiles) if (t != null) _coordinateToTile[new Vector2(t.x, t.y)] = t;
         }
-
-        public Tile GetTile(Vector2 coordinate) => _coordinateToTile.TryGetValue(coordinate, out var t) ? t : null;
     }
 }
 
@@ -136,7 +126,6 @@ namespace Il2CppScheduleOne.Delivery
     {
         public string BakedGUID = "";
         public Il2CppScheduleOne.Property.Property ParentProperty;
-        public Il2CppScheduleOne.Map.ParkingLot Parking;
     }
 }
 
@@ -146,7 +135,6 @@ namespace Il2CppScheduleOne.EntityFramework
     {
         public string ItemID = "", GUID = "";
         public Il2CppScheduleOne.Property.Property ParentProperty;
-        public Grid OwnerGrid;
         public Vector2 OriginCoordinate;
         public int Rotation;
 
@@ -174,33 +162,22 @@ namespace Il2CppScheduleOne.EntityFramework
 
 namespace Il2CppScheduleOne.Variables
 {
-    public enum EVariableMode { Global, Player }
-    public enum EVariableReplicationMode { Networked, Local }
+    public enum EVariableMode { }
+    public enum EVariableReplicationMode { }
 
-    public class BaseVariable
-    {
-        public string Name, Value;
-        public bool Persistent;
-    }
+    public class BaseVariable { }
 
     public class VariableDatabase : NetworkSingleton<VariableDatabase>
     {
-        public enum EVariableType { Bool, Number }
+        public enum EVariableType { }
 
         public Il2CppSystem.Collections.Generic.Dictionary<string, BaseVariable> VariableDict = new();
 
         public void CreateVariable(string name, EVariableType type, string initialValue, bool persistent, EVariableMode mode,
-            Il2CppScheduleOne.PlayerScripts.Player owner, EVariableReplicationMode replicationMode = EVariableReplicationMode.Networked)
+            Il2CppScheduleOne.PlayerScripts.Player owner, EVariableReplicationMode replicationMode)
         {
-            VariableDict[name.ToLower()] = new BaseVariable { Name = name, Value = initialValue, Persistent = persistent };
+            VariableDict[name.ToLower()] = new BaseVariable();
         }
-
-        public void SetVariableValue(string name, string value, bool network = true)
-        {
-            if (VariableDict.TryGetValue(name.ToLower(), out var v)) v.Value = value;
-        }
-
-        public string GetValue(string name) => VariableDict.TryGetValue(name.ToLower(), out var v) ? v.Value : null;
     }
 }
 
@@ -209,14 +186,12 @@ namespace Il2CppScheduleOne.ItemFramework
     public class ItemInstance
     {
         public ItemDefinition Definition;
-        public int Quantity;
-        public string ID => Definition.ID;
     }
 
     public class ItemDefinition
     {
         public string ID = "", Name = "";
-        public ItemInstance GetDefaultInstance(int quantity = 1) => new() { Definition = this, Quantity = quantity };
+        public ItemInstance GetDefaultInstance(int quantity) => new() { Definition = this };
     }
 }
 
@@ -245,7 +220,7 @@ namespace Il2CppScheduleOne.Building
             go.transform.localPosition = new Vector3(originCoordinate.x * Grid.GridSideLength, 0f, originCoordinate.y * Grid.GridSideLength);
             go.transform.localRotation = Quaternion.Euler(0f, rotation, 0f);
             var bi = go.AddComponent<BuildableItem>();
-            bi.ItemID = item.Definition.ID; bi.GUID = guid; bi.OwnerGrid = grid;
+            bi.ItemID = item.Definition.ID; bi.GUID = guid;
             bi.OriginCoordinate = originCoordinate; bi.Rotation = rotation;
             bi.ParentProperty = grid.GetComponentInParent<Il2CppScheduleOne.Property.Property>();
             if (bi.ParentProperty != null) bi.ParentProperty.BuildableItems.Add(bi);
@@ -312,7 +287,6 @@ namespace Il2CppScheduleOne.Persistence
     public class SaveManager : PersistentSingleton<SaveManager>
     {
         public UnityEngine.Events.UnityEvent onSaveStart = new();
-        public void Save() => GameHost.Save();
     }
 }
 

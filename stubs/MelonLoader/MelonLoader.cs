@@ -45,41 +45,30 @@ namespace MelonLoader
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)] public static void Msg(string txt) => Write(NameOf(Assembly.GetCallingAssembly()), "", txt);
-        [MethodImpl(MethodImplOptions.NoInlining)] public static void Msg(object obj) => Write(NameOf(Assembly.GetCallingAssembly()), "", obj?.ToString() ?? "null");
         [MethodImpl(MethodImplOptions.NoInlining)] public static void Warning(string txt) => Write(NameOf(Assembly.GetCallingAssembly()), "[WARNING] ", txt);
-        [MethodImpl(MethodImplOptions.NoInlining)] public static void Error(string txt) => Write(NameOf(Assembly.GetCallingAssembly()), "[ERROR] ", txt);
 
         public class Instance
         {
             public readonly string Name;
             public Instance(string name) { Name = name; }
             public void Msg(string txt) => Write(Name, "", txt);
-            public void Msg(object obj) => Write(Name, "", obj?.ToString() ?? "null");
             public void Warning(string txt) => Write(Name, "[WARNING] ", txt);
             public void Error(string txt) => Write(Name, "[ERROR] ", txt);
-            public void Error(string txt, Exception ex) => Write(Name, "[ERROR] ", txt + "\n" + ex);
         }
     }
 
     [AttributeUsage(AttributeTargets.Assembly)]
     public sealed class MelonInfoAttribute : Attribute
     {
-        public MelonInfoAttribute(Type type, string name, string version, string author, string downloadLink = null)
-        { SystemType = type; Name = name; Version = version; Author = author; DownloadLink = downloadLink; }
+        public MelonInfoAttribute(Type type, string name, string version, string author) { SystemType = type; Name = name; }
         public Type SystemType { get; }
         public string Name { get; }
-        public string Version { get; }
-        public string Author { get; }
-        public string DownloadLink { get; }
     }
 
     [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
     public sealed class MelonGameAttribute : Attribute
     {
-        public MelonGameAttribute(string developer = null, string name = null) { Developer = developer; Name = name; }
-        public string Developer { get; }
-        public string Name { get; }
-        public bool Universal => string.IsNullOrEmpty(Developer);
+        public MelonGameAttribute(string developer, string name) { }
     }
 
     public static class MelonLaunchOptions

@@ -14,7 +14,7 @@ namespace S1API.Money
         public static float GetCashBalance() => M.cashBalance;
         public static void CreateOnlineTransaction(string transactionName, float unitAmount, float quantity, string transactionNote) =>
             M.CreateOnlineTransaction(transactionName, unitAmount, quantity, transactionNote);
-        public static void ChangeCashBalance(float change, bool visualizeChange = true, bool playCashSound = false) =>
+        public static void ChangeCashBalance(float change, bool visualizeChange, bool playCashSound) =>
             M.ChangeCashBalance(change, visualizeChange, playCashSound);
     }
 }

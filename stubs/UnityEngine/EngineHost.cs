@@ -10,26 +10,20 @@ namespace UnityEngine
         public static float time { get; private set; }
         public static float unscaledTime { get; private set; }
         public static float realtimeSinceStartup { get; private set; }
-        public static float timeSinceLevelLoad { get; internal set; }
         public static float deltaTime { get; private set; }
-        public static float unscaledDeltaTime { get; private set; }
-        public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; private set; }
 
         internal static void Advance(float dt)
         {
             frameCount++;
-            deltaTime = dt * timeScale;
-            unscaledDeltaTime = dt;
-            time += deltaTime;
-            timeSinceLevelLoad += deltaTime;
+            deltaTime = dt;
+            time += dt;
             unscaledTime += dt;
             realtimeSinceStartup += dt;
         }
     }
 
-    // The host's side of the engine: it runs the frames, presses keys, moves the mouse and switches scenes.
+    // The host's side of the engine: it runs the frames, presses keys and switches scenes.
     public static class EngineHost
     {
         private static readonly List<(Rect rect, string text)> _labels = new();
@@ -42,7 +36,6 @@ namespace UnityEngine
         {
             Time.Advance(dt);
             _labels.Clear();
-            Event.NewFrame();
         }
 
         public static void EndFrame()
@@ -55,12 +48,6 @@ namespace UnityEngine
 
         public static void Press(params KeyCode[] keys) => Input.Pressed.UnionWith(keys);
 
-        public static void SetMouse(Vector2 screenPos, bool leftDown)
-        {
-            Input.Mouse = new Vector3(screenPos.x, screenPos.y, 0f);
-            if (leftDown) Input.Pressed.Add(KeyCode.Mouse0);
-        }
-
         // Every object not kept across loads goes at once; the new scene becomes the active one.
         public static void LoadScene(string name)
         {
@@ -68,7 +55,6 @@ namespace UnityEngine
             foreach (GameObject g in GameObject.LiveList()) if (g._tr._parent == null && g._scene != Scene.Ddol) roots.Add(g);
             foreach (GameObject g in roots) g.Kill();
             _pending.RemoveAll(p => Object.Dead(p.obj));
-            Time.timeSinceLevelLoad = 0f;
             SceneManager.Switch(name);
         }
 
@@ -83,25 +69,10 @@ namespace UnityEngine.Events
     public delegate void UnityAction<T0>(T0 arg0);
     public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
 
-    public abstract class UnityEventBase
+    public class UnityEvent
     {
-        internal readonly List<Delegate> Calls = new();
-        public void RemoveAllListeners() => Calls.Clear();
-        internal void Add(Delegate d) { if (d != null) Calls.Add(d); }
-        internal void Remove(Delegate d) { int i = Calls.FindLastIndex(x => x.Equals(d)); if (i >= 0) Calls.RemoveAt(i); }
-    }
-
-    public class UnityEvent : UnityEventBase
-    {
-        public void AddListener(UnityAction call) => Add(call);
-        public void RemoveListener(UnityAction call) => Remove(call);
-        public void Invoke() { foreach (Delegate d in Calls.ToArray()) ((UnityAction)d)(); }
-    }
-
-    public class UnityEvent<T0> : UnityEventBase
-    {
-        public void AddListener(UnityAction<T0> call) => Add(call);
-        public void RemoveListener(UnityAction<T0> call) => Remove(call);
-        public void Invoke(T0 arg0) { foreach (Delegate d in Calls.ToArray()) ((UnityAction<T0>)d)(arg0); }
+        private readonly List<UnityAction> _calls = new();
+        public void AddListener(UnityAction call) { if (call != null) _calls.Add(call); }
+        public void Invoke() { foreach (UnityAction a in _calls.ToArray()) a(); }
     }
 }

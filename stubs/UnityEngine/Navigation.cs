@@ -12,10 +12,6 @@ namespace UnityEngine.AI
     public struct NavMeshHit
     {
         public Vector3 position { get; set; }
-        public Vector3 normal { get; set; }
-        public float distance { get; set; }
-        public int mask { get; set; }
-        public bool hit { get; set; }
     }
 
     public struct NavMeshQueryFilter
@@ -29,24 +25,12 @@ namespace UnityEngine.AI
     public struct NavMeshBuildSettings
     {
         public int agentTypeID { get; set; }
-        public float agentRadius { get; set; }
-        public float agentHeight { get; set; }
-        public float agentSlope { get; set; }
-        public float agentClimb { get; set; }
     }
 
     public sealed class NavMeshData : Object
     {
-        public NavMeshData() { }
         public NavMeshData(int agentTypeID) { this.agentTypeID = agentTypeID; }
         public int agentTypeID { get; }
-    }
-
-    public struct NavMeshDataInstance
-    {
-        internal NavMeshData Data;
-        public bool valid => Data != null && NavMesh.Added.Contains(Data);
-        public void Remove() => NavMesh.RemoveNavMeshData(this);
     }
 
     public sealed class NavMeshPath
@@ -54,7 +38,6 @@ namespace UnityEngine.AI
         internal Vector3[] _c = Array.Empty<Vector3>();
         public NavMeshPathStatus status { get; internal set; } = NavMeshPathStatus.PathInvalid;
         public Il2CppStructArray<Vector3> corners => new((Vector3[])_c.Clone());
-        public int GetCornersNonAlloc(Vector3[] results) { int n = Math.Min(results.Length, _c.Length); Array.Copy(_c, results, n); return n; }
         public void ClearCorners() { _c = Array.Empty<Vector3>(); status = NavMeshPathStatus.PathInvalid; }
     }
 
@@ -65,9 +48,7 @@ namespace UnityEngine.AI
 
     public static class NavMesh
     {
-        public const int AllAreas = -1;
         private static readonly Dictionary<object, List<Collider>> Baked = new(ReferenceEqualityComparer.Instance);
-        internal static readonly HashSet<NavMeshData> Added = new();
 
         // Host hooks: an owner's colliders become walkable ground (their tops); dropping the owner takes them away.
         public static void AddColliders(object owner, IEnumerable<Collider> colliders)
@@ -84,7 +65,7 @@ namespace UnityEngine.AI
         // By a ray down through the position from maxDistance above: the nearest walkable top within maxDistance.
         public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
         {
-            hit = new NavMeshHit { position = Vector3.positiveInfinity, distance = float.PositiveInfinity };
+            hit = new NavMeshHit { position = Vector3.positiveInfinity };
             if (areaMask == 0) return false;
             float best = maxDistance;
             bool found = false;
@@ -98,7 +79,7 @@ namespace UnityEngine.AI
                     Vector3 mn = b.min, mx = b.max;
                     if (sourcePosition.x < mn.x || sourcePosition.x > mx.x || sourcePosition.z < mn.z || sourcePosition.z > mx.z) continue;
                     float d = Math.Abs(mx.y - sourcePosition.y);
-                    if (d <= best) { best = d; found = true; hit = new NavMeshHit { position = new Vector3(sourcePosition.x, mx.y, sourcePosition.z), normal = Vector3.up, distance = d, mask = 1, hit = true }; }
+                    if (d <= best) { best = d; found = true; hit = new NavMeshHit { position = new Vector3(sourcePosition.x, mx.y, sourcePosition.z) }; }
                 }
             }
             return found;
@@ -119,53 +100,41 @@ namespace UnityEngine.AI
             CalculatePath(sourcePosition, targetPosition, filter.areaMask, path);
 
         public static NavMeshBuildSettings GetSettingsByID(int agentTypeID) =>
-            new() { agentTypeID = agentTypeID == 0 ? 0 : -1, agentRadius = 0.5f, agentHeight = 2f, agentSlope = 45f, agentClimb = 0.75f };
+            new() { agentTypeID = agentTypeID == 0 ? 0 : -1 };
         public static string GetSettingsNameFromID(int agentTypeID) => agentTypeID == 0 ? "Humanoid" : null;
-        public static NavMeshDataInstance AddNavMeshData(NavMeshData navMeshData) { Added.Add(navMeshData); return new NavMeshDataInstance { Data = navMeshData }; }
-        public static void RemoveNavMeshData(NavMeshDataInstance handle) { if (handle.Data != null) Added.Remove(handle.Data); }
     }
 
-    public class OffMeshLink : Behaviour
-    {
-        public int area { get; set; }
-    }
+    public class OffMeshLink : Behaviour { }
 
     public struct OffMeshLinkData
     {
         public Vector3 startPos { get; set; }
         public Vector3 endPos { get; set; }
         public bool valid { get; set; }
-        public bool activated { get; set; }
-        public OffMeshLink offMeshLink { get; set; }
+        public OffMeshLink offMeshLink { get; }
     }
 
     // Data the game's movement reads and writes; Warp and the destination calls move and plan plainly.
     public sealed class NavMeshAgent : Behaviour
     {
         private Vector3 _dest;
-        private NavMeshPath _path = new();
-        public int agentTypeID { get; set; }
-        public int areaMask { get; set; } = -1;
+        private readonly NavMeshPath _path = new();
+        public int agentTypeID { get; }
+        public int areaMask { get; } = -1;
         public float speed { get; set; } = 3.5f;
-        public float stoppingDistance { get; set; }
-        public float radius { get; set; } = 0.5f;
-        public float height { get; set; } = 2f;
-        public float baseOffset { get; set; }
+        public float baseOffset { get; }
         public bool autoTraverseOffMeshLink { get; set; } = true;
-        public bool updatePosition { get; set; } = true;
-        public bool updateRotation { get; set; } = true;
-        public bool isStopped { get; set; }
-        public Vector3 velocity { get; set; }
+        public bool updatePosition { get; } = true;
+        public bool isStopped { get; }
         public bool hasPath { get; set; }
         public bool pathPending { get; set; }
         public bool isOnOffMeshLink { get; set; }
         public OffMeshLinkData currentOffMeshLinkData { get; set; }
         public NavMeshPathStatus pathStatus => _path.status;
         public bool isOnNavMesh => enabled && _go != null && _go.activeInHierarchy && NavMesh.SamplePosition(transform.position - Vector3.up * baseOffset, out _, 1f, areaMask);
-        public Vector3 nextPosition { get => transform.position; set { if (updatePosition) transform.position = value; } }
         public float remainingDistance => hasPath ? Vector3.Distance(transform.position - Vector3.up * baseOffset, _dest) : 0f;
         public Vector3 destination { get => _dest; set => SetDestination(value); }
-        public NavMeshPath path { get => _path; set { _path = value ?? new NavMeshPath(); hasPath = _path._c.Length > 0; if (hasPath) _dest = _path._c[^1]; } }
+        public NavMeshPath path => _path;
 
         public bool SetDestination(Vector3 target)
         {
@@ -193,8 +162,8 @@ namespace Unity.AI.Navigation
 {
     using UnityEngine;
 
-    public enum CollectObjects { All = 0, Volume = 1, Children = 2, MarkedWithModifier = 3 }
-    public enum NavMeshCollectGeometry { RenderMeshes = 0, PhysicsColliders = 1 }
+    public enum CollectObjects { Children = 2 }
+    public enum NavMeshCollectGeometry { PhysicsColliders = 1 }
 
     public class NavMeshLink : Behaviour
     {
@@ -202,35 +171,28 @@ namespace Unity.AI.Navigation
         public Vector3 startPoint { get; set; } = new(0, 0, -2.5f);
         public Vector3 endPoint { get; set; } = new(0, 0, 2.5f);
         public float width { get; set; }
-        public float costModifier { get; set; } = -1f;
         public bool bidirectional { get; set; } = true;
-        public bool autoUpdate { get; set; }
         public int area { get; set; }
         public void UpdateLink() { }
     }
 
-    // A surface takes in the colliders under it (or all, or in its volume) when it builds or updates.
+    // A surface takes in the colliders under it (or all) when it builds or updates.
     public class NavMeshSurface : Behaviour
     {
-        private NavMeshDataInstance _inst;
         private List<Collider> _cols;
         public int agentTypeID { get; set; }
         public CollectObjects collectObjects { get; set; }
         public NavMeshCollectGeometry useGeometry { get; set; }
         public LayerMask layerMask { get; set; } = -1;
         public int defaultArea { get; set; }
-        public Vector3 center { get; set; } = new(0, 2, 0);
-        public Vector3 size { get; set; } = new(10, 10, 10);
         public NavMeshData navMeshData { get; set; }
-
 
         private List<Collider> Collect()
         {
             IEnumerable<Collider> src = collectObjects == CollectObjects.Children ? _go.GetComponentsInChildren<Collider>(false) : Object.All<Collider>(false);
             var r = new List<Collider>();
-            Bounds vol = Renderer.WorldBox(transform, center, size);
             foreach (Collider c in src)
-                if (c.Usable && (layerMask & (1 << c._go.layer)) != 0 && (collectObjects != CollectObjects.Volume || c._cb.Intersects(vol))) r.Add(c);
+                if (c.Usable && (layerMask & (1 << c._go.layer)) != 0) r.Add(c);
             return r;
         }
         private void Take()
@@ -255,13 +217,10 @@ namespace Unity.AI.Navigation
         public void AddData()
         {
             if (navMeshData == null) return;
-            _inst = NavMesh.AddNavMeshData(navMeshData);
             if (_cols != null) NavMesh.AddColliders(this, _cols);
         }
         public void RemoveData()
         {
-            _inst.Remove();
-            _inst = default;
             NavMesh.RemoveColliders(this);
         }
         internal override void OnDetach() => NavMesh.RemoveColliders(this);

@@ -11,9 +11,9 @@ using UnityEngine.SceneManagement;
 namespace UnityEngine
 {
     [Flags]
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
-    public enum FindObjectsSortMode { None, InstanceID }
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+    public enum HideFlags { DontUnloadUnusedAsset = 32 }
+    public enum FindObjectsSortMode { None }
+    public enum PrimitiveType { Sphere = 0, Cylinder = 2, Cube = 3 }
 
     public class Object
     {
@@ -44,7 +44,6 @@ namespace UnityEngine
         public static void Destroy(Object obj) => Destroy(obj, 0f);
         public static void Destroy(Object obj, float t) { if (!Dead(obj)) EngineHost.Defer(obj, t); }
         public static void DestroyImmediate(Object obj) { if (!Dead(obj)) obj.Kill(); }
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => DestroyImmediate(obj);
         public static void DontDestroyOnLoad(Object target)
         {
             GameObject go = target as GameObject ?? (target as Component)?._go;
@@ -53,13 +52,9 @@ namespace UnityEngine
         }
 
         // Instantiate: copies a whole hierarchy with its components; references inside the copy point at the copy.
-        public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, false, null, null);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent, false, null, null);
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Clone(original, parent, worldPositionStays, null, null);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Clone(original, null, true, position, rotation);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Clone(original, parent, true, position, rotation);
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent);
 
-        private static Object Clone(Object original, Transform parent, bool stays, Vector3? pos, Quaternion? rot)
+        private static Object Clone(Object original, Transform parent)
         {
             if (Dead(original)) throw new ArgumentException("The Object you want to instantiate is null.");
             GameObject src = original as GameObject ?? (original as Component)?._go;
@@ -73,8 +68,7 @@ namespace UnityEngine
             Vector3 wp = st.position; Quaternion wr = st.rotation;
             copy.SetScene(parent is null ? SceneManager.Active : parent._go._scene);
             t.SetParent(parent, false);
-            if (pos.HasValue) t.SetPositionAndRotation(pos.Value, rot.Value);
-            else if (stays || parent is null) t.SetPositionAndRotation(wp, wr);
+            if (parent is null) t.SetPositionAndRotation(wp, wr);
             return (Object)map[original];
         }
 
@@ -148,7 +142,7 @@ namespace UnityEngine
             if (t.IsValueType && !Refs(t)) return v;
             if (!t.IsValueType && map.TryGetValue(v, out var done)) return done;
             if (depth > 5) return v;
-            if (v is UnityEventBase) return map[v] = New(t);
+            if (v is UnityEvent) return map[v] = New(t);
             if (v is Array a)
             {
                 var c = (Array)a.Clone();
@@ -214,7 +208,6 @@ namespace UnityEngine
         internal Scene _scene;
         public int layer;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name, params Type[] components)
         {
             _name = name ?? "";
@@ -231,9 +224,8 @@ namespace UnityEngine
         }
 
         public Transform transform => _tr;
-        public GameObject gameObject => this;
         public Scene scene => _scene;
-        public string tag { get => _tag; set => _tag = value ?? "Untagged"; }
+        public string tag { set => _tag = value ?? "Untagged"; }
         public bool CompareTag(string t) => _tag == t;
         public bool activeSelf => _active;
         public bool activeInHierarchy { get { for (Transform t = _tr; t != null; t = t._parent) if (!t._go._active) return false; return true; } }
@@ -283,9 +275,6 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() { foreach (Component c in _comps) if (c is T t && !c._dead) return t; return default; }
-        public Component GetComponent(Type type) { foreach (Component c in _comps) if (type.IsInstanceOfType(c) && !c._dead) return c; return null; }
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
-        public T[] GetComponents<T>() { var r = new List<T>(); foreach (Component c in _comps) if (c is T t && !c._dead) r.Add(t); return r.ToArray(); }
 
         private void Down<T>(List<T> r, bool inactive, bool first)
         {
@@ -298,20 +287,16 @@ namespace UnityEngine
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) { var r = new List<T>(); Down(r, includeInactive, true); return r.Count > 0 ? r[0] : default; }
 
-        private List<T> Up<T>(bool inactive, bool first)
+        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
+        public T GetComponentInParent<T>(bool includeInactive)
         {
-            var r = new List<T>();
             for (Transform t = _tr; t != null; t = t._parent)
             {
-                if (!inactive && !t._go.activeInHierarchy) continue;
-                foreach (Component c in t._go._comps) if (c is T x && !c._dead) { r.Add(x); if (first) return r; }
+                if (!includeInactive && !t._go.activeInHierarchy) continue;
+                foreach (Component c in t._go._comps) if (c is T x && !c._dead) return x;
             }
-            return r;
+            return default;
         }
-        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
-        public T GetComponentInParent<T>(bool includeInactive) { var r = Up<T>(includeInactive, true); return r.Count > 0 ? r[0] : default; }
-        public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
-        public T[] GetComponentsInParent<T>(bool includeInactive) => Up<T>(includeInactive, false).ToArray();
 
         public static GameObject Find(string name)
         {
@@ -328,7 +313,6 @@ namespace UnityEngine
             }
             return null;
         }
-        public static GameObject FindWithTag(string tag) { foreach (GameObject go in LiveList()) if (go._tag == tag && go.activeInHierarchy) return go; return null; }
 
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
@@ -339,9 +323,7 @@ namespace UnityEngine
             {
                 case PrimitiveType.Cube: go.AddComponent<BoxCollider>(); break;
                 case PrimitiveType.Sphere: go.AddComponent<SphereCollider>(); break;
-                case PrimitiveType.Cylinder:
-                case PrimitiveType.Capsule: go.AddComponent<CapsuleCollider>(); break;
-                default: go.AddComponent<MeshCollider>().sharedMesh = Mesh.Primitive(type); break;
+                case PrimitiveType.Cylinder: go.AddComponent<CapsuleCollider>(); break;
             }
             return go;
         }
@@ -365,20 +347,11 @@ namespace UnityEngine
 
         public GameObject gameObject => _go;
         public Transform transform => _go?._tr;
-        public string tag { get => _go.tag; set => _go.tag = value; }
-        public bool CompareTag(string t) => _go.CompareTag(t);
         public T GetComponent<T>() => _go.GetComponent<T>();
-        public Component GetComponent(Type type) => _go.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => _go.TryGetComponent(out component);
-        public T[] GetComponents<T>() => _go.GetComponents<T>();
         public T GetComponentInChildren<T>() => _go.GetComponentInChildren<T>();
-        public T GetComponentInChildren<T>(bool includeInactive) => _go.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => _go.GetComponentsInChildren<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive) => _go.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => _go.GetComponentInParent<T>();
-        public T GetComponentInParent<T>(bool includeInactive) => _go.GetComponentInParent<T>(includeInactive);
-        public T[] GetComponentsInParent<T>() => _go.GetComponentsInParent<T>();
-        public T[] GetComponentsInParent<T>(bool includeInactive) => _go.GetComponentsInParent<T>(includeInactive);
     }
 
     public class Behaviour : Component
@@ -389,32 +362,23 @@ namespace UnityEngine
 
     public class MonoBehaviour : Behaviour { }
 
-    public class ScriptableObject : Object
-    {
-        public static T CreateInstance<T>() where T : ScriptableObject => (T)New(typeof(T));
-    }
-
     public class AsyncOperation
     {
         public bool isDone => true;
-        public float progress => 1f;
     }
 
     public static class Debug
     {
         private static string Text(object m) => m is Object o && Object.Dead(o) ? "null" : m?.ToString() ?? "Null";
-        public static void Log(object message) => Console.WriteLine(Text(message));
         public static void LogWarning(object message) => Console.WriteLine("Warning: " + Text(message));
-        public static void LogError(object message) => Console.WriteLine("Error: " + Text(message));
-        public static void LogException(Exception exception) => Console.WriteLine("Exception: " + exception);
     }
 }
 
 namespace UnityEngine.SceneManagement
 {
-    public enum LoadSceneMode { Single, Additive }
+    public enum LoadSceneMode { Single }
 
-    public struct Scene : IEquatable<Scene>
+    public struct Scene
     {
         private static readonly Dictionary<int, string> Names = new() { [1] = "DontDestroyOnLoad" };
         private static int _next = 1;
@@ -423,18 +387,10 @@ namespace UnityEngine.SceneManagement
         internal static void Forget(Scene s) => Names.Remove(s._h);
         private int _h;
 
-        public int handle => _h;
         public string name => Names.TryGetValue(_h, out var n) ? n : null;
         public bool IsValid() => Names.ContainsKey(_h);
-        public GameObject[] GetRootGameObjects()
-        {
-            var r = new List<GameObject>();
-            foreach (GameObject g in GameObject.LiveList()) if (g._tr._parent == null && g._scene._h == _h) r.Add(g);
-            return r.ToArray();
-        }
         public static bool operator ==(Scene a, Scene b) => a._h == b._h;
         public static bool operator !=(Scene a, Scene b) => a._h != b._h;
-        public bool Equals(Scene o) => _h == o._h;
         public override bool Equals(object o) => o is Scene s && s._h == _h;
         public override int GetHashCode() => _h;
     }
@@ -445,7 +401,6 @@ namespace UnityEngine.SceneManagement
         public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
         public static event UnityAction<Scene> sceneUnloaded;
         public static Scene GetActiveScene() => Active;
-        public static void LoadScene(string sceneName) => EngineHost.LoadScene(sceneName);
         public static void MoveGameObjectToScene(GameObject go, Scene scene)
         {
             if (go == null || !scene.IsValid()) throw new ArgumentException("MoveGameObjectToScene needs a live root object and a valid scene.");

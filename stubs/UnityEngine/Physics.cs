@@ -11,17 +11,9 @@ namespace UnityEngine
         // The layer names this stand-in knows: Unity's built-in ones.
         private static readonly string[] Names = { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI" };
         private int m_Mask;
-        public int value { get => m_Mask; set => m_Mask = value; }
         public static implicit operator int(LayerMask m) => m.m_Mask;
         public static implicit operator LayerMask(int i) => new() { m_Mask = i };
         public static string LayerToName(int layer) => layer >= 0 && layer < Names.Length ? Names[layer] : "";
-        public static int NameToLayer(string name) => string.IsNullOrEmpty(name) ? -1 : Array.IndexOf(Names, name);
-        public static int GetMask(params string[] layerNames)
-        {
-            int m = 0;
-            foreach (string n in layerNames) { int l = NameToLayer(n); if (l >= 0) m |= 1 << l; }
-            return m;
-        }
     }
 
     public struct RaycastHit
@@ -30,19 +22,16 @@ namespace UnityEngine
         public Vector3 point { get; set; }
         public Vector3 normal { get; set; }
         public float distance { get; set; }
-        public Transform transform => collider?.transform;
-        public Rigidbody rigidbody => collider?.attachedRigidbody;
     }
 
     public class Collider : Component
     {
         internal static readonly List<Collider> Reg = new();
-        private bool _enabled = true;
         private int _cv = -1;
         internal bool _has, _ca;
         internal Bounds _cb;
 
-        public bool enabled { get => _enabled; set => _enabled = value; }
+        public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
         public Rigidbody attachedRigidbody => _go?.GetComponentInParent<Rigidbody>(true);
         internal override void OnAttach() => Reg.Add(this);
@@ -60,41 +49,35 @@ namespace UnityEngine
         }
         // The world box whatever the enabled state (the bake uses it).
         internal Bounds Raw { get { Refresh(); return _cb; } }
-        internal bool Usable { get { if (_dead) return false; Refresh(); return _enabled && _ca && _has; } }
+        internal bool Usable { get { if (_dead) return false; Refresh(); return enabled && _ca && _has; } }
         public Bounds bounds => Usable ? _cb : default;
-        public Vector3 ClosestPoint(Vector3 position) => bounds.ClosestPoint(position);
     }
 
     public class BoxCollider : Collider
     {
         private Vector3 _c, _s = Vector3.one;
-        public Vector3 center { get => _c; set { _c = value; Transform.Ver++; } }
-        public Vector3 size { get => _s; set { _s = value; Transform.Ver++; } }
+        public Vector3 center { set { _c = value; Transform.Ver++; } }
+        public Vector3 size { set { _s = value; Transform.Ver++; } }
         internal override bool Box(out Vector3 c, out Vector3 s) { c = _c; s = _s; return true; }
     }
 
     public class SphereCollider : Collider
     {
-        private Vector3 _c;
-        private float _r = 0.5f;
-        public Vector3 center { get => _c; set { _c = value; Transform.Ver++; } }
-        public float radius { get => _r; set { _r = value; Transform.Ver++; } }
-        internal override bool Box(out Vector3 c, out Vector3 s) { c = _c; s = Vector3.one * (_r * 2f); return true; }
+        // Unity's default sphere (centre at the origin, radius 0.5): nothing changes it.
+        internal override bool Box(out Vector3 c, out Vector3 s) { c = Vector3.zero; s = Vector3.one; return true; }
     }
 
     public class CapsuleCollider : Collider
     {
         private Vector3 _c;
         private float _r = 0.5f, _h = 2f;
-        private int _d = 1;
-        public Vector3 center { get => _c; set { _c = value; Transform.Ver++; } }
-        public float radius { get => _r; set { _r = value; Transform.Ver++; } }
-        public float height { get => _h; set { _h = value; Transform.Ver++; } }
-        public int direction { get => _d; set { _d = value; Transform.Ver++; } }
+        public Vector3 center { set { _c = value; Transform.Ver++; } }
+        public float radius { set { _r = value; Transform.Ver++; } }
+        public float height { set { _h = value; Transform.Ver++; } }
+        // Along Y, Unity's default direction (nothing changes it).
         internal override bool Box(out Vector3 c, out Vector3 s)
         {
-            c = _c; s = Vector3.one * (_r * 2f);
-            s[Mathf.Clamp(_d, 0, 2)] = Math.Max(_h, _r * 2f);
+            c = _c; s = new Vector3(_r * 2f, Math.Max(_h, _r * 2f), _r * 2f);
             return true;
         }
     }
@@ -102,8 +85,7 @@ namespace UnityEngine
     public class MeshCollider : Collider
     {
         private Mesh _m;
-        public Mesh sharedMesh { get => _m; set { _m = value; Transform.Ver++; } }
-        public bool convex { get; set; }
+        public Mesh sharedMesh { set { _m = value; Transform.Ver++; } }
         internal override bool Box(out Vector3 c, out Vector3 s)
         {
             c = default; s = default;
@@ -113,33 +95,18 @@ namespace UnityEngine
         }
     }
 
-    public class TerrainCollider : Collider
-    {
-        private TerrainData _t;
-        public TerrainData terrainData { get => _t; set { _t = value; Transform.Ver++; } }
-        internal override bool Box(out Vector3 c, out Vector3 s)
-        {
-            c = default; s = default;
-            if (Dead(_t)) return false;
-            s = _t.size; c = s * 0.5f;
-            return true;
-        }
-    }
+    // No shape: nothing gives it terrain data.
+    public class TerrainCollider : Collider { }
 
     public class Rigidbody : Component
     {
-        public bool isKinematic { get; set; }
-        public Vector3 velocity { get; set; }
-        public Vector3 position { get => transform.position; set => transform.position = value; }
-        public void MovePosition(Vector3 p) => transform.position = p;
+        public bool isKinematic { get; }
     }
 
     public static class Physics
     {
-        public const int IgnoreRaycastLayer = 4;
         public const int DefaultRaycastLayers = -5;
         public const int AllLayers = -1;
-        public static bool queriesHitTriggers { get; set; } = true;
 
         // The usable colliders a query sees, by layer mask and trigger rule.
         internal static List<Collider> Candidates(int mask, QueryTriggerInteraction q)
@@ -150,7 +117,7 @@ namespace UnityEngine
         }
         private static void Scan(int mask, QueryTriggerInteraction q, Action<Collider> take)
         {
-            bool triggers = q == QueryTriggerInteraction.Collide || (q == QueryTriggerInteraction.UseGlobal && queriesHitTriggers);
+            bool triggers = q != QueryTriggerInteraction.Ignore;   // UseGlobal: Unity's default, queries hit triggers
             var reg = Collider.Reg;
             int dead = 0;
             for (int i = 0; i < reg.Count; i++)
@@ -187,8 +154,6 @@ namespace UnityEngine
             return t0 <= t1;
         }
 
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
             RaycastHit best = default;
@@ -203,8 +168,6 @@ namespace UnityEngine
             hitInfo = best;
             return best.collider != null;
         }
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
         // Every hit along the ray, nearest first.
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {

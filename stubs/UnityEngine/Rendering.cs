@@ -5,14 +5,14 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum IndexFormat { UInt16, UInt32 }
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum IndexFormat { UInt32 = 1 }
+    public enum ShadowCastingMode { Off, On }
 }
 
 namespace UnityEngine
 {
-    public enum LightType { Spot, Directional, Point, Area, Rectangle = 3, Disc }
-    public enum LightShadows { None, Hard, Soft }
+    public enum LightType { Spot = 0, Point = 2 }
+    public enum LightShadows { None }
 
     public sealed class Mesh : Object
     {
@@ -29,27 +29,16 @@ namespace UnityEngine
             return m;
         }
         public IndexFormat indexFormat { get; set; }
-        public int vertexCount => _v.Length;
-        public Bounds bounds { get => _b; set => _b = value; }
-        public Vector3[] vertices { get => (Vector3[])_v.Clone(); set { _v = (Vector3[])(value ?? Array.Empty<Vector3>()).Clone(); RecalculateBounds(); } }
-        public Vector3[] normals { get => (Vector3[])_n.Clone(); set => _n = (Vector3[])(value ?? Array.Empty<Vector3>()).Clone(); }
-        public Vector2[] uv { get => (Vector2[])_uv.Clone(); set => _uv = (Vector2[])(value ?? Array.Empty<Vector2>()).Clone(); }
-        public int[] triangles
-        {
-            get { var r = new List<int>(); foreach (int[] s in _subs) r.AddRange(s); return r.ToArray(); }
-            set { _subs.Clear(); _subs.Add((int[])(value ?? Array.Empty<int>()).Clone()); RecalculateBounds(); }
-        }
+        public Bounds bounds => _b;
+        public Vector3[] vertices { set { _v = (Vector3[])(value ?? Array.Empty<Vector3>()).Clone(); RecalculateBounds(); } }
+        public Vector2[] uv { set => _uv = (Vector2[])(value ?? Array.Empty<Vector2>()).Clone(); }
+        public int[] triangles { set { _subs.Clear(); _subs.Add((int[])(value ?? Array.Empty<int>()).Clone()); RecalculateBounds(); } }
         public int subMeshCount
         {
-            get => _subs.Count;
             set { while (_subs.Count > Math.Max(1, value)) _subs.RemoveAt(_subs.Count - 1); while (_subs.Count < value) _subs.Add(Array.Empty<int>()); }
         }
 
-        public void Clear() { _v = Array.Empty<Vector3>(); _n = Array.Empty<Vector3>(); _uv = Array.Empty<Vector2>(); _subs.Clear(); _subs.Add(Array.Empty<int>()); _b = default; }
         public void SetVertices(List<Vector3> inVertices) => vertices = inVertices.ToArray();
-        public void SetVertices(Vector3[] inVertices) => vertices = inVertices;
-        public void SetNormals(List<Vector3> inNormals) => _n = inNormals.ToArray();
-        public void SetNormals(Vector3[] inNormals) => normals = inNormals;
         public void SetUVs(int channel, List<Vector2> uvs) => SetUVs(channel, uvs.ToArray());
         public void SetUVs(int channel, Vector2[] uvs) { if (channel == 0) uv = uvs; }
         public void SetTriangles(List<int> tris, int submesh, bool calculateBounds = true, int baseVertex = 0) => SetTriangles(tris.ToArray(), submesh, calculateBounds, baseVertex);
@@ -62,7 +51,6 @@ namespace UnityEngine
             _subs[submesh] = t;
             if (calculateBounds) RecalculateBounds();
         }
-        public int[] GetTriangles(int submesh) => (int[])_subs[submesh].Clone();
 
         public void RecalculateBounds()
         {
@@ -107,8 +95,6 @@ namespace UnityEngine
                 case PrimitiveType.Cube:
                     foreach (Vector3 n in new[] { Vector3.right, Vector3.left, Vector3.up, Vector3.down, Vector3.forward, Vector3.back }) Quad(n * 0.5f, n, 0.5f, 0.5f);
                     break;
-                case PrimitiveType.Plane: Quad(Vector3.zero, Vector3.up, 5f, 5f); break;
-                case PrimitiveType.Quad: Quad(Vector3.zero, Vector3.back, 0.5f, 0.5f); break;
                 default:
                     // A lathe of rings (height, radius) round the Y axis, eight sides.
                     var prof = type == PrimitiveType.Sphere ? new[] { (0.5f, 0f), (0.35f, 0.35f), (0f, 0.5f), (-0.35f, 0.35f), (-0.5f, 0f) }
@@ -134,48 +120,23 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         private Mesh _mesh;
-        private bool _own;
-        public Mesh sharedMesh { get => _mesh; set { _mesh = value; _own = false; Transform.Ver++; } }
-        public Mesh mesh
-        {
-            get
-            {
-                if (_mesh == null) { _mesh = new Mesh(); _own = true; }
-                else if (!_own) { _mesh = (Mesh)_mesh.CloneAsset(); _mesh.name += " Instance"; _own = true; }
-                return _mesh;
-            }
-            set => sharedMesh = value;
-        }
-        internal override void OnCopied() => _own = false;
+        public Mesh sharedMesh { get => _mesh; set { _mesh = value; Transform.Ver++; } }
     }
 
     public class Renderer : Component
     {
-        private bool _enabled = true;
         private Material[] _mats = Array.Empty<Material>();
-        private bool _inst;
-        public bool enabled { get => _enabled; set => _enabled = value; }
+        public bool enabled { get; set; } = true;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
-        public bool receiveShadows { get; set; } = true;
 
         public Material sharedMaterial
         {
             get => _mats.Length > 0 ? _mats[0] : null;
-            set { if (_mats.Length == 0) _mats = new Material[1]; else _mats = (Material[])_mats.Clone(); _mats[0] = value; _inst = false; }
+            set { if (_mats.Length == 0) _mats = new Material[1]; else _mats = (Material[])_mats.Clone(); _mats[0] = value; }
         }
-        public Material[] sharedMaterials { get => (Material[])_mats.Clone(); set { _mats = (Material[])(value ?? Array.Empty<Material>()).Clone(); _inst = false; } }
-        public Material material { get { Instance(); return sharedMaterial; } set => sharedMaterial = value; }
-        public Material[] materials { get { Instance(); return sharedMaterials; } set => sharedMaterials = value; }
-        private void Instance()
-        {
-            if (_inst) return;
-            for (int i = 0; i < _mats.Length; i++)
-                if (_mats[i] != null) _mats[i] = new Material(_mats[i]) { name = _mats[i].name + " (Instance)" };
-            _inst = true;
-        }
-        internal override void OnCopied() => _inst = false;
+        public Material[] sharedMaterials { set => _mats = (Material[])(value ?? Array.Empty<Material>()).Clone(); }
 
-        internal virtual Bounds? Local() => GetComponent<MeshFilter>()?.sharedMesh?.bounds;
+        private Bounds? Local() => GetComponent<MeshFilter>()?.sharedMesh?.bounds;
         public Bounds bounds => Local() is Bounds b ? WorldBox(transform, b.center, b.size) : new Bounds(transform.position, Vector3.zero);
 
         // The world axis-aligned box around a local box seen through a transform.
@@ -205,7 +166,6 @@ namespace UnityEngine
     {
         internal static Material Default => _def ??= new Material(Shader.Find("Universal Render Pipeline/Lit")) { name = "Default-Material" };
         private static Material _def;
-        private static readonly HashSet<string> Common = new() { "_Color", "_BaseColor", "_MainTex", "_BaseMap", "_EmissionColor", "_EmissionMap", "_Metallic", "_Smoothness", "_Glossiness", "_Cutoff", "_BumpMap", "_Surface", "_Cull" };
         private readonly Dictionary<string, object> _p = new();
         private readonly HashSet<string> _kw = new();
 
@@ -213,41 +173,19 @@ namespace UnityEngine
         public Material(Material source)
         {
             if (source == null) return;
-            shader = source.shader; name = source.name; renderQueue = source.renderQueue;
+            shader = source.shader; name = source.name;
             foreach (var kv in source._p) _p[kv.Key] = kv.Value;
             _kw.UnionWith(source._kw);
-            enableInstancing = source.enableInstancing;
         }
         internal override Object CloneAsset() => new Material(this);
 
-        public Shader shader { get; set; }
-        public int renderQueue { get; set; } = 2000;
-        public bool enableInstancing { get; set; }
+        public Shader shader { get; }
 
-        public Color color
-        {
-            get => GetColor(_p.ContainsKey("_BaseColor") || !_p.ContainsKey("_Color") ? "_BaseColor" : "_Color");
-            set { _p["_Color"] = value; _p["_BaseColor"] = value; }
-        }
-        public Texture mainTexture
-        {
-            get => GetTexture(_p.ContainsKey("_BaseMap") ? "_BaseMap" : "_MainTex");
-            set { _p["_MainTex"] = value; _p["_BaseMap"] = value; }
-        }
+        public Color color { set { _p["_Color"] = value; _p["_BaseColor"] = value; } }
 
-        public bool HasProperty(string n) => _p.ContainsKey(n) || Common.Contains(n);
-        private T Get<T>(string n, T def) => _p.TryGetValue(n, out var v) && v is T t ? t : def;
-        public void SetColor(string n, Color v) { _p[n] = v; if (n == "_Color" || n == "_BaseColor") color = v; }
-        public Color GetColor(string n) => Get(n, n is "_Color" or "_BaseColor" ? Color.white : Color.black);
+        public void SetColor(string n, Color v) => _p[n] = v;
         public void SetFloat(string n, float v) => _p[n] = v;
-        public float GetFloat(string n) => Get(n, 0f);
-        public void SetInt(string n, int v) => _p[n] = (float)v;
-        public int GetInt(string n) => (int)Get(n, 0f);
-        public void SetTexture(string n, Texture t) { _p[n] = t; if (n == "_MainTex" || n == "_BaseMap") mainTexture = t; }
-        public Texture GetTexture(string n) => Get<Texture>(n, null);
         public void EnableKeyword(string k) => _kw.Add(k);
-        public void DisableKeyword(string k) => _kw.Remove(k);
-        public bool IsKeywordEnabled(string k) => _kw.Contains(k);
     }
 
     public sealed class Light : Behaviour
@@ -271,34 +209,26 @@ namespace UnityEngine
                 return first;
             }
         }
-        public float fieldOfView { get; set; } = 60f;
-        public float depth { get; set; }
-
     }
 
-    public sealed class LODGroup : Component
-    {
-        public bool enabled { get; set; } = true;
-        public float size { get; set; } = 1f;
-    }
+    public sealed class LODGroup : Component { }
 
     public sealed class TreePrototype
     {
-        public GameObject prefab { get; set; }
+        public GameObject prefab { get; }
     }
 
     public sealed class TerrainData : Object
     {
-        public Vector3 size { get; set; } = new(1000, 600, 1000);
-        public TreePrototype[] treePrototypes { get; set; } = Array.Empty<TreePrototype>();
+        public Vector3 size { get; } = new(1000, 600, 1000);
+        public TreePrototype[] treePrototypes { get; } = Array.Empty<TreePrototype>();
         public float GetInterpolatedHeight(float x, float y) => 0f;
     }
 
     public sealed class Terrain : Behaviour
     {
         public static Terrain[] activeTerrains => Object.All<Terrain>(false).FindAll(t => t.enabled).ToArray();
-        public static Terrain activeTerrain { get { var a = activeTerrains; return a.Length > 0 ? a[0] : null; } }
-        public TerrainData terrainData { get; set; }
+        public TerrainData terrainData { get; }
         public float SampleHeight(Vector3 worldPosition) => terrainData == null ? 0f : terrainData.GetInterpolatedHeight(worldPosition.x, worldPosition.z);
     }
 }

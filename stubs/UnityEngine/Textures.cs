@@ -4,18 +4,18 @@ using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, BGRA32 = 14, RGBAHalf = 17, RFloat = 18, RGBAFloat = 20, R8 = 63 }
-    public enum RenderTextureFormat { ARGB32 = 0, ARGBHalf = 2, Default = 7, DefaultHDR = 9, ARGBFloat = 11, RFloat = 14, R8 = 16 }
-    public enum RenderTextureReadWrite { Default, Linear, sRGB }
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+    public enum TextureFormat { RGBA32 = 4, RGBAFloat = 20 }
+    public enum RenderTextureFormat { ARGB32 = 0, Default = 7, ARGBFloat = 11 }
+    public enum RenderTextureReadWrite { Default, Linear }
+    public enum FilterMode { Bilinear = 1 }
+    public enum TextureWrapMode { Repeat, Clamp }
 
     public class Texture : Object
     {
         internal Color[] _px = Array.Empty<Color>();
         internal int _w, _h;
-        public virtual int width { get => _w; set => Resize(value, _h); }
-        public virtual int height { get => _h; set => Resize(_w, value); }
+        public int width => _w;
+        public int height => _h;
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
         internal virtual bool Bytes => false;
@@ -33,19 +33,17 @@ namespace UnityEngine
     {
         public TextureFormat format { get; }
 
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
         {
             format = textureFormat;
             Resize(width, height);
         }
-        internal override bool Bytes => format is TextureFormat.RGBA32 or TextureFormat.ARGB32 or TextureFormat.RGB24 or TextureFormat.BGRA32 or TextureFormat.Alpha8 or TextureFormat.R8;
+        internal override bool Bytes => format is TextureFormat.RGBA32;
 
 
         public Color GetPixel(int x, int y) => _w == 0 || _h == 0 ? default : _px[Wrap(y, _h) * _w + Wrap(x, _w)];
         private int Wrap(int i, int n) => wrapMode == TextureWrapMode.Clamp ? Math.Clamp(i, 0, n - 1) : ((i % n) + n) % n;
-        public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < _w && y < _h) _px[y * _w + x] = Store(c); }
 
         public Il2CppStructArray<Color> GetPixels() => new((Color[])_px.Clone());
         public Il2CppStructArray<Color> GetPixels(int x, int y, int blockWidth, int blockHeight)
@@ -89,24 +87,18 @@ namespace UnityEngine
                 }
         }
         public void Apply() { }
-        public void Apply(bool updateMipmaps) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
     }
 
     public sealed class RenderTexture : Texture
     {
         public static RenderTexture active { get; set; }
-        public RenderTextureFormat format { get; set; }
-        public int depth { get; set; }
-        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
-        public RenderTexture(int width, int height, int depth, RenderTextureFormat format) { this.depth = depth; this.format = format; Resize(width, height); }
-        public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite) : this(width, height, depth, format) { }
-        internal override bool Bytes => format is RenderTextureFormat.ARGB32 or RenderTextureFormat.Default or RenderTextureFormat.R8;
+        public RenderTextureFormat format { get; }
+        public RenderTexture(int width, int height, int depth, RenderTextureFormat format) { this.format = format; Resize(width, height); }
+        internal override bool Bytes => format is RenderTextureFormat.ARGB32 or RenderTextureFormat.Default;
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0, RenderTextureFormat format = RenderTextureFormat.Default, RenderTextureReadWrite readWrite = RenderTextureReadWrite.Default) =>
             new(width, height, depthBuffer, format) { name = "TempBuffer" };
         public static void ReleaseTemporary(RenderTexture temp) { if (active == temp) active = null; }
-        public bool Create() => true;
-        public void Release() { }
     }
 
     public static class Graphics
@@ -133,9 +125,7 @@ namespace UnityEngine
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; } = 100f;
 
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) =>
             new() { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit, name = texture?.name ?? "" };
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude) => Create(texture, rect, pivot, pixelsPerUnit);
     }
 }

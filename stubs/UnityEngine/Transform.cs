@@ -4,8 +4,6 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum Space { World, Self }
-
     // An affine map: columns c0..c2 (rotation and scale) and the translation t.
     internal struct Aff
     {
@@ -35,7 +33,7 @@ namespace UnityEngine
             return l;
         }
 
-        public Transform parent { get => _parent; set => SetParent(value, true); }
+        public Transform parent => _parent;
         public Transform root { get { Transform t = this; while (t._parent != null) t = t._parent; return t; } }
         public int childCount => _kids.Count;
         public Transform GetChild(int index) => index >= 0 && index < _kids.Count ? _kids[index] : throw new UnityException("Transform child out of bounds");
@@ -77,7 +75,7 @@ namespace UnityEngine
         public Vector3 localPosition { get => _lp; set { _lp = value; Ver++; } }
         public Quaternion localRotation { get => _lr; set { _lr = value.normalized; Ver++; } }
         public Vector3 localScale { get => _ls; set { _ls = value; Ver++; } }
-        public Vector3 localEulerAngles { get => _lr.eulerAngles; set => localRotation = Quaternion.Euler(value); }
+        public Vector3 localEulerAngles => _lr.eulerAngles;
 
         public Vector3 position
         {
@@ -89,49 +87,17 @@ namespace UnityEngine
             get { Quaternion q = _lr; for (Transform t = _parent; t != null; t = t._parent) q = t._lr * q; return q; }
             set => localRotation = _parent == null ? value : Quaternion.Inverse(_parent.rotation) * value;
         }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
+        public Vector3 eulerAngles => rotation.eulerAngles;
         public Vector3 lossyScale => _parent == null ? _ls : Vector3.Scale(_parent.lossyScale, _ls);
-        public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
-        public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
-        public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
 
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { rotation = r; position = p; }
 
         public Vector3 TransformPoint(Vector3 p) => World().Point(p);
-        public Vector3 TransformVector(Vector3 v) => World().Vec(v);
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 InverseTransformPoint(Vector3 p)
         {
             if (_parent != null) p = _parent.InverseTransformPoint(p);
             Vector3 v = Quaternion.Inverse(_lr) * (p - _lp);
             return new Vector3(D(v.x, _ls.x), D(v.y, _ls.y), D(v.z, _ls.z));
-        }
-        public Vector3 InverseTransformVector(Vector3 v)
-        {
-            if (_parent != null) v = _parent.InverseTransformVector(v);
-            v = Quaternion.Inverse(_lr) * v;
-            return new Vector3(D(v.x, _ls.x), D(v.y, _ls.y), D(v.z, _ls.z));
-        }
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-
-        public void Translate(Vector3 t, Space relativeTo = Space.Self) => position += relativeTo == Space.Self ? TransformDirection(t) : t;
-        public void Rotate(Vector3 eulers, Space relativeTo = Space.Self)
-        {
-            Quaternion q = Quaternion.Euler(eulers);
-            if (relativeTo == Space.Self) localRotation = _lr * q; else rotation = q * rotation;
-        }
-        public void Rotate(Vector3 axis, float angle, Space relativeTo = Space.Self)
-        {
-            if (relativeTo == Space.Self) localRotation = _lr * Quaternion.AngleAxis(angle, axis);
-            else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
-        }
-        public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
-        public void LookAt(Transform target, Vector3 worldUp) => LookAt(target.position, worldUp);
-        public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
-        public void LookAt(Vector3 worldPosition, Vector3 worldUp)
-        {
-            Vector3 d = worldPosition - position;
-            if (d.sqrMagnitude > 1e-12f) rotation = Quaternion.LookRotation(d, worldUp);
         }
     }
 
@@ -142,7 +108,6 @@ namespace UnityEngine
 
     public class UnityException : System.Exception
     {
-        public UnityException() { }
         public UnityException(string message) : base(message) { }
     }
 }

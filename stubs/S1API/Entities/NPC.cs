@@ -22,9 +22,7 @@ namespace S1API.Entities.Customer
         public NPCSchedule Schedule { get; }
 
         public GameObject gameObject => Game != null ? Game.gameObject : null;
-        public string ID => Game != null ? Game.ID : null;
         public string FirstName => Game != null ? Game.FirstName : null;
-        public string LastName => Game != null ? Game.LastName : null;
 
         protected virtual void ConfigurePrefab(NPCPrefabBuilder builder) { }
         protected virtual void OnCreated() { }

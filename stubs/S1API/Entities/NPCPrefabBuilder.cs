@@ -162,7 +162,7 @@ namespace S1API.Entities.Relation
 {
     public static class NPCRelationship
     {
-        public enum UnlockType { Recommendation, DirectApproach }
+        public enum UnlockType { DirectApproach }
     }
 
     public sealed class RelationshipBuilder

@@ -14,7 +14,6 @@ namespace S1API.Internal
     {
         private static bool _started;
         internal static readonly MelonLogger.Instance Log = new MelonLogger.Instance("S1API");
-        internal static readonly List<ModNPC> Live = new List<ModNPC>();
 
         public static void Start()
         {
@@ -40,7 +39,6 @@ namespace S1API.Internal
         // Every NPC is made and configured first, so connections by id find NPCs made after them; then each is told it exists.
         private static void SpawnAll()
         {
-            Live.Clear();
             var made = new List<(ModNPC npc, NPCPrefabBuilder b)>();
             foreach (Type t in NpcTypes())
             {
@@ -52,7 +50,7 @@ namespace S1API.Internal
                 catch (Exception e) { Log.Error("Couldn't create NPC " + t.FullName + ": " + (e.InnerException ?? e).Message); }
             }
             foreach (var (npc, b) in made)
-                try { b.Connect(); Live.Add(npc); } catch (Exception e) { Log.Error("Couldn't connect NPC " + npc.GetType().Name + ": " + e.Message); }
+                try { b.Connect(); } catch (Exception e) { Log.Error("Couldn't connect NPC " + npc.GetType().Name + ": " + e.Message); }
             foreach (var (npc, _) in made)
                 try { npc.Created(); } catch (Exception e) { Log.Error("NPC " + npc.GetType().Name + " failed in OnCreated: " + e.Message); }
         }
