@@ -10,7 +10,7 @@ internal static class Southgate
     public static GameObject Root => null;
     public static bool Open(float x, float z, out float y) { y = 0f; return false; }
     public static bool OnPad(Vector3 p) => false;
-    public static string Fmt(Vector3 v) => $"({v.x:0.0}, {v.y:0.00}, {v.z:0.0})";
+    public static string Fmt(Vector3 v) => BaysideMod.Island.Fmt(v);
 }
 
 internal static class Offshore
