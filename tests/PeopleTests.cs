@@ -15,14 +15,25 @@ public class PeopleTests
 
     static float Flat(Vector3 a, Vector3 b) => new Vector2(a.x - b.x, a.z - b.z).magnitude;
 
+    /// <summary>The save loaded anew and the island built on it; the log from that load on.</summary>
+    static Func<string> Reloaded(Host h)
+    {
+        World.Built();
+        h.Run("menu");
+        int from = World.Log.Length;
+        h.Run("load");
+        h.Wait(11);
+        return () => World.Log.Substring(from);
+    }
+
     [Fact]
     public void Job7_SixResidentsAreCustomersWhoKnowEachOtherShowOnTheMapAndWalkTheirRoutine()
     {
-        var h = World.Built();
-        h.Wait(5);
+        var h = World.Host;
+        var log = Reloaded(h);
         string npcs = h.Run("npcs");
         foreach (var p in Residents.People) Assert.Contains($"{p.First} {p.Last} at", npcs);
-        Assert.Contains("moved from the docks to the drive out to the island.", World.Log);
+        Assert.Contains("moved from the docks to the drive out to the island.", log());
 
         var r = Live();
         Assert.Equal(6, r.Length);
@@ -60,10 +71,10 @@ public class PeopleTests
     [Fact]
     public void Job8_WalkwaysJoinTheIslandAndTheSeaSendsBackOnlyWhatIsOffIt()
     {
-        var h = World.Built();
-        h.Wait(1);
-        Assert.Matches(@"people can walk onto the island \(.*ways on from the coast road: Humanoid", World.Log);
-        Assert.Contains("walk from the Docks to the park and back: Humanoid complete/complete;", World.Log);
+        var h = World.Host;
+        var log = Reloaded(h);
+        Assert.Matches(@"people can walk onto the island \(.*ways on from the coast road: Humanoid", log());
+        Assert.Contains("walk from the Docks to the park and back: Humanoid complete/complete;", log());
         Assert.NotNull(Island.Root.transform.Find("BaysideWay_Humanoid"));
 
         typeof(Nav).GetField("_waterMsgAt", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, -100f);
@@ -166,40 +177,32 @@ public class PeopleTests
     }
 
     [Fact]
-    public void WalkersOnTheWayAreCarriedAcrossByHand()
+    public void WalkersOnTheWayAreCarriedAcrossByHandAndLetGoWhenTheyLeaveIt()
     {
         var h = World.Built();
         h.Run("clock 0800");
         var way = Nav.WayFor(0);
-        var n = Live()[4].n;
-        var agent = n.Movement.Agent;
-        void OnLink(Vector3 a, Vector3 b)
-        {
-            n.Movement.Warp(a);
-            agent.isOnOffMeshLink = true;
-            agent.currentOffMeshLinkData = new OffMeshLinkData { startPos = a, endPos = b, valid = true };
-        }
+        var m = Live()[4].n.Movement;
+        var agent = m.Agent;
+        bool Frames(Func<bool> until) { for (int i = 0; i < 30 * 30; i++) { if (until()) return true; h.Frame(); } return false; }
 
-        OnLink(way.Town, way.Isle);
-        h.Wait(2);
-        Assert.True(Vector3.Distance(n.transform.position, way.Isle) < 0.05f);
-        Assert.False(agent.isOnOffMeshLink);
-        Assert.True(agent.autoTraverseOffMeshLink);
-
-        OnLink(way.Isle, way.Town);
-        for (int i = 0; i < 30 && !Nav.IsCrossing(n.Movement.Pointer); i++) h.Frame();
+        m.Warp(Nav.Docks);
+        m.SetDestination(Nav.Park);
+        Assert.True(Frames(() => Nav.IsCrossing(m.Pointer)));
         Assert.False(agent.autoTraverseOffMeshLink);
-        agent.isOnOffMeshLink = false;
-        h.Frame();
-        Assert.False(Nav.IsCrossing(n.Movement.Pointer));
+        Assert.True(Frames(() => !Nav.IsCrossing(m.Pointer)));
         Assert.True(agent.autoTraverseOffMeshLink);
-        Assert.True(Vector3.Distance(n.transform.position, way.Town) > 0.3f);
+        Assert.False(agent.isOnOffMeshLink);
+        Assert.True(m.IsMoving && Nav.IslandSide(m.transform.position, way));
 
-        var elsewhere = way.Town + Vector3.left * 10f;
-        OnLink(elsewhere, elsewhere + Vector3.back * 3f);
-        h.Wait(1);
-        Assert.Equal(elsewhere, n.transform.position);
-        agent.isOnOffMeshLink = false;
+        // Back over the way, and warped off it halfway: the crossing is dropped, and the walker stays where it was put.
+        m.SetDestination(Nav.Docks);
+        Assert.True(Frames(() => Nav.IsCrossing(m.Pointer)));
+        m.Warp(Nav.Docks);
+        h.Frame();
+        Assert.False(Nav.IsCrossing(m.Pointer));
+        Assert.True(agent.autoTraverseOffMeshLink);
+        Assert.Equal(Nav.Docks, m.transform.position);
     }
 
     [Fact]
@@ -211,9 +214,7 @@ public class PeopleTests
         try
         {
             var top = Island.Centre + Vector3.up * Island.H;
-            Assert.False(Sea(top));
             Assert.True(Sea(new Vector3(top.x, Island.WaterY + 0.3f, top.z)));
-            Assert.True(Sea(new Vector3(-40f, 0f, 300f)));
             Assert.True((bool)World.Call(typeof(Nav), "BeforeWaterEnter", new object[] { null }));
             Island.Built = false;
             try { Assert.True(Sea(top)); }

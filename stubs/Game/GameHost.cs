@@ -68,7 +68,7 @@ namespace Il2CppScheduleOne
         private static void WriteGame(string path, int time, int day, float bank, float cash) =>
             File.WriteAllText(path, string.Format(CultureInfo.InvariantCulture, "Time={0:0000}\nDay={1}\nBank={2}\nCash={3}\n", time, day, bank, cash));
 
-        // Raises the save-start event, then writes the clock, the money and a record per owned property.
+        // Raises the save-start event, then writes afresh the clock, the money and a record per owned property.
         public static void Save()
         {
             var lm = Singleton<LoadManager>.Instance;
@@ -79,6 +79,7 @@ namespace Il2CppScheduleOne
             var mm = NetworkSingleton<MoneyManager>.Instance;
             WriteGame(Path.Combine(folder, "Game.txt"), tm.CurrentTime, tm.ElapsedDays, mm.onlineBalance, mm.cashBalance);
             string dir = Path.Combine(folder, "Properties");
+            if (Directory.Exists(dir)) Directory.Delete(dir, true);
             Directory.CreateDirectory(dir);
             foreach (var p in new List<Prop>(Prop.Properties))
             {

@@ -55,7 +55,7 @@ namespace Il2CppScheduleOne.NPCs
         public Il2CppSystem.Collections.Generic.List<PathCache> Paths = new();
     }
 
-    // Walks straight to its destination at a walking pace.
+    // Walks to its destination at a walking pace, along its agent's path.
     public class NPCMovement : MonoBehaviour
     {
         public enum WalkResult { Interrupted, Success }
@@ -108,27 +108,23 @@ namespace Il2CppScheduleOne.NPCs
             if (_agent != null) _agent.ResetPath();
         }
 
-        // The game's movement update (the mod patches it); the host calls it every frame.
+        // The game's movement update (the mod patches it); the host calls it every frame. The agent walks its path's corners.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Update()
         {
-            if (!IsMoving) return;
-            if (!CanMove()) return;
+            if (!IsMoving || !CanMove() || _agent == null) return;
             var pos = transform.position;
-            var d = CurrentDestination - pos;
-            float step = WalkSpeed * Time.deltaTime;
-            if (d.magnitude <= step)
+            if (!_agent.Walk(WalkSpeed * Time.deltaTime))
             {
-                transform.position = CurrentDestination;
-                IsMoving = false;
-                if (_agent != null) _agent.ResetPath();
-                var cb = _callback; _callback = null;
-                cb?.Invoke(WalkResult.Success);
+                var d = transform.position - pos;
+                d.y = 0f;
+                if (d.sqrMagnitude > 1e-6f) transform.rotation = Quaternion.LookRotation(d.normalized, Vector3.up);
                 return;
             }
-            transform.position = pos + d.normalized * step;
-            var flat = new Vector3(d.x, 0f, d.z);
-            if (flat.sqrMagnitude > 0.0001f) transform.rotation = Quaternion.LookRotation(flat.normalized, Vector3.up);
+            IsMoving = false;
+            _agent.ResetPath();
+            var cb = _callback; _callback = null;
+            cb?.Invoke(WalkResult.Success);
         }
     }
 }

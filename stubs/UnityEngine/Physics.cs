@@ -86,6 +86,7 @@ namespace UnityEngine
     {
         private Mesh _m;
         public Mesh sharedMesh { set { _m = value; Transform.Ver++; } }
+        internal Mesh Mesh => Dead(_m) ? null : _m;
         internal override bool Box(out Vector3 c, out Vector3 s)
         {
             c = default; s = default;

@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine (Mesh, renderers, materials, shaders, lights, cameras, LOD groups, terrain) as data: plain, for running the mod outside the game.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
@@ -29,6 +30,8 @@ namespace UnityEngine
             return m;
         }
         public IndexFormat indexFormat { get; set; }
+        internal Vector3[] Verts => _v;
+        internal int[] Tris => _subs.SelectMany(t => t).ToArray();
         public Bounds bounds => _b;
         public Vector3[] vertices { set { _v = (Vector3[])(value ?? Array.Empty<Vector3>()).Clone(); RecalculateBounds(); } }
         public Vector2[] uv { set => _uv = (Vector2[])(value ?? Array.Empty<Vector2>()).Clone(); }
