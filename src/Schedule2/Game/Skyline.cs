@@ -6,18 +6,15 @@ namespace Schedule2.Game;
 // What stands in a road's way: plants, which give way, and towers, which don't.
 internal static class Skyline
 {
-    private static readonly string[] Plants = { "tree", "palm", "bush", "shrub", "hedge", "grass", "flower", "plant", "foliage" };
     // A collider this tall or taller, named as a tower, is a tower.
     private const float TowerHeight = 8f;
 
     public static bool PlantName(string name)
     {
-        if (string.IsNullOrEmpty(name)) return false;
-        // "street" holds "tree", so it is taken out first.
-        string n = name.ToLowerInvariant().Replace("street", "");
-        foreach (string w in Plants)
-            if (n.Contains(w)) return true;
-        return false;
+        string n = (name ?? "").ToLowerInvariant();
+        // "tree" counts only at the start of a name; the other words count anywhere.
+        return n.StartsWith("tree") || n.Contains("bush") || n.Contains("shrub") || n.Contains("hedge")
+            || n.Contains("grass") || n.Contains("flower") || n.Contains("foliage");
     }
 
     // A tower standing within the square of half-width `half` round p, at any height: a tall
