@@ -13,11 +13,7 @@ namespace S2_BS.PrivonorCommon
     /// </summary>
     internal static class FortifyApi
     {
-        public static void Log(string s)
-        {
-            var l = BaysideMod.BaysideCore.Log;
-            if (l != null) l.Msg(s); else MelonLoader.MelonLogger.Msg(s);
-        }
+        public static void Log(string s) => BaysideMod.BaysideCore.Log.Msg(s);
 
         // ---- the game's state ----
 

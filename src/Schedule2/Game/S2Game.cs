@@ -5,12 +5,10 @@ using UnityEngine;
 
 namespace Schedule2.Game;
 
-// The logger the game parts write to: Bayside's own once it is set, else one named Bayside.
+// The logger the game parts write to: Bayside's own.
 internal static class S2Game
 {
-    private static MelonLogger.Instance _own;
-
-    internal static MelonLogger.Instance L => BaysideMod.BaysideCore.Log ?? (_own ??= new MelonLogger.Instance("Bayside"));
+    internal static MelonLogger.Instance L => BaysideMod.BaysideCore.Log;
 }
 
 // The local player.
