@@ -44,6 +44,6 @@ internal static partial class Town
             arc.Add(new Vector3(c.x + Mathf.Cos(a) * r, Mathf.Lerp(p1.y, p2.y, f), c.z + Mathf.Sin(a) * r));
         }
         StripObj(parent, "PavementCorner", arc, 2f, 0.4f, false, _curb, true);
-        if (_jN < _jA.Length) _jA[_jN++] = ang;
+        _jA[_jN++] = ang;
     }
 }

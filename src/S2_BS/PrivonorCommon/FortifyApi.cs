@@ -31,10 +31,7 @@ namespace S2_BS.PrivonorCommon
             _hooked = true;
         }
 
-        private static void RaiseSave()
-        {
-            try { BeforeSave?.Invoke(); } catch (Exception e) { Log("Save: " + e.Message); }
-        }
+        private static void RaiseSave() => BeforeSave?.Invoke();
 
         public static bool InGame =>
             Il2CppScheduleOne.PlayerScripts.Player.Local != null
@@ -56,7 +53,7 @@ namespace S2_BS.PrivonorCommon
         private static string DataPath(string key)
         {
             string f = Folder;
-            return string.IsNullOrEmpty(f) || string.IsNullOrEmpty(key) ? null : System.IO.Path.Combine(f, key + ".txt");
+            return string.IsNullOrEmpty(f) ? null : System.IO.Path.Combine(f, key + ".txt");
         }
 
         public static string GetData(string key)
@@ -69,7 +66,6 @@ namespace S2_BS.PrivonorCommon
         {
             string p = DataPath(key);
             if (p == null) return;
-            System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(p));
             System.IO.File.WriteAllText(p, text ?? "");
         }
 

@@ -33,23 +33,22 @@ namespace S2_BS.WoodKit
             if (!Ok) return false;
             TreeCut.Update();
             var lm = Singleton<LoadManager>.Instance;
-            bool main = lm != null && lm.IsGameLoaded
-                && UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == "Main";
-            bool now = main && FortifyApi.InGame;
+            bool game = lm != null && lm.IsGameLoaded;
+            bool now = game && FortifyApi.InGame;
             if (now && !_loaded)
             {
                 _loaded = true;
                 FortifyApi.HookSave();
                 Run(_onLoaded, "loading");
             }
-            else if (!main && _loaded)
+            else if (!game && _loaded)
             {
                 // Back at the menu: forget the world, and give the trees back.
                 _loaded = false;
                 Run(_onReset, "reset");
                 TreeCut.Reset();
             }
-            return now && _loaded;
+            return now;
         }
 
         private static void Run(Action a, string what)
