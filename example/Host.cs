@@ -19,10 +19,11 @@ public sealed class Host
     public MelonMod Mod;
     public static string SaveFolder => Path.Combine(Environment.CurrentDirectory, "Save");
 
-    /// <summary>The loader starts S1API and the mod (found by its MelonInfo), then the game loads the save.</summary>
+    /// <summary>The loader makes its UserData folder, starts S1API and the mod (found by its MelonInfo), then the game loads the save.</summary>
     public static Host Start(bool debug)
     {
         MelonLaunchOptions.Core.IsDebug = debug;
+        Directory.CreateDirectory(MelonLoader.Utils.MelonEnvironment.UserDataDirectory);
         S1API.Internal.Plugin.Start();
         var info = Assembly.Load("Bayside").GetCustomAttribute<MelonInfoAttribute>();
         var mod = (MelonMod)Activator.CreateInstance(info.SystemType);

@@ -11,22 +11,18 @@ namespace Schedule2;
 internal static class LoadCache
 {
     private static Dictionary<string, string> _map;
-    // The file the map was read from: a different UserData folder reads afresh.
-    private static string _from;
 
     private static string FilePath => Path.Combine(MelonEnvironment.UserDataDirectory, "Schedule2.LoadCache.txt");
 
     private static Dictionary<string, string> Map()
     {
-        string path = FilePath;
-        if (_map != null && _from == path) return _map;
+        if (_map != null) return _map;
         _map = new Dictionary<string, string>();
-        _from = path;
         try
         {
             // A line splits at its first '=', so a key holds none and a value may.
-            if (File.Exists(path))
-                foreach (string line in File.ReadAllLines(path))
+            if (File.Exists(FilePath))
+                foreach (string line in File.ReadAllLines(FilePath))
                 {
                     int eq = line.IndexOf('=');
                     if (eq > 0) _map[line.Substring(0, eq)] = line.Substring(eq + 1);
@@ -45,10 +41,9 @@ internal static class LoadCache
         map[key] = value;
         try
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(_from));
             var lines = new List<string>();
             foreach (var kv in map) lines.Add(kv.Key + "=" + kv.Value);
-            File.WriteAllLines(_from, lines);
+            File.WriteAllLines(FilePath, lines);
         }
         catch { }
     }
