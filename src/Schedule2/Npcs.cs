@@ -39,7 +39,7 @@ internal static class Npcs
                     try
                     {
                         info.Move = npc.Movement;
-                        info.Agent = info.Move != null ? info.Move.Agent : null;
+                        info.Agent = info.Move != null ? info.Move._agent : null;
                         info.AgentTr = info.Agent != null ? info.Agent.transform : null;
                     }
                     catch { }

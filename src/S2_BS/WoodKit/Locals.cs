@@ -11,7 +11,7 @@ namespace S2_BS.WoodKit
     /// </summary>
     internal static class Locals
     {
-        private static readonly HashSet<System.IntPtr> Said = new HashSet<System.IntPtr>();
+        private static readonly HashSet<nint> Said = new HashSet<nint>();
 
         public static void Keep(List<NPC> npcs, string name)
         {

@@ -3,7 +3,8 @@ using UnityEngine;
 
 namespace Schedule2.Game;
 
-// Reading: a made kit keeps the layers it was made with; Restore notes them, Tick puts back any the game changed, Reset forgets.
+// The layers a made kit was made with: Restore notes them, Tick puts back any the game changed,
+// Reset forgets them all.
 internal static class PropKitLayers
 {
     private static readonly Dictionary<string, List<(GameObject go, int layer)>> Kept = new();
