@@ -103,11 +103,8 @@ namespace Il2CppScheduleOne
             NavMesh.AddColliders(bake);
         }
 
-        private static void RegisterItems()
-        {
-            foreach (var (id, name) in new[] { ("smallstoragerack", "Small Storage Rack"), ("mediumstoragerack", "Medium Storage Rack"), ("bed", "Bed"), ("pottingtable", "Potting Table") })
-                Registry.Register(new Il2CppScheduleOne.ItemFramework.ItemDefinition { ID = id, Name = name });
-        }
+        private static void RegisterItems() =>
+            Registry.Register(new Il2CppScheduleOne.ItemFramework.ItemDefinition { ID = "bed", Name = "Bed" });
 
         private static Prop StorageUnit()
         {

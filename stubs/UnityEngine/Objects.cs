@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
-using UnityEngine.Events;
 using UnityEngine.SceneManagement;
 
 namespace UnityEngine
@@ -39,7 +38,6 @@ namespace UnityEngine
         public override string ToString() => Dead(this) ? "null" : $"{name} ({GetType().FullName})";
 
         internal virtual void Kill() => _dead = true;
-        internal virtual Object CloneAsset() { var c = (Object)MemberwiseClone(); c._id = ++_ids; c._dead = false; return c; }
 
         public static void Destroy(Object obj) => Destroy(obj, 0f);
         public static void Destroy(Object obj, float t) { if (!Dead(obj)) EngineHost.Defer(obj, t); }
@@ -58,7 +56,6 @@ namespace UnityEngine
         {
             if (Dead(original)) throw new ArgumentException("The Object you want to instantiate is null.");
             GameObject src = original as GameObject ?? (original as Component)?._go;
-            if (src is null) return original.CloneAsset();
             var map = new Dictionary<object, object>(ReferenceEqualityComparer.Instance);
             GameObject copy = CopyTree(src, map);
             foreach (var kv in new List<KeyValuePair<object, object>>(map))
@@ -142,7 +139,6 @@ namespace UnityEngine
             if (t.IsValueType && !Refs(t)) return v;
             if (!t.IsValueType && map.TryGetValue(v, out var done)) return done;
             if (depth > 5) return v;
-            if (v is UnityEvent) return map[v] = New(t);
             if (v is Array a)
             {
                 var c = (Array)a.Clone();
@@ -376,8 +372,6 @@ namespace UnityEngine
 
 namespace UnityEngine.SceneManagement
 {
-    public enum LoadSceneMode { Single }
-
     public struct Scene
     {
         private static readonly Dictionary<int, string> Names = new() { [1] = "DontDestroyOnLoad" };
@@ -398,8 +392,6 @@ namespace UnityEngine.SceneManagement
     public static class SceneManager
     {
         internal static Scene Active = Scene.Make("Menu");
-        public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
-        public static event UnityAction<Scene> sceneUnloaded;
         public static Scene GetActiveScene() => Active;
         public static void MoveGameObjectToScene(GameObject go, Scene scene)
         {
@@ -413,8 +405,6 @@ namespace UnityEngine.SceneManagement
             Scene old = Active;
             Active = Scene.Make(name);
             Scene.Forget(old);
-            sceneUnloaded?.Invoke(old);
-            sceneLoaded?.Invoke(Active, LoadSceneMode.Single);
         }
     }
 }

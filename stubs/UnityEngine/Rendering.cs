@@ -21,13 +21,6 @@ namespace UnityEngine
         private readonly List<int[]> _subs = new() { Array.Empty<int>() };
         private Bounds _b;
 
-        public Mesh() { }
-        internal override Object CloneAsset()
-        {
-            var m = new Mesh { name = name, _v = _v, _n = _n, _uv = _uv, _b = _b, indexFormat = indexFormat };
-            m._subs.Clear(); m._subs.AddRange(_subs);
-            return m;
-        }
         public IndexFormat indexFormat { get; set; }
         public Bounds bounds => _b;
         public Vector3[] vertices { set { _v = (Vector3[])(value ?? Array.Empty<Vector3>()).Clone(); RecalculateBounds(); } }
@@ -170,14 +163,6 @@ namespace UnityEngine
         private readonly HashSet<string> _kw = new();
 
         public Material(Shader shader) { this.shader = shader; }
-        public Material(Material source)
-        {
-            if (source == null) return;
-            shader = source.shader; name = source.name;
-            foreach (var kv in source._p) _p[kv.Key] = kv.Value;
-            _kw.UnionWith(source._kw);
-        }
-        internal override Object CloneAsset() => new Material(this);
 
         public Shader shader { get; }
 

@@ -26,7 +26,6 @@ namespace UnityEngine
             _px = n; _w = w; _h = h;
         }
         internal Color Store(Color c) => Bytes ? (Color)(Color32)c : c;
-        internal override Object CloneAsset() { var t = (Texture)base.CloneAsset(); t._px = (Color[])_px.Clone(); return t; }
     }
 
     public sealed class Texture2D : Texture

@@ -1,5 +1,4 @@
 // Stand-in for the Unity engine (Transform, RectTransform): plain, for running the mod outside the game.
-using System.Collections;
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -12,7 +11,7 @@ namespace UnityEngine
         public Vector3 Point(Vector3 p) => Vec(p) + t;
     }
 
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         // Bumped on every change of pose, parent, active state or collider shape; caches compare against it.
         internal static int Ver;
@@ -37,7 +36,6 @@ namespace UnityEngine
         public Transform root { get { Transform t = this; while (t._parent != null) t = t._parent; return t; } }
         public int childCount => _kids.Count;
         public Transform GetChild(int index) => index >= 0 && index < _kids.Count ? _kids[index] : throw new UnityException("Transform child out of bounds");
-        public IEnumerator GetEnumerator() => _kids.ToArray().GetEnumerator();
         public bool IsChildOf(Transform p) { for (Transform t = this; t != null; t = t._parent) if (t == p) return true; return false; }
         public Transform Find(string n)
         {
