@@ -63,9 +63,7 @@ namespace Il2CppScheduleOne
             var ocean = Make("Ocean", null, new Vector3(-124f, SeaY, 262f));
             var mesh = new Mesh { name = "Ocean" };
             mesh.vertices = new[] { new Vector3(-400f, 0f, -400f), new Vector3(-400f, 0f, 400f), new Vector3(400f, 0f, 400f), new Vector3(400f, 0f, -400f) };
-            mesh.uv = new[] { new Vector2(0f, 0f), new Vector2(0f, 1f), new Vector2(1f, 1f), new Vector2(1f, 0f) };
-            mesh.triangles = new[] { 0, 1, 2, 0, 2, 3 };
-            mesh.RecalculateBounds(); mesh.RecalculateNormals();
+            mesh.RecalculateBounds();
             ocean.AddComponent<MeshFilter>().sharedMesh = mesh;
             ocean.AddComponent<MeshRenderer>().sharedMaterial = Mat("Water", new Color(0.1f, 0.3f, 0.45f));
 

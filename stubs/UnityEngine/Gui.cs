@@ -64,6 +64,6 @@ namespace UnityEngine.UI
 {
     public class Image : Behaviour
     {
-        public Sprite sprite { get; set; }
+        public Sprite sprite { set { } }
     }
 }

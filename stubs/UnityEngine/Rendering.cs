@@ -16,34 +16,17 @@ namespace UnityEngine
 
     public sealed class Mesh : Object
     {
-        private Vector3[] _v = Array.Empty<Vector3>(), _n = Array.Empty<Vector3>();
-        private Vector2[] _uv = Array.Empty<Vector2>();
-        private readonly List<int[]> _subs = new() { Array.Empty<int>() };
+        private Vector3[] _v = Array.Empty<Vector3>();
         private Bounds _b;
 
         public IndexFormat indexFormat { get; set; }
         public Bounds bounds => _b;
-        public Vector3[] vertices { set { _v = (Vector3[])(value ?? Array.Empty<Vector3>()).Clone(); RecalculateBounds(); } }
-        public Vector2[] uv { set => _uv = (Vector2[])(value ?? Array.Empty<Vector2>()).Clone(); }
-        public int[] triangles { set { _subs.Clear(); _subs.Add((int[])(value ?? Array.Empty<int>()).Clone()); RecalculateBounds(); } }
-        public int subMeshCount
-        {
-            set { while (_subs.Count > Math.Max(1, value)) _subs.RemoveAt(_subs.Count - 1); while (_subs.Count < value) _subs.Add(Array.Empty<int>()); }
-        }
+        public Vector3[] vertices { set { _v = value; RecalculateBounds(); } }
+        public int subMeshCount { set { } }
 
         public void SetVertices(List<Vector3> inVertices) => vertices = inVertices.ToArray();
-        public void SetUVs(int channel, List<Vector2> uvs) => SetUVs(channel, uvs.ToArray());
-        public void SetUVs(int channel, Vector2[] uvs) { if (channel == 0) uv = uvs; }
-        public void SetTriangles(List<int> tris, int submesh, bool calculateBounds = true, int baseVertex = 0) => SetTriangles(tris.ToArray(), submesh, calculateBounds, baseVertex);
-        public void SetTriangles(int[] tris, int submesh, bool calculateBounds = true, int baseVertex = 0)
-        {
-            if (submesh < 0) throw new ArgumentOutOfRangeException(nameof(submesh));
-            if (submesh >= _subs.Count) subMeshCount = submesh + 1;
-            int[] t = (int[])tris.Clone();
-            if (baseVertex != 0) for (int i = 0; i < t.Length; i++) t[i] += baseVertex;
-            _subs[submesh] = t;
-            if (calculateBounds) RecalculateBounds();
-        }
+        public void SetUVs(int channel, List<Vector2> uvs) { }
+        public void SetTriangles(List<int> tris, int submesh) { }
 
         public void RecalculateBounds()
         {
@@ -53,60 +36,16 @@ namespace UnityEngine
             _b = new Bounds((a + b) * 0.5f, b - a);
         }
 
-        public void RecalculateNormals()
-        {
-            var n = new Vector3[_v.Length];
-            foreach (int[] s in _subs)
-                for (int i = 0; i + 2 < s.Length; i += 3)
-                {
-                    int a = s[i], b = s[i + 1], c = s[i + 2];
-                    if (a >= n.Length || b >= n.Length || c >= n.Length) continue;
-                    Vector3 f = Vector3.Cross(_v[b] - _v[a], _v[c] - _v[a]);
-                    n[a] += f; n[b] += f; n[c] += f;
-                }
-            for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized;
-            _n = n;
-        }
+        public void RecalculateNormals() { }
 
-        // The built-in meshes that GameObject.CreatePrimitive shares, built once.
+        // The built-in meshes that GameObject.CreatePrimitive shares, made once: only their bounds are
+        // read (the cube and sphere 1 across, the cylinder 1 across and 2 tall).
         private static readonly Dictionary<PrimitiveType, Mesh> Prims = new();
         internal static Mesh Primitive(PrimitiveType type)
         {
             if (Prims.TryGetValue(type, out var m)) return m;
-            var v = new List<Vector3>(); var uv = new List<Vector2>(); var t = new List<int>();
-            void Quad(Vector3 c, Vector3 n, float su, float sv)
-            {
-                Vector3 u = Math.Abs(n.y) > 0.5f ? Vector3.right : Vector3.up, w = Vector3.Cross(n, u);
-                int s = v.Count;
-                v.Add(c - u * su - w * sv); v.Add(c + u * su - w * sv); v.Add(c + u * su + w * sv); v.Add(c - u * su + w * sv);
-                uv.Add(new(0, 0)); uv.Add(new(1, 0)); uv.Add(new(1, 1)); uv.Add(new(0, 1));
-                t.AddRange(new[] { s, s + 1, s + 2, s, s + 2, s + 3 });
-            }
-            void Tri(int a, int b, int c) { if (Vector3.Dot(Vector3.Cross(v[b] - v[a], v[c] - v[a]), v[a] + v[b] + v[c]) < 0) (b, c) = (c, b); t.Add(a); t.Add(b); t.Add(c); }
-            switch (type)
-            {
-                case PrimitiveType.Cube:
-                    foreach (Vector3 n in new[] { Vector3.right, Vector3.left, Vector3.up, Vector3.down, Vector3.forward, Vector3.back }) Quad(n * 0.5f, n, 0.5f, 0.5f);
-                    break;
-                default:
-                    // A lathe of rings (height, radius) round the Y axis, eight sides.
-                    var prof = type == PrimitiveType.Sphere ? new[] { (0.5f, 0f), (0.35f, 0.35f), (0f, 0.5f), (-0.35f, 0.35f), (-0.5f, 0f) }
-                        : new[] { (1f, 0f), (1f, 0.5f), (-1f, 0.5f), (-1f, 0f) };
-                    for (int i = 0; i < prof.Length; i++)
-                        for (int j = 0; j <= 8; j++)
-                        {
-                            float ph = j * Mathf.PI / 4f;
-                            v.Add(new Vector3(Mathf.Cos(ph) * prof[i].Item2, prof[i].Item1, Mathf.Sin(ph) * prof[i].Item2));
-                            uv.Add(new(j / 8f, i / (prof.Length - 1f)));
-                        }
-                    for (int i = 0; i + 1 < prof.Length; i++)
-                        for (int j = 0; j < 8; j++) { int p0 = i * 9 + j, p1 = p0 + 9; Tri(p0, p0 + 1, p1); Tri(p0 + 1, p1 + 1, p1); }
-                    break;
-            }
-            m = new Mesh { name = type.ToString() + " Instance" };
-            m.vertices = v.ToArray(); m.uv = uv.ToArray(); m.triangles = t.ToArray();
-            m.RecalculateNormals();
-            return Prims[type] = m;
+            var size = type == PrimitiveType.Cylinder ? new Vector3(1f, 2f, 1f) : Vector3.one;
+            return Prims[type] = new Mesh { name = type.ToString() + " Instance", _b = new Bounds(Vector3.zero, size) };
         }
     }
 
@@ -159,28 +98,26 @@ namespace UnityEngine
     {
         internal static Material Default => _def ??= new Material(Shader.Find("Universal Render Pipeline/Lit")) { name = "Default-Material" };
         private static Material _def;
-        private readonly Dictionary<string, object> _p = new();
-        private readonly HashSet<string> _kw = new();
 
         public Material(Shader shader) { this.shader = shader; }
 
         public Shader shader { get; }
 
-        public Color color { set { _p["_Color"] = value; _p["_BaseColor"] = value; } }
+        public Color color { set { } }
 
-        public void SetColor(string n, Color v) => _p[n] = v;
-        public void SetFloat(string n, float v) => _p[n] = v;
-        public void EnableKeyword(string k) => _kw.Add(k);
+        public void SetColor(string n, Color v) { }
+        public void SetFloat(string n, float v) { }
+        public void EnableKeyword(string k) { }
     }
 
     public sealed class Light : Behaviour
     {
-        public LightType type { get; set; } = LightType.Point;
-        public Color color { get; set; } = Color.white;
-        public float intensity { get; set; } = 1f;
-        public float range { get; set; } = 10f;
-        public float spotAngle { get; set; } = 30f;
-        public LightShadows shadows { get; set; }
+        public LightType type { set { } }
+        public Color color { set { } }
+        public float intensity { set { } }
+        public float range { set { } }
+        public float spotAngle { set { } }
+        public LightShadows shadows { set { } }
     }
 
     public sealed class Camera : Behaviour

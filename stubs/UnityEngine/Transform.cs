@@ -101,7 +101,7 @@ namespace UnityEngine
 
     public class RectTransform : Transform
     {
-        public Vector2 sizeDelta { get; set; } = new(100, 100);
+        public Vector2 sizeDelta { set { } }
     }
 
     public class UnityException : System.Exception
