@@ -183,7 +183,7 @@ public class PeopleTests
         h.Run("clock 0800");
         var way = Nav.WayFor(0);
         var m = Live()[4].n.Movement;
-        var agent = m.Agent;
+        var agent = m._agent;
         bool Frames(Func<bool> until) { for (int i = 0; i < 30 * 30; i++) { if (until()) return true; h.Frame(); } return false; }
 
         m.Warp(Nav.Docks);

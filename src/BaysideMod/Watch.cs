@@ -126,7 +126,7 @@ internal static class Watch
         if (NavMesh.SamplePosition(to, out NavMeshHit hit, snap, -1)) to = hit.position;
         npc.Movement.SetDestination(to, (Il2CppSystem.Action<NPCMovement.WalkResult>)null, true, 1.5f, 1f);
         int agent = 0;
-        try { if (npc.Movement.Agent != null) agent = npc.Movement.Agent.agentTypeID; } catch { }
+        try { if (npc.Movement._agent != null) agent = npc.Movement._agent.agentTypeID; } catch { }
         BaysideCore.Log.Msg($"Bayside dev: {npc.FirstName} sent from {Island.Fmt(from)} to {what} {Island.Fmt(to)}: {Nav.Route(agent, from, to)}.");
     }
 }

@@ -65,7 +65,6 @@ namespace Il2CppScheduleOne.NPCs
 
         public NPC npc;
         public NavMeshAgent _agent;
-        public NavMeshAgent Agent => _agent;
         public NPCPathCache _pathCache = new();
         public Transform _currentLadder;
         public float WalkSpeed = 1.4f;

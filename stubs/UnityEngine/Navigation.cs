@@ -239,8 +239,8 @@ namespace UnityEngine.AI
             Vector3[] v = m.Verts;
             var w = new Vector3[v.Length];
             for (int i = 0; i < v.Length; i++) w[i] = c.transform.TransformPoint(v[i]);
-            int[] t = m.Tris;
-            for (int k = 0; k + 2 < t.Length; k += 3)
+            List<int> t = m.Tris;
+            for (int k = 0; k + 2 < t.Count; k += 3)
             {
                 Vector3 p0 = w[t[k]], p1 = w[t[k + 1]], p2 = w[t[k + 2]];
                 float den = (p1.z - p2.z) * (p0.x - p2.x) + (p2.x - p1.x) * (p0.z - p2.z);

@@ -1,7 +1,6 @@
 // Stand-in for the Unity engine (Mesh, renderers, materials, shaders, lights, cameras, LOD groups, terrain) as data: plain, for running the mod outside the game.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
@@ -18,18 +17,20 @@ namespace UnityEngine
     public sealed class Mesh : Object
     {
         private Vector3[] _v = Array.Empty<Vector3>();
+        // Every sub-mesh's triangles in one list: only the walk mesh reads them.
+        private readonly List<int> _t = new();
         private Bounds _b;
 
         public IndexFormat indexFormat { get; set; }
         internal Vector3[] Verts => _v;
-        internal int[] Tris => _subs.SelectMany(t => t).ToArray();
+        internal List<int> Tris => _t;
         public Bounds bounds => _b;
         public Vector3[] vertices { set { _v = value; RecalculateBounds(); } }
         public int subMeshCount { set { } }
 
         public void SetVertices(List<Vector3> inVertices) => vertices = inVertices.ToArray();
         public void SetUVs(int channel, List<Vector2> uvs) { }
-        public void SetTriangles(List<int> tris, int submesh) { }
+        public void SetTriangles(List<int> tris, int submesh) => _t.AddRange(tris);
 
         public void RecalculateBounds()
         {
