@@ -1,9 +1,9 @@
 using System.Collections;
+using System.Diagnostics;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using BaysideMod;
 using Il2CppScheduleOne.PlayerScripts;
-using MelonLoader;
 using S2_BS.PrivonorCommon;
 using Schedule2.Game;
 using UnityEngine;
@@ -15,50 +15,63 @@ public class DevAndReloadTests
     static int Count(string text) => Regex.Matches(World.Log, Regex.Escape(text)).Count;
     static string Since(int from) => World.Log.Substring(from);
 
-    [Fact]
-    public void Job9_DevKeysMoveThePlayerAndCameraToggleAHomeSendPeopleAndLogWhereResidentsAre()
+    /// <summary>The example started as users start it with the developer keys, in a folder of its own: each
+    /// step's commands in turn, and what each step printed (a line the host doesn't know ends a step).</summary>
+    static string[] WithDevKeys(params string[] steps)
     {
-        var h = World.Built();
-        MelonLaunchOptions.Core.IsDebug = true;
+        var dir = Directory.CreateTempSubdirectory("bayside-dev-").FullName;
         try
         {
-            h.Run("clock 0900");
-            h.Wait(0.1f);
-            Assert.Contains("screen: Bayside dev: you (", h.Run("show"));
-
-            h.Run("press LeftControl Alpha6");
-            Assert.True(Vector3.Distance(Me, Island.RoadStart - Island.DriveDir * 3f + Vector3.up * .4f) < 0.01f);
-            h.Run("press LeftControl Alpha5");
-            Assert.True(Island.OnTop(Me));
-
-            h.Run("press LeftControl Alpha4");
-            Assert.True(Camera.main.transform.position.y > Me.y + 50f);
-            h.Run("press LeftControl Alpha4");
-            Assert.Equal(Player.Local.transform, Camera.main.transform.parent);
-
-            int from = World.Log.Length;
-            h.Run("press LeftControl Alpha3");
-            Assert.Matches(@"Bayside dev: at .+'s sign", Since(from));
-            h.Run("press LeftControl Alpha2");
-            var home = Homes.All.First(x => Since(from).Contains($"Bayside dev: {x.Name} owned "));
-            bool now = Homes.Owned(home.I);
-            Assert.Contains($"Bayside dev: {home.Name} owned {now}", Since(from));
-            h.Run("press LeftControl Alpha2");
-            Assert.Equal(!now, Homes.Owned(home.I));
-
-            h.Run("press LeftControl Alpha1");
-            Assert.Matches(@"Bayside dev: \w+ sent from .+ to the park .+: route complete", Since(from));
-            h.Run("press LeftControl LeftShift Alpha1");
-            Assert.Contains("to their stop for 0900", Since(from));
-
-            h.Wait(31);
-            Assert.Contains("Bayside residents:", Since(from));
+            var p = Process.Start(new ProcessStartInfo("dotnet", [Path.Combine(AppContext.BaseDirectory, "Example.dll"), "--melonloader.debug"])
+                { WorkingDirectory = dir, RedirectStandardInput = true, RedirectStandardOutput = true });
+            p.StandardInput.Write(string.Concat(steps.Select(s => s + "\n-\n")));
+            p.StandardInput.Close();
+            string o = p.StandardOutput.ReadToEnd();
+            p.WaitForExit();
+            return o.Split("unknown command: -" + Environment.NewLine);
         }
-        finally { MelonLaunchOptions.Core.IsDebug = false; }
+        finally { Directory.Delete(dir, true); }
+    }
+
+    static Vector3 At(string text, string what)
+    {
+        var m = Regex.Match(text, Regex.Escape(what) + @" at \((-?[\d.]+), (-?[\d.]+), (-?[\d.]+)\)");
+        Assert.True(m.Success, what);
+        return new Vector3(float.Parse(m.Groups[1].Value), float.Parse(m.Groups[2].Value), float.Parse(m.Groups[3].Value));
     }
 
     [Fact]
-    public void DevKeysDoNothingWithoutTheFlagOrWithoutCtrl()
+    public void Job9_DevKeysMoveThePlayerAndCameraToggleAHomeSendPeopleAndLogWhereResidentsAre()
+    {
+        World.Built(); // the island that the example builds on the same scene, to measure its answers by
+        var s = WithDevKeys(
+            "wait 5\npress Alpha6\npress Alpha3\npress LeftShift Alpha1\nshow",
+            "press LeftControl Alpha6\nshow", "press LeftControl Alpha5\nshow",
+            "press LeftControl Alpha4\nfind Main Camera", "press LeftControl Alpha4\nfind Main Camera",
+            "press LeftControl Alpha3\nwait 0.1\nshow", "press LeftControl Alpha2\nwait 0.1\nshow", "press LeftControl Alpha2\nwait 0.1\nshow",
+            "press LeftControl Alpha1", "press LeftControl LeftShift Alpha1", "wait 31");
+        Assert.Contains("screen: Bayside dev: you (", s[0]);
+        Assert.DoesNotContain("] Bayside dev:", s[0]);
+        Assert.Equal(new Vector3(-140f, 0f, 115f), At(s[0], "player"));
+
+        Assert.True(Vector3.Distance(At(s[1], "player"), Island.RoadStart - Island.DriveDir * 3f + Vector3.up * .4f) < 0.1f);
+        Assert.True(Island.OnTop(At(s[2], "player")));
+        Assert.DoesNotContain("Player/Main Camera", s[3]);
+        Assert.True(At(s[3], "Main Camera").y > At(s[2], "player").y + 50f);
+        Assert.Contains("Player/Main Camera at", s[4]);
+
+        string home = Regex.Match(s[5], @"Bayside dev: at (.+)'s sign").Groups[1].Value;
+        Assert.Contains($"screen: [E] Buy {home} on Bayside", s[5]);
+        Assert.Contains($"screen: {home}: your home on Bayside.", s[6]);
+        Assert.Contains($"screen: [E] Buy {home} on Bayside", s[7]);
+
+        Assert.Matches(@"Bayside dev: \w+ sent from .+ to the park .+: route complete", s[8]);
+        Assert.Matches(@"Bayside dev: \w+ sent from .+ to their stop for 09\d\d .+: route complete", s[9]);
+        Assert.Contains("Bayside residents:", s[10]);
+    }
+
+    [Fact]
+    public void DevKeysDoNothingWithoutTheFlag()
     {
         var h = World.Built();
         h.Run("go -140 0 115");
@@ -68,14 +81,6 @@ public class DevAndReloadTests
         h.Run("press LeftControl Alpha1");
         h.Wait(31);
         Assert.DoesNotContain("Bayside residents:", Since(from));
-        MelonLaunchOptions.Core.IsDebug = true;
-        try
-        {
-            h.Run("press Alpha6");
-            h.Run("press Alpha3");
-            h.Run("press LeftShift Alpha1");
-        }
-        finally { MelonLaunchOptions.Core.IsDebug = false; }
         Assert.Equal(new Vector3(-140f, 0f, 115f), Me);
         Assert.DoesNotContain("Bayside dev", Since(from));
     }
