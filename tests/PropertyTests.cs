@@ -52,18 +52,24 @@ public class HomeBuyingTests
         try
         {
             var home = Homes.All[0];
+            string door = "go " + Props.At(home.Root.TransformPoint(new Vector3(0, 0, home.D * 0.5f + 1f)));
             int notices = Props.Count("[Notification] Homes for sale on Bayside");
+            h.Run(door);
+            h.Wait(1);
+            Assert.Equal(0f, home.Open); // not for one who doesn't own it
             h.Run("money 10000 20000");
             Assert.Contains($"screen: [E] Buy {home.Name} on Bayside (${home.Price:N0})", Props.ShowAt(h, home.Sign));
             h.Run("press E");
             Assert.Equal($"bank 0, cash {30000 - home.Price:0}", h.Run("money"));
             Assert.StartsWith("SOLD", home.Text.text);
-            Assert.Equal(0f, home.Open);
-            h.Run("go " + Props.At(home.Root.TransformPoint(new Vector3(0, 0, home.D * 0.5f + 1f))));
+            h.Wait(1);
+            Assert.Equal(0f, home.Open); // nor for its owner away from the door
+            h.Run(door);
             h.Wait(1);
             Assert.Equal(0f, Mathf.DeltaAngle(home.Hinge.localEulerAngles.y, -100f), 1);
             h.Run("clock 2000");
             h.Wait(2.1f);
+            Assert.NotEmpty(home.Lights);
             Assert.All(home.Lights, l => Assert.True(l.enabled));
             Assert.All(Homes.All.Where(o => o != home).SelectMany(o => o.Lights), l => Assert.False(l.enabled));
             h.Run("clock 0900");
