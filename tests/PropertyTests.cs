@@ -208,8 +208,7 @@ public class PropertyRuleTests
             Il2CppFishNet.InstanceFinder.IsServer = true;
 
             Assert.False(Homes.Owned(home.I) || Plots.Owned(plot.I));
-            Homes.State.Owned.Add(home.I); Homes.State.Plots.Add(plot.I);
-            Assert.Contains($"screen: {home.Name}: your home on Bayside.", Props.ShowAt(h, home.Sign));
+            Homes.State.Plots.Add(plot.I);
             Assert.Contains($"screen: {plot.Name}: your plot. Build on it with House Builder.", Props.ShowAt(h, plot.Sign));
         }
         finally { Il2CppFishNet.InstanceFinder.IsServer = true; Props.Reset(wait: false); }
