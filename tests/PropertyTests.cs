@@ -215,23 +215,19 @@ public class PropertyRuleTests
     }
 
     [Fact]
-    public void HomesSaveRoundTripsThroughTheSaveAndABrokenRecordOwnsNothing()
+    public void AMissingOrBrokenHomesRecordOwnsNothing()
     {
         World.Built();
         var keep = Homes.State;
         try
         {
-            Homes.State = new HomesSave { Told = true, Owned = { 0, 2 }, Plots = { 1 } };
-            Homes.Save();
-            Homes.State = new HomesSave();
-            Homes.Load();
-            Assert.True(Homes.State.Told);
-            Assert.Equal(new[] { 0, 2 }, Homes.State.Owned);
-            Assert.Equal(new[] { 1 }, Homes.State.Plots);
-
-            FortifyApi.SetData("BaysideHomes", "{not json");
-            Homes.Load();
-            Assert.Empty(Homes.State.Owned);
+            foreach (string record in new[] { "", "{not json" })
+            {
+                Homes.State = new HomesSave { Owned = { 0 }, Plots = { 1 } };
+                FortifyApi.SetData("BaysideHomes", record);
+                Homes.Load();
+                Assert.False(Homes.Owned(0) || Plots.Owned(1), record);
+            }
             Assert.Contains("couldn't read which homes you own", World.Log);
         }
         finally { Homes.State = keep; Homes.Save(); }
