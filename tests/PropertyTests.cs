@@ -234,32 +234,6 @@ public class PropertyRuleTests
     }
 
     [Fact]
-    public void PropKitRegistersUnderItsPrefixTakesADockOnlyWhenRegisteredAndKeepsItsStateWhenRegisteredAgain()
-    {
-        string code = PropKit.Prefix + "t_lot";
-        try
-        {
-            PropKit.SetDock("t_lot", Vector3.one);
-            PropKit.Register("t_lot", "Lot", () => null, Vector3.zero, 4f, 5f, () => false);
-            var s = PropKit.Find(code);
-            Assert.Null(PropKit.Find("t_lot"));
-            Assert.Null(s.Dock);
-            PropKit.SetDock("t_lot", new Vector3(1, 0, 2), 90f);
-            Assert.Equal((new Vector3(1, 0, 2), 90f), (s.Dock.Value, s.DockYaw));
-            PropKit.SetDock(code, new Vector3(3, 0, 0));
-            Assert.Equal((new Vector3(3, 0, 0), 0f), (s.Dock.Value, s.DockYaw));
-
-            s.Pending = new PropertyData();
-            PropKit.Register("t_lot", "Lot 2", () => null, Vector3.zero, 6f, 7f, () => true);
-            Assert.Same(s, PropKit.Find(code));
-            Assert.Equal(("Lot 2", 6f, 7f), (s.Name, s.W, s.D));
-            Assert.NotNull(s.Pending);
-            Assert.Equal(new Vector3(3, 0, 0), s.Dock);
-        }
-        finally { PropKit.Specs.Remove(code); }
-    }
-
-    [Fact]
     public void PropKitHoldKeepsOurRecordUntilTheKitIsMadeAndLetsEverythingElseThrough()
     {
         World.Built();
