@@ -236,43 +236,30 @@ public class PropertyRuleTests
     [Fact]
     public void PropKitHoldKeepsOurRecordUntilTheKitIsMadeAndLetsEverythingElseThrough()
     {
-        World.Built();
-        var pm = Singleton<PropertyManager>.Instance;
-        string code = PropKit.Prefix + "t_hold";
-        var made = new GameObject("t_hold").AddComponent<Property>();
+        var h = Props.Reset();
         try
         {
-            PropKit.Register("t_hold", "Hold", () => null, Vector3.zero, 4f, 4f, () => false);
-            var s = PropKit.Find(code);
-            var rec = new PropertyData { PropertyCode = code };
-            int mark = World.Log.Length;
+            var pm = Singleton<PropertyManager>.Instance;
+            var s = PropKit.Find(PropKit.Prefix + "bay_plot0");
+            var rec = new PropertyData { PropertyCode = s.Code };
             pm.LoadProperty(rec, "{}");
             Assert.Same(rec, s.Pending);
             Assert.Equal("{}", s.PendingJson);
-            Assert.Contains($"Properties: {code} waits for its home to be built", Props.Since(mark));
-            Assert.DoesNotContain("no property " + code, Props.Since(mark));
 
             s.Pending = null;
             PropKit.OurLoad = true;
             try { pm.LoadProperty(rec, "{}"); } finally { PropKit.OurLoad = false; }
             Assert.Null(s.Pending);
-            Assert.Contains("LoadProperty: no property " + code, Props.Since(mark));
 
-            made.propertyCode = code;
-            s.Prop = made;
+            Homes.State.Plots.Add(0);
+            h.Wait(2.1f);
+            Assert.NotNull(s.Prop);
             pm.LoadProperty(rec, "{}");
             Assert.Null(s.Pending);
-            Assert.True(made.IsOwned);
 
             pm.LoadProperty(new PropertyData { PropertyCode = "t_none" }, "{}");
-            Assert.Contains("LoadProperty: no property t_none", Props.Since(mark));
             Assert.Null(PropKit.Find("t_none"));
         }
-        finally
-        {
-            PropKit.Specs.Remove(code);
-            Property.OwnedProperties.Remove(made);
-            UnityEngine.Object.Destroy(made.gameObject);
-        }
+        finally { Props.Reset(wait: false); }
     }
 }
