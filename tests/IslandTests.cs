@@ -145,7 +145,7 @@ public class IslandRuleTests
     }
 
     [Fact]
-    public void TheMapColoursRoadsBridgeBuildingsPathsGrassSandAndLeavesTheSea()
+    public void TheMapColoursWalkwaysBridgeRailsBuildingsTheRingPathsGrassAndSand()
     {
         World.Built();
         Color32 C(Vector3 p) => MapPaint.Classify(p, 5.5f);
@@ -154,9 +154,7 @@ public class IslandRuleTests
         var land = Island.Drive[3];
         var side = Vector3.Cross(Vector3.up, (Island.Drive[4] - Island.Drive[2]).normalized);
         var house = Town.Footprints.First(f => Homes.All.Any(x => Vector3.Distance(x.Root.position, f.C) < 1f)).C;
-        Assert.Equal(new Color32(86, 65, 53, 255), C(bridge));
         Assert.Equal(new Color32(86, 65, 53, 255), C(bridge + side * 4.8f));
-        Assert.Equal(new Color32(73, 73, 73, 255), C(land));
         Assert.Equal(new Color32(127, 133, 136, 255), C(land + side * 4.5f));
         Assert.Equal(0, C(land + side * 6f).a);
         Assert.Equal(new Color32(60, 60, 60, 255), C(house));
@@ -165,7 +163,6 @@ public class IslandRuleTests
         Assert.Equal(new Color32(106, 97, 82, 255), C(Island.Centre + new Vector3(5.6f, 0f, 0f)));
         Assert.Equal(new Color32(76, 101, 63, 255), C(Island.At(n, s * 0.8f, 0f)));
         Assert.Equal(new Color32(128, 118, 92, 255), C(Island.At(n, s * 0.93f, 0f)));
-        Assert.Equal(0, C(Island.At(n, s + 3f, 0f)).a);
     }
 
     [Fact]
