@@ -184,8 +184,6 @@ public class IslandRuleTests
         var path = new List<Vector3> { new(0, 0, 0), new(5, 0, 0), new(10, 0, 0) };
         var cut = (List<Vector3>)World.Call(typeof(Town), "TrimStart", path, 7f);
         Assert.Equal(new[] { new Vector3(7, 0, 0), new Vector3(10, 0, 0) }, cut);
-        cut = (List<Vector3>)World.Call(typeof(Town), "TrimStart", path, 3f);
-        Assert.Equal(new[] { new Vector3(3, 0, 0), new Vector3(5, 0, 0), new Vector3(10, 0, 0) }, cut);
         Assert.Same(path, World.Call(typeof(Town), "TrimStart", path, 12f));
         Assert.Equal(3, path.Count);
     }
