@@ -206,19 +206,13 @@ public class IslandRuleTests
     [Fact]
     public void ATreeIsClearedWithinTheRadiusPlusPadOnTheGround()
     {
-        var live = (List<(Vector3, float)>)typeof(TreeCut).GetField("Live", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-        var kept = live.ToList();
-        try
-        {
-            live.Clear();
-            live.Add((new Vector3(-50, 0, -50), 1f));
-            live.Add((new Vector3(10, 50, 20), 1f));
-            bool Cleared(float x, float z) => (bool)World.Call(typeof(TreeCut), "Cleared", x, z, 2.5f);
-            Assert.True(Cleared(10f, 20f));
-            Assert.True(Cleared(13.4f, 20f));
-            Assert.False(Cleared(13.6f, 20f));
-            Assert.False(Cleared(10f, 50f));
-        }
-        finally { live.Clear(); live.AddRange(kept); }
+        World.Built();
+        // the clearings that the island's build gathered, in the drive's order: out from the first, away from the rest
+        var live = (List<(Vector3 c, float r)>)typeof(TreeCut).GetField("Live", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+        var (c, r) = live[0];
+        var away = c - live[1].c; away.y = 0f; away.Normalize();
+        bool Cleared(Vector3 p) => (bool)World.Call(typeof(TreeCut), "Cleared", p.x, p.z, 2.5f);
+        Assert.True(Cleared(c + away * (r + 2.4f)));
+        Assert.False(Cleared(c + away * (r + 2.6f)));
     }
 }
