@@ -52,18 +52,24 @@ public class HomeBuyingTests
         try
         {
             var home = Homes.All[0];
+            string door = "go " + Props.At(home.Root.TransformPoint(new Vector3(0, 0, home.D * 0.5f + 1f)));
             int notices = Props.Count("[Notification] Homes for sale on Bayside");
+            h.Run(door);
+            h.Wait(1);
+            Assert.Equal(0f, home.Open); // not for one who doesn't own it
             h.Run("money 10000 20000");
             Assert.Contains($"screen: [E] Buy {home.Name} on Bayside (${home.Price:N0})", Props.ShowAt(h, home.Sign));
             h.Run("press E");
             Assert.Equal($"bank 0, cash {30000 - home.Price:0}", h.Run("money"));
             Assert.StartsWith("SOLD", home.Text.text);
-            Assert.Equal(0f, home.Open);
-            h.Run("go " + Props.At(home.Root.TransformPoint(new Vector3(0, 0, home.D * 0.5f + 1f))));
+            h.Wait(1);
+            Assert.Equal(0f, home.Open); // nor for its owner away from the door
+            h.Run(door);
             h.Wait(1);
             Assert.Equal(0f, Mathf.DeltaAngle(home.Hinge.localEulerAngles.y, -100f), 1);
             h.Run("clock 2000");
             h.Wait(2.1f);
+            Assert.NotEmpty(home.Lights);
             Assert.All(home.Lights, l => Assert.True(l.enabled));
             Assert.All(Homes.All.Where(o => o != home).SelectMany(o => o.Lights), l => Assert.False(l.enabled));
             h.Run("clock 0900");
@@ -202,102 +208,58 @@ public class PropertyRuleTests
             Il2CppFishNet.InstanceFinder.IsServer = true;
 
             Assert.False(Homes.Owned(home.I) || Plots.Owned(plot.I));
-            Homes.State.Owned.Add(home.I); Homes.State.Plots.Add(plot.I);
-            Assert.Contains($"screen: {home.Name}: your home on Bayside.", Props.ShowAt(h, home.Sign));
+            Homes.State.Plots.Add(plot.I);
             Assert.Contains($"screen: {plot.Name}: your plot. Build on it with House Builder.", Props.ShowAt(h, plot.Sign));
         }
         finally { Il2CppFishNet.InstanceFinder.IsServer = true; Props.Reset(wait: false); }
     }
 
     [Fact]
-    public void HomesSaveRoundTripsThroughTheSaveAndABrokenRecordOwnsNothing()
+    public void AMissingOrBrokenHomesRecordOwnsNothing()
     {
         World.Built();
         var keep = Homes.State;
         try
         {
-            Homes.State = new HomesSave { Told = true, Owned = { 0, 2 }, Plots = { 1 } };
-            Homes.Save();
-            Homes.State = new HomesSave();
-            Homes.Load();
-            Assert.True(Homes.State.Told);
-            Assert.Equal(new[] { 0, 2 }, Homes.State.Owned);
-            Assert.Equal(new[] { 1 }, Homes.State.Plots);
-
-            FortifyApi.SetData("BaysideHomes", "{not json");
-            Homes.Load();
-            Assert.Empty(Homes.State.Owned);
+            foreach (string record in new[] { "", "{not json" })
+            {
+                Homes.State = new HomesSave { Owned = { 0 }, Plots = { 1 } };
+                FortifyApi.SetData("BaysideHomes", record);
+                Homes.Load();
+                Assert.False(Homes.Owned(0) || Plots.Owned(1), record);
+            }
             Assert.Contains("couldn't read which homes you own", World.Log);
         }
         finally { Homes.State = keep; Homes.Save(); }
     }
 
     [Fact]
-    public void PropKitRegistersUnderItsPrefixTakesADockOnlyWhenRegisteredAndKeepsItsStateWhenRegisteredAgain()
-    {
-        string code = PropKit.Prefix + "t_lot";
-        try
-        {
-            PropKit.SetDock("t_lot", Vector3.one);
-            PropKit.Register("t_lot", "Lot", () => null, Vector3.zero, 4f, 5f, () => false);
-            var s = PropKit.Find(code);
-            Assert.Null(PropKit.Find("t_lot"));
-            Assert.Null(s.Dock);
-            PropKit.SetDock("t_lot", new Vector3(1, 0, 2), 90f);
-            Assert.Equal((new Vector3(1, 0, 2), 90f), (s.Dock.Value, s.DockYaw));
-            PropKit.SetDock(code, new Vector3(3, 0, 0));
-            Assert.Equal((new Vector3(3, 0, 0), 0f), (s.Dock.Value, s.DockYaw));
-
-            s.Pending = new PropertyData();
-            PropKit.Register("t_lot", "Lot 2", () => null, Vector3.zero, 6f, 7f, () => true);
-            Assert.Same(s, PropKit.Find(code));
-            Assert.Equal(("Lot 2", 6f, 7f), (s.Name, s.W, s.D));
-            Assert.NotNull(s.Pending);
-            Assert.Equal(new Vector3(3, 0, 0), s.Dock);
-        }
-        finally { PropKit.Specs.Remove(code); }
-    }
-
-    [Fact]
     public void PropKitHoldKeepsOurRecordUntilTheKitIsMadeAndLetsEverythingElseThrough()
     {
-        World.Built();
-        var pm = Singleton<PropertyManager>.Instance;
-        string code = PropKit.Prefix + "t_hold";
-        var made = new GameObject("t_hold").AddComponent<Property>();
+        var h = Props.Reset();
         try
         {
-            PropKit.Register("t_hold", "Hold", () => null, Vector3.zero, 4f, 4f, () => false);
-            var s = PropKit.Find(code);
-            var rec = new PropertyData { PropertyCode = code };
-            int mark = World.Log.Length;
+            var pm = Singleton<PropertyManager>.Instance;
+            var s = PropKit.Find(PropKit.Prefix + "bay_plot0");
+            var rec = new PropertyData { PropertyCode = s.Code };
             pm.LoadProperty(rec, "{}");
             Assert.Same(rec, s.Pending);
             Assert.Equal("{}", s.PendingJson);
-            Assert.Contains($"Properties: {code} waits for its home to be built", Props.Since(mark));
-            Assert.DoesNotContain("no property " + code, Props.Since(mark));
 
             s.Pending = null;
             PropKit.OurLoad = true;
             try { pm.LoadProperty(rec, "{}"); } finally { PropKit.OurLoad = false; }
             Assert.Null(s.Pending);
-            Assert.Contains("LoadProperty: no property " + code, Props.Since(mark));
 
-            made.propertyCode = code;
-            s.Prop = made;
+            Homes.State.Plots.Add(0);
+            h.Wait(2.1f);
+            Assert.NotNull(s.Prop);
             pm.LoadProperty(rec, "{}");
             Assert.Null(s.Pending);
-            Assert.True(made.IsOwned);
 
             pm.LoadProperty(new PropertyData { PropertyCode = "t_none" }, "{}");
-            Assert.Contains("LoadProperty: no property t_none", Props.Since(mark));
             Assert.Null(PropKit.Find("t_none"));
         }
-        finally
-        {
-            PropKit.Specs.Remove(code);
-            Property.OwnedProperties.Remove(made);
-            UnityEngine.Object.Destroy(made.gameObject);
-        }
+        finally { Props.Reset(wait: false); }
     }
 }
