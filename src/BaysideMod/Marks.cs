@@ -106,7 +106,7 @@ internal static class Marks
 
     public static void Reset()
     {
-        Circles.Clear(); Done.Clear(); _circlesAt = -100f; _circlesFirst = -1f; _next = 0f; _reportAt = -1f;
+        Circles.Clear(); Done.Clear(); _circlesAt = -100f; _circlesFirst = -1f; _next = 0f; _reportAt = -1f; _circleCount = 0; _circlesSame = 0;
     }
 
     public static void Update(IList<NPC> ours)
