@@ -215,4 +215,27 @@ public class IslandRuleTests
         Assert.True(Cleared(c + away * (r + 2.4f)));
         Assert.False(Cleared(c + away * (r + 2.6f)));
     }
+
+    [Fact]
+    public void TakingTheDriveClearingsBackWhileAClearingWithNoTreesStandsDrawsTheTreesAgain()
+    {
+        var h = World.Built();
+        var root = GameObject.Find("WS_TreeClearings").transform;
+        var drive = Enumerable.Range(0, root.childCount).Select(root.GetChild).Where(t => t.name.Contains("|bayside_drive_"))
+            .Select(t => (key: t.name.Substring(t.name.LastIndexOf('|') + 1), at: t.localPosition, r: t.localScale.x)).ToList();
+        var im = Singleton<InstancingManager>.Instance;
+        try
+        {
+            TreeCut.Add("far_off", new Vector3(900f, 0f, 900f), 3f);
+            drive.ForEach(c => TreeCut.Remove(c.key));
+            h.Wait(0.1f);
+            Assert.All(im.BackedInstanceObjects, d => Assert.Same(d.PositionData, im.Drawn[d]));
+        }
+        finally
+        {
+            TreeCut.Remove("far_off");
+            drive.ForEach(c => TreeCut.Add(c.key, c.at, c.r));
+            h.Wait(0.1f);
+        }
+    }
 }

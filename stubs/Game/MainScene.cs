@@ -91,6 +91,7 @@ namespace Il2CppScheduleOne
             RegisterItems();
             pm.SceneProperties.Add(StorageUnit());
             Trees(im);
+            im.EnableInstancing();
             Town();
             Phone();
 

@@ -384,7 +384,10 @@ namespace Il2CppScheduleOne.Instancing
     {
         public Il2CppSystem.Collections.Generic.List<InstanceObjectData> BackedInstanceObjects = new();
 
-        public void EnableInstancing() { }
-        public void DisableInstancing() { }
+        // What instancing draws: each entry's position texture as it stood when instancing was last enabled.
+        public readonly Dictionary<InstanceObjectData, Texture2D> Drawn = new();
+
+        public void EnableInstancing() { foreach (var d in BackedInstanceObjects) Drawn[d] = d.PositionData; }
+        public void DisableInstancing() => Drawn.Clear();
     }
 }

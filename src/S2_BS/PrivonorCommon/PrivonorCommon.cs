@@ -216,7 +216,7 @@ namespace S2_BS.PrivonorCommon
             {
                 // With no clearings left, Restore restarts instancing itself, because Apply
                 // returns before its own restart.
-                Restore(restart: Live.Count == 0);
+                bool restored = Restore(restart: Live.Count == 0);
                 if (Live.Count == 0) return;
 
                 Il2CppScheduleOne.Instancing.InstancingManager im = null;
@@ -254,8 +254,8 @@ namespace S2_BS.PrivonorCommon
                         done += cleared;
                     }
 
-                    // Restart instancing so it picks up the new textures.
-                    if (done > 0)
+                    // Restart instancing so it picks up the new textures, or the originals put back.
+                    if (done > 0 || restored)
                     {
                         // Instancing only picks up the new textures after a disable and enable.
                         try { im.DisableInstancing(); im.EnableInstancing(); } catch { }
@@ -287,8 +287,8 @@ namespace S2_BS.PrivonorCommon
         }
 
         // Put the ground textures back and show the hidden trees again. When asked, and anything
-        // was put back, restart instancing.
-        private static void Restore(bool restart)
+        // was put back, restart instancing. Tells whether anything was put back.
+        private static bool Restore(bool restart)
         {
             bool any = false;
             foreach (Set s in Sets)
@@ -318,6 +318,7 @@ namespace S2_BS.PrivonorCommon
                 }
                 catch { }
             }
+            return any;
         }
 
         /// <summary>
