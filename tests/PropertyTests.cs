@@ -129,6 +129,8 @@ public class PropertyKitTests
             Assert.True(made.IsOwned);
             Assert.NotEmpty(made.Grids[0].Tiles);
             Assert.Contains(made, Property.OwnedProperties);
+            // the scene id that every process gives this lot, so that host and clients match its network object
+            Assert.Equal(0x5333_0000_020D_E920UL, made.GetComponent<Il2CppFishNet.Object.NetworkObject>()._SceneId_k__BackingField);
             string guid = Guid.NewGuid().ToString();
             NetworkSingleton<BuildManager>.Instance.CreateGridItem(Registry.GetItem("bed").GetDefaultInstance(1), made.Grids[0], new Vector2(2, 3), 0, guid);
 

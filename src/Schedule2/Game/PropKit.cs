@@ -434,8 +434,11 @@ internal static class PropKit
             var no = go.GetComponent<Il2CppFishNet.Object.NetworkObject>();
             if (no == null || no.IsSpawned) return;
             // The fixed high bits set these ids apart. Masking with int.MaxValue drops the hash's
-            // sign bit, so it can only fill the low 31 bits.
-            no._SceneId_k__BackingField = 0x5333_0000_0000_0000UL | (ulong)(code.GetHashCode() & int.MaxValue);
+            // sign bit, so it can only fill the low 31 bits. The hash is the code's own, the same
+            // in every process, so host and clients give the lot the same id.
+            int hash = 0;
+            foreach (char ch in code) hash = hash * 31 + ch;
+            no._SceneId_k__BackingField = 0x5333_0000_0000_0000UL | (ulong)(hash & int.MaxValue);
             var sm = Il2CppFishNet.InstanceFinder.ServerManager;
             if (sm != null && Il2CppFishNet.InstanceFinder.IsServer) sm.Spawn(no, null, default);
         }
