@@ -68,7 +68,7 @@ internal static class PropKit
         {
             try
             {
-                if (s.Prop != null) { Drop(s.Prop); UnityEngine.Object.Destroy(s.Prop.gameObject); }
+                if (s.Prop != null) { var p = s.Prop; s.Prop = null; Drop(null); UnityEngine.Object.Destroy(p.gameObject); }
                 if (s.DockObj != null) UnityEngine.Object.Destroy(s.DockObj);
             }
             catch { }
