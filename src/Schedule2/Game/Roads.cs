@@ -860,18 +860,20 @@ internal static class Roads
         return float.NaN;
     }
 
-    // the height of a road that is not ours under the point, or NaN
+    // the height of the highest road that is not ours under the point, or NaN (the hits come in
+    // no order)
     public static float GroundY(float x, float z)
     {
         if (Southgate.Open(x, z, out float openY)) return openY;
+        float top = float.NegativeInfinity;
         foreach (RaycastHit hit in Physics.RaycastAll(new Vector3(x, 250f, z), Vector3.down, 400f, -1, QueryTriggerInteraction.Ignore))
         {
             Collider c = hit.collider;
             if (c == null) continue;
             int flags = Cls(c);
-            if ((flags & 1) == 0 && (flags & 2) != 0) return hit.point.y;
+            if ((flags & 1) == 0 && (flags & 2) != 0 && hit.point.y > top) top = hit.point.y;
         }
-        return float.NaN;
+        return float.IsNegativeInfinity(top) ? float.NaN : top;
     }
 
     // a road from the shore to the existing network, trying narrower widths until one fits
