@@ -91,7 +91,7 @@ internal static class Shapes
         // Fewer than two points on an open path give no segments and an empty mesh.
         int n = pts.Count, segs = closed ? n : n - 1;
         var v = new List<Vector3>(); var uv = new List<Vector2>(); var tri = new List<int>();
-        var tl = new Vector3[n]; var tr = new Vector3[n]; var runs = new float[n];
+        var tl = new Vector3[n]; var tr = new Vector3[n]; var runs = new float[n + 1];
         float run = 0f;
         for (int i = 0; i < n; i++)
         {
@@ -110,23 +110,26 @@ internal static class Shapes
             if (i > 0) run += Vector3.Distance(pts[i - 1], pts[i]);
             tl[i] = pts[i] - side; tr[i] = pts[i] + side; runs[i] = run;
         }
+        // A closed path ends on its first point again, one segment on, so the texture runs on over
+        // the closing segment instead of back to zero.
+        if (closed && n > 0) runs[n] = run + Vector3.Distance(pts[n - 1], pts[0]);
+        int ends = closed && n > 0 ? n + 1 : n;
         Vector3 down = Vector3.down * thick;
 
         // add a vertex-per-path-point list for one ribbon component as its own mesh region, then triangulate it
         void Band(System.Func<int, Vector3> a, System.Func<int, Vector3> b, bool flip)
         {
             int baseIdx = v.Count;
-            for (int i = 0; i < n; i++)
+            for (int i = 0; i < ends; i++)
             {
-                v.Add(a(i)); v.Add(b(i));
+                v.Add(a(i % n)); v.Add(b(i % n));
                 uv.Add(new Vector2(0f, runs[i] * uvScale));
                 uv.Add(new Vector2(width * uvScale, runs[i] * uvScale));
             }
             for (int s = 0; s < segs; s++)
             {
-                // The modulo only matters for closed paths, where the last segment joins back to
-                // point 0.
-                int d0 = baseIdx + s * 2; int d1 = baseIdx + ((s + 1) % n) * 2;
+                // A closed path's last segment joins the repeat of point 0 at the end.
+                int d0 = baseIdx + s * 2; int d1 = d0 + 2;
                 if (!flip)
                 {
                     // With this winding the top faces +Y; skirts list lower then upper (left) or
