@@ -886,7 +886,7 @@ internal static partial class Town
             foreach (float x in new[] { -w * 0.3f, doorX, w * 0.3f })
                 Window(house, new Vector3(x, slab + 4.3f, fz), Vector3.forward, 1.2f, 1.15f, lit && x != doorX);
         foreach (float s in new[] { -1f, 1f })
-            if (!hasGarage || s > 0)
+            if (!hasGarage || s < 0)
             {
                 Window(house, new Vector3(s * w * 0.5f, slab + 1.6f, -d * 0.12f), new Vector3(s, 0, 0), 1.1f, 1.15f, false);
                 if (twoStorey) Window(house, new Vector3(s * w * 0.5f, slab + 4.3f, -d * 0.12f), new Vector3(s, 0, 0), 1.1f, 1.1f, false);
