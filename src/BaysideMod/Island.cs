@@ -166,7 +166,7 @@ internal static class Island
     {
         // the house builder is patched before the homes are loaded
         try { if (BaysideCore.Harm != null) Plots.PatchHouseBuilder(BaysideCore.Harm); }
-        catch { }
+        catch (Exception e) { BaysideCore.Log.Msg("Bayside: plot gate skipped (" + e.Message + ")."); }
         Homes.Load();
         _pending = true;
         _tries = 0;
