@@ -8,18 +8,20 @@ internal static partial class Town
 {
     /// <summary>
     /// Where the drive's pavement on side e (line, 4.5 m out from the drive's points after the
-    /// bridge) turns onto the ring's outer pavement: a kerb of radius JR about a centre JR out
-    /// from both. The line is cut where the curve leaves it, the curve is laid from there to the
-    /// ring's pavement, and the ring angle where it lands goes into _jA for BuildRing.
+    /// bridge) turns onto the ring's outer pavement: a kerb of radius CornerRadius about a centre
+    /// CornerRadius out from both. The line is cut where the curve leaves it, the curve is laid
+    /// from there to the ring's pavement, and the ring angle where it lands goes into _cornerAngles
+    /// for BuildRing.
     /// </summary>
     private static void Corner(Transform parent, List<Vector3> after, float e, List<Vector3> line)
     {
         const float off = 4.5f;              // the ring's outer pavement, out from its centre line
-        // The centre: where the line JR further out from the drive than the pavement crosses the
-        // curve JR further out than the ring's pavement. Both lines are offsets of the same
-        // points, so the same segment and fraction on the pavement give the foot of the curve.
-        var outer = Offset(after, e * (4.5f + JR), false, 0.12f);
-        if (!Meet(outer, off + JR, out int seg, out float t, out float ang))
+        // The centre: where the line CornerRadius further out from the drive than the pavement
+        // crosses the curve CornerRadius further out than the ring's pavement. Both lines are
+        // offsets of the same points, so the same segment and fraction on the pavement give the
+        // foot of the curve.
+        var outer = Offset(after, e * (4.5f + CornerRadius), false, 0.12f);
+        if (!Meet(outer, off + CornerRadius, out int seg, out float t, out float ang))
             throw new InvalidOperationException("the drive's pavement on the " + (e < 0 ? "left" : "right") + " never reaches the ring");
         Vector3 c = Vector3.Lerp(outer[seg], outer[seg + 1], t);
         Vector3 p1 = Vector3.Lerp(line[seg], line[seg + 1], t);
@@ -43,7 +45,7 @@ internal static partial class Town
             float f = k / (float)steps, a = a1 + turn * f, r = Mathf.Lerp(d1.magnitude, d2.magnitude, f);
             arc.Add(new Vector3(c.x + Mathf.Cos(a) * r, Mathf.Lerp(p1.y, p2.y, f), c.z + Mathf.Sin(a) * r));
         }
-        StripObj(parent, "PavementCorner", arc, 2f, 0.4f, false, _curb, true);
-        _jA[_jN++] = ang;
+        StripObj(parent, "PavementCorner", arc, Island.WalkW, 0.4f, false, _curb, true);
+        _cornerAngles[_cornerCount++] = ang;
     }
 }

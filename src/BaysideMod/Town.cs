@@ -33,9 +33,9 @@ internal static partial class Town
     /// Lights farther than this from the player stay off even at night.
     /// </summary>
     private const float LightRange = 55f;
-    private static int _jN;
-    private static readonly float[] _jA = new float[2];
-    private const float JR = 5f;
+    private static int _cornerCount;
+    private static readonly float[] _cornerAngles = new float[2];
+    private const float CornerRadius = 5f;
 
     // shared materials
     private static Material _asphalt, _concrete, _curb, _line, _yellow, _dirt, _metal, _wood,
@@ -97,9 +97,9 @@ internal static partial class Town
         var streets = Shapes.Obj(root, "Streets").transform;
         var homes = Shapes.Obj(root, "Homes").transform;
         var green = Shapes.Obj(root, "Greenery").transform;
-        // Order matters here. BuildRing reads _jN and _jA for its outer kerb, and BuildDrive
-        // clears _jN before making its corners. The shop and park also record footprints before
-        // the houses and trees test against them.
+        // Order matters here. BuildRing reads _cornerCount and _cornerAngles for its outer kerb,
+        // and BuildDrive clears _cornerCount before making its corners. The shop and park also
+        // record footprints before the houses and trees test against them.
         BuildDrive(streets);
         BuildRing(streets);
         BuildStore(homes);
@@ -241,7 +241,7 @@ internal static partial class Town
         // The drive alone, less its first 3.5 m, is used only when the join and drive together
         // give fewer than two points.
         StripObj(road, "Road", surface.Count >= 2 ? surface : TrimStart(pts, 3.5f),
-                 7f, 0.3f, false, _asphalt);
+                 Island.RoadW, 0.3f, false, _asphalt);
         // The centre dashes and edge lines follow only the drive's own points, not the join.
         Dashes(road, pts, false, _yellow, 2.4f, 2.6f);
         EdgeLines(road, pts, false, null);
@@ -320,9 +320,9 @@ internal static partial class Town
         if (before.Count >= 2)
             foreach (float e in new[] { -1f, 1f })
                 StripObj(road, "Pavement", Offset(before, e * 4.5f, false, 0.12f),
-                         2f, 0.4f, false, _curb, true);
+                         Island.WalkW, 0.4f, false, _curb, true);
 
-        _jN = 0;
+        _cornerCount = 0;
         if (after.Count >= 2)
         {
             foreach (float e in new[] { -1f, 1f })
@@ -337,7 +337,7 @@ internal static partial class Town
                     // points nearly coincide, the line is left as it is.
                     if (d.sqrMagnitude > 1e-4f) line.Insert(0, line[0] + d.normalized * 1.2f);
                 }
-                StripObj(road, "Pavement", line, 2f, 0.4f, false, _curb, true);
+                StripObj(road, "Pavement", line, Island.WalkW, 0.4f, false, _curb, true);
             }
         }
 
@@ -425,16 +425,16 @@ internal static partial class Town
         // found is always at least 1, so found - 1 is a valid index. The heading uses the points
         // on either side of the new spot.
         Vector3 step2 = pts[Mathf.Min(found + 1, pts.Count - 1)] - pts[found - 1]; step2.y = 0; step2.Normalize();
-        float nYawN = Mathf.Atan2(step2.x, step2.z) * Mathf.Rad2Deg;
-        Vector3 pivN = pts[found] - Vector3.up * 0.035f;
-        Quaternion qN = Quaternion.Euler(0f, nYawN - _archYaw, 0f);
+        float newYaw = Mathf.Atan2(step2.x, step2.z) * Mathf.Rad2Deg;
+        Vector3 newPivot = pts[found] - Vector3.up * 0.035f;
+        Quaternion qN = Quaternion.Euler(0f, newYaw - _archYaw, 0f);
         // This sets the arch's transform rather than adding to it. It works from the pivot and yaw
         // saved at build time, so calling it again gives the same result. Since qN * _archPivot +
-        // position equals pivN, the built pivot lands on the new road point, turned by the change
+        // position equals newPivot, the built pivot lands on the new road point, turned by the change
         // in the road's heading.
-        _arch.position = pivN - qN * _archPivot;
+        _arch.position = newPivot - qN * _archPivot;
         _arch.rotation = qN;
-        return "Bayside arch moved " + Vector3.Distance(pivN, _archPivot).ToString("0")
+        return "Bayside arch moved " + Vector3.Distance(newPivot, _archPivot).ToString("0")
             + " m along the Bayside road, clear of the other road.";
     }
 
@@ -486,7 +486,7 @@ internal static partial class Town
         var ring = Shapes.Obj(parent, "HarborLoop").transform;
         var ctr = Island.Ring;
 
-        StripObj(ring, "Road", ctr, 7f, 0.3f, true, _asphalt);
+        StripObj(ring, "Road", ctr, Island.RoadW, 0.3f, true, _asphalt);
         Dashes(ring, ctr, true, _yellow, 2.4f, 2.6f);
         // When the drive is empty the reference point is placed far away, so no edge line is left
         // out.
@@ -498,7 +498,7 @@ internal static partial class Town
         // With a 2 m strip, the kerb covers 3.5 to 5.5 m from the centre line, starting right at
         // the road's edge.
         float off = 4.5f;                    // kerb line, kept clear of the road edge
-        StripObj(ring, "PavementIn", Offset(ctr, -off, true, 0.116f), 2f, 0.4f, true, _curb);
+        StripObj(ring, "PavementIn", Offset(ctr, -off, true, 0.116f), Island.WalkW, 0.4f, true, _curb);
         var outCurb = Offset(ctr, off, true, 0.116f);
 
         // The outer pavement starts at the point nearest the join and leaves a gap round it.
@@ -511,7 +511,7 @@ internal static partial class Town
             if (d < best) { best = d; junctionAt = i; }
         }
         var afterJunction = new List<Vector3>();
-        if (_jN == 2)
+        if (_cornerCount == 2)
         {
             // three-way: the outer kerb is an arc round the rest of the ring, between the
             // two angles where the drive's pavements meet it
@@ -520,8 +520,8 @@ internal static partial class Town
             // larger one the long way round to the smaller, covering everything but the junction.
             // For example, offsets of +0.2 and -0.2 rad give 2π - 0.4 ≈ 5.88 rad, and ceil(5.88 /
             // 2π × 192) = 180 steps.
-            float a1 = Mathf.DeltaAngle(ang0 * Mathf.Rad2Deg, _jA[0] * Mathf.Rad2Deg) * Mathf.Deg2Rad;
-            float a2 = Mathf.DeltaAngle(ang0 * Mathf.Rad2Deg, _jA[1] * Mathf.Rad2Deg) * Mathf.Deg2Rad;
+            float a1 = Mathf.DeltaAngle(ang0 * Mathf.Rad2Deg, _cornerAngles[0] * Mathf.Rad2Deg) * Mathf.Deg2Rad;
+            float a2 = Mathf.DeltaAngle(ang0 * Mathf.Rad2Deg, _cornerAngles[1] * Mathf.Rad2Deg) * Mathf.Deg2Rad;
             float s0 = ang0 + Mathf.Max(a1, a2), s1 = ang0 + Mathf.Min(a1, a2) + Mathf.PI * 2f;
             int steps = Mathf.Max(8, Mathf.CeilToInt((s1 - s0) / (Mathf.PI * 2) * 192));
             for (int i = 0; i <= steps; i++)
@@ -544,7 +544,7 @@ internal static partial class Town
         }
         // With fewer than three points, no outer pavement is built.
         if (afterJunction.Count > 2)
-            StripObj(ring, "PavementOut", afterJunction, 2f, 0.4f, false, _curb);
+            StripObj(ring, "PavementOut", afterJunction, Island.WalkW, 0.4f, false, _curb);
 
         for (int i = 0; i < n; i += 8)
         {
@@ -896,18 +896,18 @@ internal static partial class Town
             Window(house, new Vector3(x, slab + 1.6f, -fz), Vector3.back, 1.2f, 1.15f, lit && x < 0);
 
         // Garage door, with the driveway it opens onto
-        float back = w * 0.5f + 1.9f;
+        float garageX = w * 0.5f + 1.9f;
         // The garage is 3.8 m wide and centred 1.9 m past the +x wall, so it stands against the
         // house.
         if (hasGarage)
         {
-            Shapes.Box(house, new Vector3(back, slab + 1.45f, -0.3f), new Vector3(3.8f, 2.9f, d - 0.6f), wallMat, 0, true, "Garage");
-            Shapes.Box(house, new Vector3(back, slab + 2.95f, -0.3f), new Vector3(4.1f, 0.18f, d - 0.3f), roofMat, 0, false, "GarageRoof");
-            Shapes.Box(house, new Vector3(back, slab + 1.15f, fz - 0.3f + 0.03f), new Vector3(3f, 2.3f, 0.06f), _white, 0, false, "GarageDoor");
+            Shapes.Box(house, new Vector3(garageX, slab + 1.45f, -0.3f), new Vector3(3.8f, 2.9f, d - 0.6f), wallMat, 0, true, "Garage");
+            Shapes.Box(house, new Vector3(garageX, slab + 2.95f, -0.3f), new Vector3(4.1f, 0.18f, d - 0.3f), roofMat, 0, false, "GarageRoof");
+            Shapes.Box(house, new Vector3(garageX, slab + 1.15f, fz - 0.3f + 0.03f), new Vector3(3f, 2.3f, 0.06f), _white, 0, false, "GarageDoor");
             for (int p = 1; p < 4; p++)
-                Shapes.Box(house, new Vector3(back, slab + 0.02f + p * 0.58f, fz - 0.3f + 0.07f), new Vector3(3f, 0.03f, 0.02f), _concrete, 0, false, "Panel");
+                Shapes.Box(house, new Vector3(garageX, slab + 0.02f + p * 0.58f, fz - 0.3f + 0.07f), new Vector3(3f, 0.03f, 0.02f), _concrete, 0, false, "Panel");
             // The driveway runs from the garage front to 0.5 m past the end of the front yard.
-            Shapes.Box(house, new Vector3(back, 0.03f, fz - 0.3f + frontYard * 0.5f + 0.4f), new Vector3(3.2f, 0.06f, frontYard + 0.8f), _concrete, 0, false, "Driveway");
+            Shapes.Box(house, new Vector3(garageX, 0.03f, fz - 0.3f + frontYard * 0.5f + 0.4f), new Vector3(3.2f, 0.06f, frontYard + 0.8f), _concrete, 0, false, "Driveway");
         }
 
         // Front path, a mailbox beside it, and a hedge along the garden's sides
@@ -932,9 +932,8 @@ internal static partial class Town
 
         // The recorded footprint includes the garage and is centred between house and garage.
         float fw = w + (hasGarage ? 3.8f : 0f);
-        float fd = d;                                   // the lot is just as deep
         float off = hasGarage ? 1.9f : 0f;
-        AddFootprint(house.TransformPoint(new Vector3(off, 0, 0)), yaw, fw, fd);
+        AddFootprint(house.TransformPoint(new Vector3(off, 0, 0)), yaw, fw, d);
     }
 
     private static void BuildHouses(Transform parent, Transform green)
@@ -942,11 +941,11 @@ internal static partial class Town
         int built = 0;
         // This is the distance from the ring's centre line to the start of each front yard, which
         // is the outer edge of the pavement.
-        float drive = 5.5f;
+        float pavementEdge = 5.5f;
         const float frontYard = 6f;
-        // walkSinceHouse is the distance along the ring at which the next lot is tried, so the
+        // next is the distance along the ring at which the next lot is tried, so the
         // first try comes 6 m in.
-        float runSinceHouse = 0, walkSinceHouse = frontYard;
+        float run = 0, next = frontYard;
         Vector3 last = Island.RingAt(0, 0);
         const int steps = 720;
         // The ring is walked in 720 steps of half a degree, with distance measured along the
@@ -955,9 +954,9 @@ internal static partial class Town
         {
             float a = k / (float)steps * Mathf.PI * 2f;
             var p = Island.RingAt(a, 0);
-            runSinceHouse += Vector3.Distance(p, last);
+            run += Vector3.Distance(p, last);
             last = p;
-            if (runSinceHouse < walkSinceHouse) continue;
+            if (run < next) continue;
             // No houses are placed within 16 degrees of the access road.
             if (Mathf.Abs(Mathf.DeltaAngle(a * Mathf.Rad2Deg, Island.AccessAngle * Mathf.Rad2Deg)) < 16f) continue;
 
@@ -973,16 +972,16 @@ internal static partial class Town
                     (8f, 6.6f, 2.6f) })
             {
                 var (w, d, setback) = s;
-                // The front wall is drive + setback from the centre line, so the front yard
+                // The front wall is pavementEdge + setback from the centre line, so the front yard
                 // exactly fills the setback. With the first size, the house centre is 5.5 + 3.6 +
                 // 3.8 = 12.9 m out.
-                Vector3 c = p + normal * (drive + setback + d * 0.5f);
+                Vector3 c = p + normal * (pavementEdge + setback + d * 0.5f);
                 // built is passed to House as the style. built % 4 of 2 or 3 is exactly House's
                 // garage test, so the extra 3.8 m width and the 1.9 m sideways shift match the
                 // garage it adds. The lot centre also moves 1.2 m back.
-                bool twoStorey = built % 4 == 2 || built % 4 == 3;
-                float width = w + (twoStorey ? 3.8f : 0f);
-                Vector3 at = c + Quaternion.Euler(0, yaw, 0) * new Vector3(twoStorey ? 1.9f : 0f, 0, -1.2f);  // lot centre
+                bool hasGarage = built % 4 == 2 || built % 4 == 3;
+                float width = w + (hasGarage ? 3.8f : 0f);
+                Vector3 at = c + Quaternion.Euler(0, yaw, 0) * new Vector3(hasGarage ? 1.9f : 0f, 0, -1.2f);  // lot centre
                 // The lot is tested 2.8 m wider and 2.4 m deeper than the house, with a 0.4 m pad.
                 if (!Fits(at, yaw, width + 2.8f, d + 2.4f, 0.4f)) continue;
                 House(parent, green, c, yaw, w, d, built, setback);
@@ -993,10 +992,10 @@ internal static partial class Town
             {
                 built++;
                 // The next house is tried no sooner than 15.5 m further along the ring.
-                walkSinceHouse = runSinceHouse + 15.5f;   // kept clear of the next house
+                next = run + 15.5f;   // kept clear of the next house
                 continue;
             }
-            walkSinceHouse = runSinceHouse + 2f;              // nothing fitted here, look a little further on
+            next = run + 2f;              // nothing fitted here, look a little further on
         }
 
         // And a few on the inner side of the ring at set angles, away from the access road and
@@ -1009,20 +1008,20 @@ internal static partial class Town
             var p = Island.RingAt(a, 0);
             var normal = Island.RingNormal(a);
             // Inner houses face outwards, towards the ring.
-            float dYaw = Mathf.Atan2(normal.x, normal.z) * Mathf.Rad2Deg;
+            float yaw = Mathf.Atan2(normal.x, normal.z) * Mathf.Rad2Deg;
             // the larger lot first; if it doesn't fit, the smaller one
             foreach (var (w, d, setback) in new (float, float, float)[] { (8.6f, 7f, 3f), (8f, 6.4f, 2.4f) })
             {
-                Vector3 c = p - normal * (drive + setback + d * 0.5f);
-                bool twoStorey = built % 4 == 2 || built % 4 == 3;
-                float width = w + (twoStorey ? 3.8f : 0f);
-                Vector3 at = c + Quaternion.Euler(0, dYaw, 0) * new Vector3(twoStorey ? 1.9f : 0f, 0, -1.2f);
+                Vector3 c = p - normal * (pavementEdge + setback + d * 0.5f);
+                bool hasGarage = built % 4 == 2 || built % 4 == 3;
+                float width = w + (hasGarage ? 3.8f : 0f);
+                Vector3 at = c + Quaternion.Euler(0, yaw, 0) * new Vector3(hasGarage ? 1.9f : 0f, 0, -1.2f);
                 // The lot must sit at least 13 m plus half its larger side from the island's
                 // centre, which keeps it off the park.
                 if (Vector3.Distance(new Vector3(at.x, 0, at.z), new Vector3(Island.Centre.x, 0, Island.Centre.z))
                         < 13f + Mathf.Max(width, d) * 0.5f) continue;
-                if (!Fits(at, dYaw, width + 2.8f, d + 2.4f, 0.4f)) continue;
-                House(parent, green, c, dYaw, w, d, built, setback);
+                if (!Fits(at, yaw, width + 2.8f, d + 2.4f, 0.4f)) continue;
+                House(parent, green, c, yaw, w, d, built, setback);
                 built++;
                 break;
             }
@@ -1227,13 +1226,13 @@ internal static partial class Town
             foreach (var r in Signs) if (r != null) r.sharedMaterial = night ? _signOn : _signOff;
         }
 
-        Vector3 camPos;
+        Vector3 playerPos;
         // With no local player, distance is measured from the world origin.
-        try { var p = Player.Local; camPos = p != null ? p.transform.position : Vector3.zero; } catch { camPos = Vector3.zero; }
+        try { var p = Player.Local; playerPos = p != null ? p.transform.position : Vector3.zero; } catch { playerPos = Vector3.zero; }
         // Lights are on only at night within 55 m of the player, and enabled is written only when
         // it changes.
         foreach (var l in Lights)
-            if (l != null) { bool on = night && (l.transform.position - camPos).sqrMagnitude < LightRange * LightRange; if (l.enabled != on) l.enabled = on; }
+            if (l != null) { bool on = night && (l.transform.position - playerPos).sqrMagnitude < LightRange * LightRange; if (l.enabled != on) l.enabled = on; }
     }
 
     // --- cast fewer shadows --------------------------------------------------------------
