@@ -168,19 +168,19 @@ internal static class Homes
 
         // foundation + a visible floor plate inside
         Shapes.Box(home, new Vector3(0, BY * 0.5f, 0), new Vector3(W + 0.3f, BY, D + 0.3f),
-            Shapes.M("concrete", new Color(0.6f, 0.6f, 0.58f), 0.12f, 0f), kit: true, kitTag: "Foundation");
+            Shapes.M("concrete", new Color(0.6f, 0.6f, 0.58f), 0.12f, 0f), solid: true, name: "Foundation");
         // The floor plate is inset by the wall thickness on every side so it never pokes through
         // the walls.
-        Shapes.Box(home, new Vector3(0, BY + 0.01f, 0), new Vector3(W - hw * 2, 0.02f, D - hw * 2), _floor, kit: false, kitTag: "Floorboards");
-        Shapes.Box(home, new Vector3(0, BY + 0.025f, -D * 0.05f), new Vector3(W * 0.42f, 0.012f, D * 0.4f), _rug, kit: false, kitTag: "Rug");
+        Shapes.Box(home, new Vector3(0, BY + 0.01f, 0), new Vector3(W - hw * 2, 0.02f, D - hw * 2), _floor, solid: false, name: "Floorboards");
+        Shapes.Box(home, new Vector3(0, BY + 0.025f, -D * 0.05f), new Vector3(W * 0.42f, 0.012f, D * 0.4f), _rug, solid: false, name: "Rug");
 
         // back wall (solid)
-        Shapes.Box(home, new Vector3(0, BY + WH * 0.5f, -hd + hw * 0.5f), new Vector3(W, WH, hw), wall, kit: true, kitTag: "BackWall");
+        Shapes.Box(home, new Vector3(0, BY + WH * 0.5f, -hd + hw * 0.5f), new Vector3(W, WH, hw), wall, solid: true, name: "BackWall");
 
         // side walls, one solid panel each
         foreach (float side in new float[] { -1, 1 })
             Shapes.Box(home, new Vector3(side * (W * 0.5f - hw * 0.5f), BY + WH * 0.5f, 0),
-                new Vector3(hw, WH, D), wall, kit: true, kitTag: "SideWall");
+                new Vector3(hw, WH, D), wall, solid: true, name: "SideWall");
 
         // front wall in three pieces around the door opening (1.3 wide, 2.3 high, centred at DoorX).
         float door_width = 1.3f, door_height = 2.3f;
@@ -190,18 +190,18 @@ internal static class Homes
         float leftW = (dx - door_width * 0.5f) - (-W * 0.5f);
         float rightW = (W * 0.5f) - (dx + door_width * 0.5f);
         Shapes.Box(home, new Vector3(-W * 0.5f + leftW * 0.5f, BY + WH * 0.5f, hd - hw * 0.5f),
-            new Vector3(leftW, WH, hw), wall, kit: true, kitTag: "FrontWall");
+            new Vector3(leftW, WH, hw), wall, solid: true, name: "FrontWall");
         Shapes.Box(home, new Vector3(W * 0.5f - rightW * 0.5f, BY + WH * 0.5f, hd - hw * 0.5f),
-            new Vector3(rightW, WH, hw), wall, kit: true, kitTag: "FrontWall");
+            new Vector3(rightW, WH, hw), wall, solid: true, name: "FrontWall");
         Shapes.Box(home, new Vector3(dx, BY + door_height + (WH - door_height) * 0.5f, hd - hw * 0.5f),
-            new Vector3(door_width, WH - door_height, hw), wall, kit: true, kitTag: "Lintel");
+            new Vector3(door_width, WH - door_height, hw), wall, solid: true, name: "Lintel");
 
         // Door frame trim (white posts + header)
         Shapes.Box(home, new Vector3(dx, BY + door_height + 0.06f, hd + 0.02f),
-            new Vector3(door_width + 0.24f, 0.12f, 0.06f), _white, kit: false, kitTag: "DoorTrim");
+            new Vector3(door_width + 0.24f, 0.12f, 0.06f), _white, solid: false, name: "DoorTrim");
         foreach (float side in new float[] { -1, 1 })
             Shapes.Box(home, new Vector3(dx + side * (door_width * 0.5f + 0.06f), BY + door_height * 0.5f, hd + 0.02f),
-                new Vector3(0.12f, door_height, 0.06f), _white, kit: false, kitTag: "DoorTrim");
+                new Vector3(0.12f, door_height, 0.06f), _white, solid: false, name: "DoorTrim");
 
         // The hinged door leaf, a child of a pivot at the left jamb. Turning it around the hinge
         // (Update drives the local rotation) leaves a real walk-through gap. Closed it fills the
@@ -213,20 +213,20 @@ internal static class Homes
         hinge.localRotation = Quaternion.identity;
         H.Hinge = hinge;
         Shapes.Box(hinge, new Vector3(door_width * 0.5f - 0.04f, door_height * 0.5f, 0),
-            new Vector3(door_width - 0.10f, door_height - 0.04f, 0.07f), door, kit: true, kitTag: "Door");
+            new Vector3(door_width - 0.10f, door_height - 0.04f, 0.07f), door, solid: true, name: "Door");
         Shapes.Box(hinge, new Vector3(door_width - 0.3f, 1.0f, 0.06f), new Vector3(0.07f, 0.07f, 0.06f),
-            Shapes.M("bs_knob_brass", new Color(0.56f, 0.44f, 0.1f), 0.2f, 0f), kit: false, kitTag: "Knob");
+            Shapes.M("bs_knob_brass", new Color(0.56f, 0.44f, 0.1f), 0.2f, 0f), solid: false, name: "Knob");
 
         // ceiling with fascia (overhang on top)
-        Shapes.Box(home, new Vector3(0, BY + WH - 0.06f, 0), new Vector3(W, 0.12f, D), _white, kit: true, kitTag: "Ceiling");
-        Shapes.Box(home, new Vector3(0, BY + WH - 0.08f, 0), new Vector3(W + 0.10f, 0.16f, D + 0.10f), _white, kit: false, kitTag: "Fascia");
+        Shapes.Box(home, new Vector3(0, BY + WH - 0.06f, 0), new Vector3(W, 0.12f, D), _white, solid: true, name: "Ceiling");
+        Shapes.Box(home, new Vector3(0, BY + WH - 0.08f, 0), new Vector3(W + 0.10f, 0.16f, D + 0.10f), _white, solid: false, name: "Fascia");
 
         // roof: a gable whose span and turn follow the slot's parity.
         bool ridgeFront = slot % 2 == 0;
         // For example, W = 8 gives a rise of 8 * 0.36 = 2.88 above the ceiling.
         float rise = ridgeFront ? D * 0.38f : W * 0.36f;
         Mesh gable = ridgeFront ? Shapes.GableRoof(D, W, rise, 0.45f) : Shapes.GableRoof(W, D, rise, 0.45f);
-        GameObject roofOb = Shapes.MeshObj(home, "Roof", gable, new[] { roof, wall }, kit: false);
+        GameObject roofOb = Shapes.MeshObj(home, "Roof", gable, new[] { roof, wall }, collider: false);
         roofOb.transform.localPosition = new Vector3(0, BY + WH, 0);
         if (ridgeFront) roofOb.transform.localRotation = Quaternion.Euler(0, 90, 0);
 
@@ -239,36 +239,36 @@ internal static class Homes
             Window(H, home, new Vector3(sx, BY + 1.6f, -hd), -Vector3.forward, 1.2f, 1.15f, hw);
 
         // one inside pendant and the porch lamp, plus their real Lights, off all day
-        GameObject pendant = Shapes.Box(home, new Vector3(0, BY + WH - 0.16f, 0), new Vector3(0.5f, 0.08f, 0.5f), _lampOff, kit: false, kitTag: "CeilingLight");
+        GameObject pendant = Shapes.Box(home, new Vector3(0, BY + WH - 0.16f, 0), new Vector3(0.5f, 0.08f, 0.5f), _lampOff, solid: false, name: "CeilingLight");
         H.Lit.Add(pendant.GetComponent<Renderer>());
         GameObject porchL = Shapes.Box(home, new Vector3(dx + door_width * 0.5f + 0.35f, BY + 2.1f, hd + 0.1f),
-            new Vector3(0.18f, 0.26f, 0.14f), _lampOff, kit: false, kitTag: "PorchLight");
+            new Vector3(0.18f, 0.26f, 0.14f), _lampOff, solid: false, name: "PorchLight");
         H.Lit.Add(porchL.GetComponent<Renderer>());
         AddLight(H, home, new Vector3(0, BY + WH - 0.4f, 0), 9f, 1.4f);
         AddLight(H, home, new Vector3(dx + door_width * 0.5f + 0.35f, BY + 2, hd + 0.5f), 5f, 0.8f);
 
         // porch: two steps, a path across the yard, and the mailbox
         Material concrete = Shapes.M("concrete", new Color(0.6f, 0.6f, 0.58f), 0.12f, 0f);
-        Shapes.Box(home, new Vector3(dx, 0.10f, hd + 0.95f), new Vector3(1.8f, 0.20f, 0.5f), concrete, kit: true, kitTag: "Step");
-        Shapes.Box(home, new Vector3(dx, 0.2f, hd + 0.45f), new Vector3(1.8f, 0.4f, 0.6f), concrete, kit: true, kitTag: "Step");
+        Shapes.Box(home, new Vector3(dx, 0.10f, hd + 0.95f), new Vector3(1.8f, 0.20f, 0.5f), concrete, solid: true, name: "Step");
+        Shapes.Box(home, new Vector3(dx, 0.2f, hd + 0.45f), new Vector3(1.8f, 0.4f, 0.6f), concrete, solid: true, name: "Step");
         // The path starts 1.2 past the front wall, beyond both steps, and overlaps 0.3 into the
         // yard edge. With frontYard = 5 it is 4.1 long and centred 3.1 in front of the wall.
         Shapes.Box(home, new Vector3(dx, 0.03f, hd + 1.2f + (frontYard - 1.2f) * 0.5f),
-            new Vector3(1.2f, 0.06f, frontYard - 1.2f + 0.3f), concrete, kit: false, kitTag: "Path");
+            new Vector3(1.2f, 0.06f, frontYard - 1.2f + 0.3f), concrete, solid: false, name: "Path");
 
         float mailX = dx - 1.3f;
-        Shapes.Box(home, new Vector3(mailX, 0.55f, hd + frontYard - 0.5f), new Vector3(0.08f, 1.1f, 0.08f), _post, kit: false, kitTag: "MailPost");
-        Shapes.Box(home, new Vector3(mailX, 1.18f, hd + frontYard - 0.5f), new Vector3(0.26f, 0.26f, 0.46f), door, kit: false, kitTag: "Mailbox");
+        Shapes.Box(home, new Vector3(mailX, 0.55f, hd + frontYard - 0.5f), new Vector3(0.08f, 1.1f, 0.08f), _post, solid: false, name: "MailPost");
+        Shapes.Box(home, new Vector3(mailX, 1.18f, hd + frontYard - 0.5f), new Vector3(0.26f, 0.26f, 0.46f), door, solid: false, name: "Mailbox");
 
         // ----- the realtor's "FOR SALE" sign, a child of its own so it can drop when owned -----
         Vector3 signPole = new Vector3(W * 0.3f, 0, hd + frontYard - 0.7f);
         Transform signOb = Shapes.Obj(home, "ForSaleSign").transform;
         H.SignRoot = signOb.gameObject;
-        Shapes.Box(signOb, signPole + new Vector3(0, 0.75f, 0), new Vector3(0.09f, 1.5f, 0.09f), _post, kit: false, kitTag: "SignPost");
-        Shapes.Box(signOb, signPole + new Vector3(0.62f, 1.42f, 0), new Vector3(1.3f, 0.07f, 0.07f), _post, kit: false, kitTag: "SignArm");
-        Shapes.Box(signOb, signPole + new Vector3(0.68f, 1.0f, 0), new Vector3(1.1f, 0.72f, 0.05f), _sign, kit: false, kitTag: "SignBoard");
-        Shapes.Box(signOb, signPole + new Vector3(0.68f, 1.29f, 0.03f), new Vector3(1.1f, 0.14f, 0.01f), _red, kit: false, kitTag: "SignBand");
-        Shapes.Box(signOb, signPole + new Vector3(0.68f, 1.29f, -0.03f), new Vector3(1.1f, 0.14f, 0.01f), _red, kit: false, kitTag: "SignBand");
+        Shapes.Box(signOb, signPole + new Vector3(0, 0.75f, 0), new Vector3(0.09f, 1.5f, 0.09f), _post, solid: false, name: "SignPost");
+        Shapes.Box(signOb, signPole + new Vector3(0.62f, 1.42f, 0), new Vector3(1.3f, 0.07f, 0.07f), _post, solid: false, name: "SignArm");
+        Shapes.Box(signOb, signPole + new Vector3(0.68f, 1.0f, 0), new Vector3(1.1f, 0.72f, 0.05f), _sign, solid: false, name: "SignBoard");
+        Shapes.Box(signOb, signPole + new Vector3(0.68f, 1.29f, 0.03f), new Vector3(1.1f, 0.14f, 0.01f), _red, solid: false, name: "SignBand");
+        Shapes.Box(signOb, signPole + new Vector3(0.68f, 1.29f, -0.03f), new Vector3(1.1f, 0.14f, 0.01f), _red, solid: false, name: "SignBand");
         // This is a world position taken once, after the root is placed. The buy prompt measures 3
         // m from it and will not follow the house if it moves later.
         H.Sign = home.TransformPoint(signPole + new Vector3(0.68f, 1.0f, 0));
@@ -289,11 +289,11 @@ internal static class Homes
         // Side windows lie in the wall's YZ plane, so their thin axis is X rather than Z.
         Vector3 frame = side ? new Vector3(0.06f, h + 0.18f, w + 0.18f) : new Vector3(w + 0.18f, h + 0.18f, 0.06f);
         Vector3 pane = side ? new Vector3(0.05f, h, w) : new Vector3(w, h, 0.05f);
-        Shapes.Box(t, at + normal * 0.03f, frame, _white, kit: false, kitTag: "Frame");
-        home.Lit.Add(Shapes.Box(t, at + normal * 0.05f, pane, _glass, kit: false, kitTag: "Glass")
+        Shapes.Box(t, at + normal * 0.03f, frame, _white, solid: false, name: "Frame");
+        home.Lit.Add(Shapes.Box(t, at + normal * 0.05f, pane, _glass, solid: false, name: "Glass")
             .GetComponent<Renderer>());
         // a second pane on the inner face of the wall
-        Shapes.Box(t, at - normal * (th + 0.01f), pane, _glass, kit: false, kitTag: "GlassIn");
+        Shapes.Box(t, at - normal * (th + 0.01f), pane, _glass, solid: false, name: "GlassIn");
     }
 
     private static void AddLight(Home home, Transform t, Vector3 at, float range, float intensity)

@@ -21,12 +21,12 @@ internal static class Shapes
         return go;
     }
 
-    public static GameObject MeshObj(Transform parent, string name, Mesh mesh, Material[] mats, bool kit = true)
+    public static GameObject MeshObj(Transform parent, string name, Mesh mesh, Material[] mats, bool collider = true)
     {
         GameObject go = Obj(parent, name);
         go.AddComponent<MeshFilter>().sharedMesh = mesh;
         go.AddComponent<MeshRenderer>().sharedMaterials = mats;
-        if (kit) go.AddComponent<MeshCollider>().sharedMesh = mesh;
+        if (collider) go.AddComponent<MeshCollider>().sharedMesh = mesh;
         return go;
     }
 
@@ -68,9 +68,9 @@ internal static class Shapes
     }
 
     public static GameObject Box(Transform parent, Vector3 pos, Vector3 size, Material m,
-        float yaw = 0f, bool kit = false, string kitTag = "box") =>
+        float yaw = 0f, bool solid = false, string name = "box") =>
         S2_BS.PrivonorCommon.FortifyApi.Part(parent, PrimitiveType.Cube, pos, size, m,
-            new Vector3(0f, yaw, 0f), kit, kitTag);
+            new Vector3(0f, yaw, 0f), solid, name);
 
     /// <summary>
     /// The cylinder primitive is 1 unit wide and 2 tall: radius 0.3, height 4 gives scale (0.6, 2,
@@ -164,9 +164,9 @@ internal static class Shapes
         float hx = w * 0.5f + over, hz = d * 0.5f + over;
         var v = new List<Vector3>();
 
-        void Quad(Vector3 a, Vector3 nw, Vector3 ne, Vector3 sw, List<int> t)
+        void Quad(Vector3 p0, Vector3 p1, Vector3 p2, Vector3 p3, List<int> t)
         {
-            int s = v.Count; v.Add(a); v.Add(nw); v.Add(ne); v.Add(sw);
+            int s = v.Count; v.Add(p0); v.Add(p1); v.Add(p2); v.Add(p3);
             t.Add(s); t.Add(s + 1); t.Add(s + 2); t.Add(s); t.Add(s + 2); t.Add(s + 3);
         }
 
