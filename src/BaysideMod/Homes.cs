@@ -151,11 +151,9 @@ internal static class Homes
         home.rotation = Quaternion.Euler(0, yaw, 0);
         H.Root = home;
 
-        // The lambdas capture this local, so each registration keeps its own home.
-        Home h2 = H;
-        PropKit.Register("bay_home" + idx, "Bayside - " + h2.Name,
-            () => h2.Root, new Vector3(0, h2.BaseY + 0.02f, 0), w - 0.5f, d - 0.5f,
-            () => Owned(h2.I), h2.Wh - 0.1f);
+        PropKit.Register("bay_home" + idx, "Bayside - " + H.Name,
+            () => H.Root, new Vector3(0, H.BaseY + 0.02f, 0), w - 0.5f, d - 0.5f,
+            () => Owned(H.I), H.Wh - 0.1f);
         // A dock point off the side of the yard.
         PropKit.SetDock("bay_home" + idx, new Vector3(-w * 0.42f, 0.05f, d * 0.5f + frontYard * 0.5f));
 
@@ -388,11 +386,10 @@ internal static class Homes
             FortifyApi.RemoveShelter(sub);
             return;
         }
-        Home home = h;
         // Build area and shelter exist only while owned, and both are removed again when ownership
         // goes.
-        FortifyApi.AddBuildArea(sub, p => InYard(home, p), h.Root);
-        FortifyApi.AddShelter(sub, p => InHouse(home, p));
+        FortifyApi.AddBuildArea(sub, p => InYard(h, p), h.Root);
+        FortifyApi.AddShelter(sub, p => InHouse(h, p));
         _nightKnown = false;
     }
 
@@ -490,12 +487,12 @@ internal static class Homes
                 else if (guest) Hint = h.Name + ": $" + h.Price.ToString("N0") + ". The host can buy it.";
                 else
                 {
-                    float can = Bank + Cash;
-                    Hint = can >= h.Price ? "[" + FortifyApi.UseKey + "] Buy " + h.Name + " on Bayside ($" + h.Price.ToString("N0") + ")"
-                        : h.Name + ": $" + h.Price.ToString("N0") + " (you have $" + can.ToString("N0") + ")";
+                    float funds = Bank + Cash;
+                    Hint = funds >= h.Price ? "[" + FortifyApi.UseKey + "] Buy " + h.Name + " on Bayside ($" + h.Price.ToString("N0") + ")"
+                        : h.Name + ": $" + h.Price.ToString("N0") + " (you have $" + funds.ToString("N0") + ")";
                     // The affordability test uses bank plus cash, matching how Buy splits the
                     // payment.
-                    if (can >= h.Price && FortifyApi.KeyDown(FortifyApi.UseKey)) Buy(h);
+                    if (funds >= h.Price && FortifyApi.KeyDown(FortifyApi.UseKey)) Buy(h);
                 }
             }
 

@@ -101,12 +101,10 @@ internal static class Plots
         // Pad is 2 larger than the requested size, at least 10 by 9: w 6 gives 10, w 12 gives 14.
         W = Mathf.Max(10f, w + 2f);
         D = Mathf.Max(9f, d + 2f);
-        var info = (Names[i], Price);
-        var o = Shapes.Obj(parent, "Plot_" + info.Item1.Replace(" ", ""));
-        var r = o.transform;
+        var r = Shapes.Obj(parent, "Plot_" + Names[i].Replace(" ", "")).transform;
         r.position = new Vector3(c.x, h, c.z);
         r.rotation = Quaternion.Euler(0, yaw, 0);
-        var plot = new Plot { I = i, Name = info.Item1, Price = info.Item2, Root = r };
+        var plot = new Plot { I = i, Name = Names[i], Price = Plots.Price, Root = r };
         // Pad is 0.12 tall and centred at 0.06, so its top is at 0.12.
         Shapes.Box(r, new Vector3(0f, 0.06f, 0f), new Vector3(W, 0.12f, D), _dirt, 0f, true, "Pad");
         foreach (float sx in new[] { -1f, 1f })
@@ -122,10 +120,8 @@ internal static class Plots
         Shapes.Box(st, s + new Vector3(0f, 1.48f, 0.03f), new Vector3(1.4f, 0.14f, 0.01f), _band, 0f, false, "SignBand");
         // World position taken once, used for the 3 m hint range.
         plot.Sign = r.TransformPoint(s + new Vector3(0f, 1.0f, 0f));
-        // Local copy for the callbacks below to capture.
-        var pl = plot;
-        PropKit.Register("bay_plot" + i, "Bayside - " + info.Item1, () => pl.Root,
-            new Vector3(0f, 0.13f, 0f), W - 0.7f, D - 0.7f, () => Owned(pl.I));
+        PropKit.Register("bay_plot" + i, "Bayside - " + Names[i], () => plot.Root,
+            new Vector3(0f, 0.13f, 0f), W - 0.7f, D - 0.7f, () => Owned(plot.I));
         PropKit.SetDock("bay_plot" + i, new Vector3(W * 0.5f + 2.2f, 0.13f, D * 0.25f), 0f);
         All.Add(plot);
         BaysideCore.Log.Msg("Bayside: building plot " + Names[i] + " on the ring road at " + Island.Fmt(c) + ".");
@@ -184,12 +180,11 @@ internal static class Plots
     {
         // Set before the call, so a throw is not retried every frame.
         p.Applied = true;
-        var pl = p;
         try
         {
             if (Owned(p.I))
                 FortifyApi.AddBuildArea("bayside_plot_" + p.I,
-                    v => { var l = pl.Root.InverseTransformPoint(v); return Mathf.Abs(l.x) <= W * 0.5f && Mathf.Abs(l.z) <= D * 0.5f; },
+                    v => { var l = p.Root.InverseTransformPoint(v); return Mathf.Abs(l.x) <= W * 0.5f && Mathf.Abs(l.z) <= D * 0.5f; },
                     p.Root);
             else
                 FortifyApi.RemoveBuildArea("bayside_plot_" + p.I);
@@ -200,9 +195,9 @@ internal static class Plots
     public static void Update()
     {
         Hint = null;
-        var pl = Player.Local;
-        if (pl == null) return;
-        var pp = pl.transform.position;
+        var me = Player.Local;
+        if (me == null) return;
+        var pos = me.transform.position;
         foreach (var p in All)
         {
             if (p.Root == null) continue;
@@ -212,7 +207,7 @@ internal static class Plots
             // changes.
             if (p.SignRoot != null && p.SignRoot.activeSelf == owned) p.SignRoot.SetActive(!owned);
             // Only the first plot whose sign is within 3 m sets the hint.
-            if (Vector3.Distance(pp, p.Sign) > 3f) continue;
+            if (Vector3.Distance(pos, p.Sign) > 3f) continue;
             if (Owned(p.I))
             {
                 Hint = p.Name + ": your plot. Build on it with House Builder.";
@@ -220,9 +215,9 @@ internal static class Plots
             }
             if (FortifyApi.IsGuest) { Hint = $"{p.Name}: ${p.Price:N0}. The host can buy it."; return; }
             // Affordability counts bank plus cash, the same split Buy pays from.
-            float bank = Bank + Cash;
-            Hint = bank >= p.Price ? $"[{FortifyApi.UseKey}] Buy {p.Name} (${p.Price:N0}), then build on it with House Builder" : $"{p.Name}: ${p.Price:N0} (you have ${bank:N0})";
-            if (bank >= p.Price && FortifyApi.KeyDown(FortifyApi.UseKey)) { Buy(p); return; }
+            float funds = Bank + Cash;
+            Hint = funds >= p.Price ? $"[{FortifyApi.UseKey}] Buy {p.Name} (${p.Price:N0}), then build on it with House Builder" : $"{p.Name}: ${p.Price:N0} (you have ${funds:N0})";
+            if (funds >= p.Price && FortifyApi.KeyDown(FortifyApi.UseKey)) { Buy(p); return; }
             break;
         }
     }

@@ -166,7 +166,7 @@ namespace BaysideMod
 
         // Where resident i arrives: spread along the island road once the island is built, otherwise at one
         // of the docks, each staggered so nobody stands on someone else.
-        public static Vector3 Arrive(int i) { int slot = i / Docks.Length; return (Island.Built ? Island.RoadStart + new Vector3(-12f + 9f * (i % Docks.Length), 0.3f, -2.5f) : Docks[i % Docks.Length]) + new Vector3(slot % 2 == 0 ? -1.1f : 1.1f, 0f, 0.7f * slot); }
+        public static Vector3 Arrive(int i) { int row = i / Docks.Length; return (Island.Built ? Island.RoadStart + new Vector3(-12f + 9f * (i % Docks.Length), 0.3f, -2.5f) : Docks[i % Docks.Length]) + new Vector3(row % 2 == 0 ? -1.1f : 1.1f, 0f, 0.7f * row); }
 
         // --- THE HOLIDAY ROUTINE -------------------------------------------------------------
         // Each resident has four stops on their own loop and the time of day picks the one
@@ -328,31 +328,31 @@ namespace BaysideMod
         // Keep the list of the residents' game NPCs in step with Spawned, hand it to the keeper and the
         // marks, nudge the residents, and with dev keys on log where everyone is every 30 seconds.
         static float _logAt;
-        static readonly List<NPC> _game = new List<NPC>();  // the real NPCs, refreshed only when the count changes
-        static int _gameFor = -1;
+        static readonly List<NPC> _npcs = new List<NPC>();  // the real NPCs, refreshed only when the count changes
+        static int _npcsFor = -1;
         public static void Update()
         {
             try
             {
                 // The list is rebuilt only when the count changes. Entries that are null or lack
-                // an NPC component are left out, so _game can be shorter than Spawned.
-                if (_gameFor != Spawned.Count)   // residents spawn later: refresh when that happens, not every frame
+                // an NPC component are left out, so _npcs can be shorter than Spawned.
+                if (_npcsFor != Spawned.Count)   // residents spawn later: refresh when that happens, not every frame
                 {
-                    _gameFor = Spawned.Count; _game.Clear();
-                    foreach (var w in Spawned) { var g = w != null ? w.gameObject : null; var n = g != null ? g.GetComponent<NPC>() : null; if (n != null) _game.Add(n); }
+                    _npcsFor = Spawned.Count; _npcs.Clear();
+                    foreach (var w in Spawned) { var g = w != null ? w.gameObject : null; var n = g != null ? g.GetComponent<NPC>() : null; if (n != null) _npcs.Add(n); }
                 }
                 // Unity's == reports destroyed objects as null, so a dead first entry means the
                 // list is stale. Only the first entry is checked. Setting -1 forces a rebuild on
                 // the next frame.
-                if (_game.Count > 0 && _game[0] == null) { _gameFor = -1; }   // a scene reload killed them: re-find
+                if (_npcs.Count > 0 && _npcs[0] == null) { _npcsFor = -1; }   // a scene reload killed them: re-find
                 else
                 {
-                    S2_BS.WoodKit.Locals.Keep(_game, "Bayside");
-                    Marks.Update(_game);
+                    S2_BS.WoodKit.Locals.Keep(_npcs, "Bayside");
+                    Marks.Update(_npcs);
                     Nudge();
                 }
             }
-            catch { _gameFor = -1; }
+            catch { _npcsFor = -1; }
 
             // The position log below needs dev keys and a built island, and runs once every 30
             // seconds.
