@@ -100,7 +100,7 @@ internal static class Island
         const float keepClear = 16f;
         var hidden = new HashSet<int>();
         var names = new List<string>();
-        float walked = 0f, lead = 3.9f;
+        float walked = 0f, halfLane = 3.9f;
         for (int i = 0; i < pts.Count - 1; i++)
         {
             // The check comes before the segment is walked, so the last segment looked at may
@@ -115,7 +115,7 @@ internal static class Island
             var right = Vector3.Cross(Vector3.up, dir);
             // A 4.9 m sphere, centred 2 m over the segment's start, only gathers candidates; the
             // lane test below decides.
-            foreach (var c in Physics.OverlapSphere(a + Vector3.up * 2f, lead + 1f, -1, QueryTriggerInteraction.Ignore))
+            foreach (var c in Physics.OverlapSphere(a + Vector3.up * 2f, halfLane + 1f, -1, QueryTriggerInteraction.Ignore))
             {
                 if (c == null) continue;
                 // the island's own parts stay
@@ -130,7 +130,7 @@ internal static class Island
                     // Outside the lane (more than 1 m before or past the segment, or 3.6 m or more
                     // to either side), the id is given back so a later segment can still take the
                     // prop.
-                    if (along < -1f || along > len + 1f || Mathf.Abs(across) >= lead - 0.3f) { hidden.Remove(host.GetInstanceID()); continue; }
+                    if (along < -1f || along > len + 1f || Mathf.Abs(across) >= halfLane - 0.3f) { hidden.Remove(host.GetInstanceID()); continue; }
                     host.SetActive(false);
                     names.Add(host.name);
                 }
@@ -288,15 +288,15 @@ internal static class Island
             for (int w = 0; w < land.Count - 1; w++)
             {
                 var a = land[w];
-                var c2 = land[w + 1];
-                float lenw = Vector3.Distance(Flat(a), Flat(c2));
+                var b = land[w + 1];
+                float lenw = Vector3.Distance(Flat(a), Flat(b));
                 int ssw = Mathf.Max(1, Mathf.CeilToInt(lenw / 2f));
                 // Each segment adds its start but not its end, so no waypoint is doubled. The
                 // first waypoint is left out (the profile starts from s.y anyway), and the last
                 // one is added below.
                 for (int k = w == 0 ? 1 : 0; k < ssw; k++)
                 {
-                    var p = Vector3.Lerp(a, c2, k / (float)ssw);
+                    var p = Vector3.Lerp(a, b, k / (float)ssw);
                     // The ray is cast from 3 m above the line, so a surface a little above the
                     // line is still found.
                     float py = GroundY(p, p.y + 3f, out var pgy) ? pgy : p.y;
@@ -387,7 +387,7 @@ internal static class Island
         for (int k = 1; k <= r.LandIdx; k++) total += Vector3.Distance(Flat(r.Plan[k - 1]), Flat(r.Plan[k]));
         r.Ys = new float[r.Plan.Count];
         float walked = 0f;
-        float worstOnLand = 0f;
+        float worstGrade = 0f;
         for (int k = 0; k < r.Plan.Count; k++)
         {
             if (k > 0 && k <= r.LandIdx) walked += Vector3.Distance(Flat(r.Plan[k - 1]), Flat(r.Plan[k]));
@@ -405,7 +405,7 @@ internal static class Island
             float seg = Vector3.Distance(Flat(r.Plan[k - 1]), Flat(r.Plan[k]));
             // The steepest rise per metre over land and bridge; pieces under 0.1 m are skipped
             // because they would blow the ratio up.
-            if (seg > .1f) worstOnLand = Mathf.Max(worstOnLand, Mathf.Abs(r.Ys[k] - r.Ys[k - 1]) / seg);
+            if (seg > .1f) worstGrade = Mathf.Max(worstGrade, Mathf.Abs(r.Ys[k] - r.Ys[k - 1]) / seg);
         }
         // the slice that has to fit between the banks where the drive meets the street
         var poleLane = new Vector3(3.9f, 1f, 0.9f);
@@ -455,7 +455,7 @@ internal static class Island
         const float slopeLimit = 0.08f;
         // Lower is better. For example, 60 m with one thing in the way and a worst grade of 0.12
         // scores 60 + 1000 + (0.12 − 0.08) × 400 = 1076. Only the length up to the landing counts.
-        r.Score = walked + r.Blocked * 1000f + Mathf.Max(0, worstOnLand - slopeLimit) * 400f;
+        r.Score = walked + r.Blocked * 1000f + Mathf.Max(0, worstGrade - slopeLimit) * 400f;
         return r;
     }
 
@@ -899,11 +899,11 @@ internal static class Island
         // Checks the collider's object and the two parents above it.
         for (int up = 0; up < 3 && t != null; up++, t = t.parent)
         {
-            string n3 = (t.name ?? "").ToLowerInvariant();
+            string nm = (t.name ?? "").ToLowerInvariant();
             // "tree" counts only at the start of a name; the other words count anywhere.
-            if (n3.StartsWith("tree") || n3.Contains("bush") || n3.Contains("shrub") || n3.Contains("hedge")
-                || n3.Contains("grass") || n3.Contains("flower") || n3.Contains("terrain") || n3.Contains("ground")
-                || n3.Contains("foliage")) return true;
+            if (nm.StartsWith("tree") || nm.Contains("bush") || nm.Contains("shrub") || nm.Contains("hedge")
+                || nm.Contains("grass") || nm.Contains("flower") || nm.Contains("terrain") || nm.Contains("ground")
+                || nm.Contains("foliage")) return true;
         }
         return false;
     }
@@ -944,7 +944,7 @@ internal static class Island
     {
         var d = p - Centre; d.y = 0;
         // Uses the full shore radius, not the plateau's.
-        if (d.magnitude < Shore(Angle(p)) * 1f) return true;
+        if (d.magnitude < Shore(Angle(p))) return true;
         for (int i = 1; i < Drive.Count; i++)
             if (DistToSegment(p, Drive[i - 1], Drive[i]) < 6f) return true;
         return false;
@@ -984,15 +984,15 @@ internal static class Island
         Reset();
         Root = new GameObject("Bayside");
         Root.transform.position = Vector3.zero;
-        long _tw = Perf.Start();
+        long waterT0 = Perf.Start();
         // The pier height of −2.4 also sets the fallback sea level, at −6.9.
         WaterY = FindWater(-2.4f);
-        Perf.Stop("BS.B.Water", _tw);
+        Perf.Stop("BS.B.Water", waterT0);
         // the island top sits 1.5 m above the sea
         H = WaterY + 1.5f;
-        long _tr = Perf.Start();
+        long routeT0 = Perf.Start();
         var route = FindRoute();
-        Perf.Stop("BS.B.Route", _tr);
+        Perf.Stop("BS.B.Route", routeT0);
         if (route == null) { BaysideCore.Log.Warning("Bayside: no way to the island could be laid out."); return; }
         RoadStart = route.Start;
         DriveDir = route.Dir;

@@ -156,6 +156,6 @@ internal static class MapPaint
         // A ring from 4.7 m to 6.5 m around the centre.
         if (Mathf.Abs(h - 5.6f) < 0.9f) return Path;
         // With a shore 50 m out, grass runs to 43 m and sand beyond.
-        return h < 0.86f * s ? Grass : Sand;
+        return h < Island.Plateau * s ? Grass : Sand;
     }
 }

@@ -91,10 +91,10 @@ internal static class Marks
             int circles = mine?.Count ?? 0;
 
             var known = new List<string>();
-            Il2CppSystem.Collections.Generic.List<NPC> c2 = d?.Connections;
-            for (int i = 0; c2 != null && i < c2.Count; i++)
+            Il2CppSystem.Collections.Generic.List<NPC> conns = d?.Connections;
+            for (int i = 0; conns != null && i < conns.Count; i++)
             {
-                NPC o = c2[i];
+                NPC o = conns[i];
                 // Only connections the player has already unlocked count as known.
                 if (o != null && o.RelationData != null && o.RelationData.Unlocked) known.Add(o.FirstName);
             }
