@@ -1113,7 +1113,7 @@ internal static class Nav
     {
         try
         {
-            MethodInfoHolder.Patch(h, typeof(NPCMovement), "Update", nameof(BeforeMovementUpdate));
+            Prefixes.Patch(h, typeof(NPCMovement), "Update", nameof(BeforeMovementUpdate));
         }
         catch (Exception ex)
         {
@@ -1121,7 +1121,7 @@ internal static class Nav
         }
         try
         {
-            MethodInfoHolder.Patch(h, typeof(WaterCollider), "OnTriggerEnter", nameof(BeforeWaterEnter));
+            Prefixes.Patch(h, typeof(WaterCollider), "OnTriggerEnter", nameof(BeforeWaterEnter));
         }
         catch (Exception ex)
         {
@@ -1129,7 +1129,7 @@ internal static class Nav
         }
     }
 
-    private static class MethodInfoHolder
+    private static class Prefixes
     {
         public static void Patch(Harmony h, Type type, string method, string prefix)
         {
