@@ -377,6 +377,7 @@ namespace UnityEngine.AI
         }
     }
 
+    public enum NavMeshCollectGeometry { PhysicsColliders = 1 }
 }
 
 namespace Unity.AI.Navigation
@@ -384,7 +385,6 @@ namespace Unity.AI.Navigation
     using UnityEngine;
 
     public enum CollectObjects { Children = 2 }
-    public enum NavMeshCollectGeometry { PhysicsColliders = 1 }
 
     public class NavMeshLink : Behaviour
     {
