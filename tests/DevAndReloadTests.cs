@@ -41,7 +41,7 @@ public class DevAndReloadTests
     }
 
     [Fact]
-    public void Job9_DevKeysMoveThePlayerAndCameraToggleAHomeSendPeopleAndLogWhereResidentsAre()
+    public void DevKeysMoveThePlayerAndCameraToggleAHomeSendPeopleAndLogWhereResidentsAre()
     {
         World.Built(); // the island that the example builds on the same scene, to measure its answers by
         var s = WithDevKeys(
@@ -97,7 +97,7 @@ public class DevAndReloadTests
     }
 
     [Fact]
-    public void Job10_BackToTheMenuDropsTheIslandAndLoadingBuildsItAgainOnce()
+    public void BackToTheMenuDropsTheIslandAndLoadingBuildsItAgainOnce()
     {
         var h = World.Built();
         var areas = (IDictionary)typeof(FortifyApi).GetField("BuildAreas", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);

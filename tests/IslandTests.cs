@@ -11,7 +11,7 @@ using Schedule2.Game;
 using UnityEngine;
 using Xunit;
 
-public class IslandJobTests
+public class IslandTests
 {
     static Vector3 At(string line)
     {

@@ -27,7 +27,7 @@ public class PeopleTests
     }
 
     [Fact]
-    public void Job7_SixResidentsAreCustomersWhoKnowEachOtherShowOnTheMapAndWalkTheirRoutine()
+    public void SixResidentsAreCustomersWhoKnowEachOtherShowOnTheMapAndWalkTheirRoutine()
     {
         var h = World.Host;
         var log = Reloaded(h);
@@ -69,7 +69,7 @@ public class PeopleTests
     }
 
     [Fact]
-    public void Job8_WalkwaysJoinTheIslandAndTheSeaSendsBackOnlyWhatIsOffIt()
+    public void WalkwaysJoinTheIslandAndTheSeaSendsBackOnlyWhatIsOffIt()
     {
         var h = World.Host;
         var log = Reloaded(h);
