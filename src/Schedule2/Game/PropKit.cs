@@ -102,7 +102,7 @@ internal static class PropKit
                 Transform frame = null;
                 try { frame = s.Frame?.Invoke(); } catch { }
                 if (frame == null) continue;
-                if (s.Prop == null) { Make(s, frame); if (s.Prop != null) PropKitLayers.Restore(s); }
+                if (s.Prop == null) { Make(s, frame); if (s.Prop != null) PropKitLayers.Record(s); }
                 if (s.Prop == null) continue;
                 if (s.Pending != null)
                 {
@@ -224,14 +224,14 @@ internal static class PropKit
         // A real dock, cloned from the copy's first one.
         try
         {
-            Il2CppScheduleOne.Delivery.LoadingDock? keep = null;
+            Il2CppScheduleOne.Delivery.LoadingDock? donorDock = null;
             var docks = p.LoadingDocks;
-            if (docks != null && docks.Length > 0) keep = docks[0];
+            if (docks != null && docks.Length > 0) donorDock = docks[0];
             // A dock is made only if one was set with SetDock and the donor has one. Otherwise the
             // copy gets an empty dock array.
-            if (s.Dock.HasValue && keep != null)
+            if (s.Dock.HasValue && donorDock != null)
             {
-                var dv = UnityEngine.Object.Instantiate(keep.gameObject, _holder.transform);
+                var dv = UnityEngine.Object.Instantiate(donorDock.gameObject, _holder.transform);
                 dv.name = $"S2_Dock_{s.Code}";
                 var nd = dv.GetComponent<Il2CppScheduleOne.Delivery.LoadingDock>();
                 nd.BakedGUID = GuidFor(s.Code + ":dock").ToString();
@@ -301,14 +301,13 @@ internal static class PropKit
             // Despite "corners", the four outer probes sit a third of the way out. W = 6 puts them
             // at ±2.
             var probes = new[] { (0f, 0f), (-s.W / 3f, -s.D / 3f), (s.W / 3f, -s.D / 3f), (-s.W / 3f, s.D / 3f), (s.W / 3f, s.D / 3f) };
-            var down = UnityEngine.Physics.AllLayers;
             RaycastHit hit = default;
             foreach (var (dx, dz) in probes)
             {
                 // Each ray starts 2.4 above the lot in frame space and reaches 4.5 down, so a
                 // floor more than about 2.1 below Centre isn't found.
                 var o = frame.TransformPoint(new Vector3(s.Centre.x + dx, 2.4f, s.Centre.z + dz));
-                if (UnityEngine.Physics.Raycast(o, Vector3.down, out hit, 4.5f, down, QueryTriggerInteraction.Ignore))
+                if (UnityEngine.Physics.Raycast(o, Vector3.down, out hit, 4.5f, UnityEngine.Physics.AllLayers, QueryTriggerInteraction.Ignore))
                 {
                     float y = frame.InverseTransformPoint(hit.point).y;
                     if (y < best) best = y;
@@ -357,10 +356,10 @@ internal static class PropKit
             {
                 if (m == null) continue;
                 m.transform.SetPositionAndRotation(worldPos, rot);
-                var box = m.transform.lossyScale;
+                var scale = m.transform.lossyScale;
                 // World units to this collider's own units: undo its scale.
-                m.center = new Vector3(0f, s.H * 0.5f / Mathf.Max(0.01f, box.y), 0f);
-                m.size = new Vector3(s.W / Mathf.Max(0.01f, box.x), s.H / Mathf.Max(0.01f, box.y), s.D / Mathf.Max(0.01f, box.z));
+                m.center = new Vector3(0f, s.H * 0.5f / Mathf.Max(0.01f, scale.y), 0f);
+                m.size = new Vector3(s.W / Mathf.Max(0.01f, scale.x), s.H / Mathf.Max(0.01f, scale.y), s.D / Mathf.Max(0.01f, scale.z));
             }
         }
         catch { }
@@ -389,7 +388,7 @@ internal static class PropKit
             var tileObj = olds.Count > 0 ? olds[0] : null;
             if (tileObj != null)
             {
-                var src2 = UnityEngine.Object.Instantiate(tileObj.gameObject, _holder.transform);
+                var template = UnityEngine.Object.Instantiate(tileObj.gameObject, _holder.transform);
                 foreach (var t in olds)
                 {
                     try { grid.DeregisterTile(t); } catch { }
@@ -400,7 +399,7 @@ internal static class PropKit
                 for (int cx = 0; cx < cols; cx++)
                 for (int cz = 0; cz < rows; cz++)
                 {
-                    var t = UnityEngine.Object.Instantiate(src2, grid.transform);
+                    var t = UnityEngine.Object.Instantiate(template, grid.transform);
                     t.name = $"Tile ({cx},{cz})";
                     t.transform.localPosition = new Vector3(cx * 0.5f, 0f, cz * 0.5f);
                     t.transform.localRotation = Quaternion.identity;
@@ -410,7 +409,7 @@ internal static class PropKit
                     if (!grid.Tiles.Contains(tile)) grid.RegisterTile(tile);
                     made++;
                 }
-                UnityEngine.Object.Destroy(src2);
+                UnityEngine.Object.Destroy(template);
                 // Order matters: resize from the new tiles, drop the old coordinate entries, then
                 // rebuild the lookups.
                 grid.SetGridSize();
@@ -538,7 +537,7 @@ internal static class PropKit
             if (item == null) return "no item " + id;
             var bi = NetworkSingleton<Il2CppScheduleOne.Building.BuildManager>.Instance
                 .CreateGridItem(item.GetDefaultInstance(1), p.Grids[0], new Vector2(x, y), 0, System.Guid.NewGuid().ToString(), null);
-            var net = ((Component)p).GetComponent<Il2CppFishNet.Object.NetworkObject>();
+            var net = p.GetComponent<Il2CppFishNet.Object.NetworkObject>();
             return $"placed {id} -> {(bi != null ? bi.name + " at " + bi.transform.position.ToString("F1") : "null")}" +
                    $" | items {p.BuildableItems.Count} | spawned {(net != null && net.IsSpawned)}";
         }

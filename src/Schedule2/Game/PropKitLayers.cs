@@ -3,7 +3,7 @@ using UnityEngine;
 
 namespace Schedule2.Game;
 
-// The layers a made kit was made with: Restore notes them, Tick puts back any the game changed,
+// The layers a made kit was made with: Record notes them, Tick puts back any the game changed,
 // Reset forgets them all.
 internal static class PropKitLayers
 {
@@ -19,7 +19,7 @@ internal static class PropKitLayers
     }
 
     // Every object of the kit's property and of its dock, with its layer as made.
-    public static void Restore(PropKit.Spec s)
+    public static void Record(PropKit.Spec s)
     {
         if (s == null || s.Prop == null) return;
         var list = new List<(GameObject, int)>();

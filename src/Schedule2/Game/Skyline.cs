@@ -22,7 +22,7 @@ internal static class Skyline
     public static bool TowerAt(Vector3 p, float half, out string name)
     {
         name = null;
-        foreach (Collider c in Physics.OverlapBox(p, new Vector3(half, 500f, half), Quaternion.identity, -1, QueryTriggerInteraction.Ignore))
+        foreach (Collider c in Physics.OverlapBox(p, new Vector3(half, 500f, half), Quaternion.identity, Physics.AllLayers, QueryTriggerInteraction.Ignore))
         {
             if (c == null || c.bounds.size.y < TowerHeight) continue;
             string n = c.name ?? "";
