@@ -18,7 +18,7 @@ namespace BaysideMod
             float B = Island.H;
 
             var v = new List<Vector3> { new Vector3(C.x, B, C.z) };
-            var tris = new List<int>(); var wet = new List<int>(); var deep = new List<int>();
+            var grass = new List<int>(); var sand = new List<int>(); var wetSand = new List<int>();
             for (int ring = 0; ring < F.Length; ring++)
                 // Rings from the shoreline outwards get a fine ripple.
                 for (int step = 0; step < Seg; step++)
@@ -31,12 +31,12 @@ namespace BaysideMod
                     v.Add(Island.At(angle, radius, by));
                 }
             // The centre fan goes into the grass submesh.
-            for (int step = 0; step < Seg; step++) { tris.Add(0); tris.Add(Idx(0, step + 1)); tris.Add(Idx(0, step)); }
+            for (int step = 0; step < Seg; step++) { grass.Add(0); grass.Add(Idx(0, step + 1)); grass.Add(Idx(0, step)); }
             for (int s = 0; s < F.Length - 1; s++)
             {
                 // Bands 0 to 6 are grass, 7 to 10 sand and 11 to 15 wet sand, in the material
                 // order below.
-                var target = s < 7 ? tris : s < 11 ? wet : deep;
+                var target = s < 7 ? grass : s < 11 ? sand : wetSand;
                 for (int t = 0; t < Seg; t++)
                 {
                     int a = Idx(s, t), d = Idx(s, t + 1), c = Idx(s + 1, t), e = Idx(s + 1, t + 1);
@@ -44,7 +44,7 @@ namespace BaysideMod
                     target.Add(d); target.Add(e); target.Add(c);
                 }
             }
-            Mesh mesh = Shapes.Make(v, null, new[] { tris, wet, deep });
+            Mesh mesh = Shapes.Make(v, null, new[] { grass, sand, wetSand });
             mesh.name = "BaysideGround";
             Material[] mats = { Shapes.M("grass", new Color(.26f, .35f, .2f), .08f), Shapes.M("sand", new Color(.66f, .58f, .42f), .12f), Shapes.M("wetsand", new Color(.52f, .46f, .33f), .35f) };
             Shapes.MeshObj(parent, "Ground", mesh, mats);
@@ -64,8 +64,8 @@ namespace BaysideMod
                 // Rocks further out sit lower: 0.9 of the shore radius gives -0.2, and 1.02 gives
                 // -1.4.
                 float y = B + Mathf.Lerp(-.2f, -1.4f, (rr - .9f) / .12f);
-                float z = .6f + (float)r.NextDouble() * 1.4f;
-                GameObject g = Shapes.Ball(parent, Island.At(a, s, y), new Vector3(z * 1.4f, z * .8f, z), rock, "Rock");
+                float size = .6f + (float)r.NextDouble() * 1.4f;
+                GameObject g = Shapes.Ball(parent, Island.At(a, s, y), new Vector3(size * 1.4f, size * .8f, size), rock, "Rock");
                 g.transform.localRotation = Quaternion.Euler(0, (float)r.NextDouble() * 360f, (float)r.NextDouble() * 20f - 10f);
             }
         }
