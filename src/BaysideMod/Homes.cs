@@ -181,25 +181,25 @@ internal static class Homes
                 new Vector3(hw, WH, D), wall, solid: true, name: "SideWall");
 
         // front wall in three pieces around the door opening (1.3 wide, 2.3 high, centred at DoorX).
-        float door_width = 1.3f, door_height = 2.3f;
+        float doorW = 1.3f, doorH = 2.3f;
         float dx = H.DoorX;
         // The wall is split around the door. With W = 8 and DoorX = 0, each side piece is (-0.65)
         // - (-4) = 3.35 wide. DoorX must keep both widths positive.
-        float leftW = (dx - door_width * 0.5f) - (-W * 0.5f);
-        float rightW = (W * 0.5f) - (dx + door_width * 0.5f);
+        float leftW = (dx - doorW * 0.5f) - (-W * 0.5f);
+        float rightW = (W * 0.5f) - (dx + doorW * 0.5f);
         Shapes.Box(home, new Vector3(-W * 0.5f + leftW * 0.5f, BY + WH * 0.5f, hd - hw * 0.5f),
             new Vector3(leftW, WH, hw), wall, solid: true, name: "FrontWall");
         Shapes.Box(home, new Vector3(W * 0.5f - rightW * 0.5f, BY + WH * 0.5f, hd - hw * 0.5f),
             new Vector3(rightW, WH, hw), wall, solid: true, name: "FrontWall");
-        Shapes.Box(home, new Vector3(dx, BY + door_height + (WH - door_height) * 0.5f, hd - hw * 0.5f),
-            new Vector3(door_width, WH - door_height, hw), wall, solid: true, name: "Lintel");
+        Shapes.Box(home, new Vector3(dx, BY + doorH + (WH - doorH) * 0.5f, hd - hw * 0.5f),
+            new Vector3(doorW, WH - doorH, hw), wall, solid: true, name: "Lintel");
 
         // Door frame trim (white posts + header)
-        Shapes.Box(home, new Vector3(dx, BY + door_height + 0.06f, hd + 0.02f),
-            new Vector3(door_width + 0.24f, 0.12f, 0.06f), _white, solid: false, name: "DoorTrim");
+        Shapes.Box(home, new Vector3(dx, BY + doorH + 0.06f, hd + 0.02f),
+            new Vector3(doorW + 0.24f, 0.12f, 0.06f), _white, solid: false, name: "DoorTrim");
         foreach (float side in new float[] { -1, 1 })
-            Shapes.Box(home, new Vector3(dx + side * (door_width * 0.5f + 0.06f), BY + door_height * 0.5f, hd + 0.02f),
-                new Vector3(0.12f, door_height, 0.06f), _white, solid: false, name: "DoorTrim");
+            Shapes.Box(home, new Vector3(dx + side * (doorW * 0.5f + 0.06f), BY + doorH * 0.5f, hd + 0.02f),
+                new Vector3(0.12f, doorH, 0.06f), _white, solid: false, name: "DoorTrim");
 
         // The hinged door leaf, a child of a pivot at the left jamb. Turning it around the hinge
         // (Update drives the local rotation) leaves a real walk-through gap. Closed it fills the
@@ -207,12 +207,12 @@ internal static class Homes
         Transform hinge = Shapes.Obj(home, "Hinge").transform;
         // The pivot sits at the left jamb, and the leaf box is offset by half its width so it
         // swings from that edge.
-        hinge.localPosition = new Vector3(dx - door_width * 0.5f + 0.04f, BY, hd - hw * 0.5f);
+        hinge.localPosition = new Vector3(dx - doorW * 0.5f + 0.04f, BY, hd - hw * 0.5f);
         hinge.localRotation = Quaternion.identity;
         H.Hinge = hinge;
-        Shapes.Box(hinge, new Vector3(door_width * 0.5f - 0.04f, door_height * 0.5f, 0),
-            new Vector3(door_width - 0.10f, door_height - 0.04f, 0.07f), door, solid: true, name: "Door");
-        Shapes.Box(hinge, new Vector3(door_width - 0.3f, 1.0f, 0.06f), new Vector3(0.07f, 0.07f, 0.06f),
+        Shapes.Box(hinge, new Vector3(doorW * 0.5f - 0.04f, doorH * 0.5f, 0),
+            new Vector3(doorW - 0.10f, doorH - 0.04f, 0.07f), door, solid: true, name: "Door");
+        Shapes.Box(hinge, new Vector3(doorW - 0.3f, 1.0f, 0.06f), new Vector3(0.07f, 0.07f, 0.06f),
             Shapes.M("bs_knob_brass", new Color(0.56f, 0.44f, 0.1f), 0.2f, 0f), solid: false, name: "Knob");
 
         // ceiling with fascia (overhang on top)
@@ -239,11 +239,11 @@ internal static class Homes
         // one inside pendant and the porch lamp, plus their real Lights, off all day
         GameObject pendant = Shapes.Box(home, new Vector3(0, BY + WH - 0.16f, 0), new Vector3(0.5f, 0.08f, 0.5f), _lampOff, solid: false, name: "CeilingLight");
         H.Lit.Add(pendant.GetComponent<Renderer>());
-        GameObject porchL = Shapes.Box(home, new Vector3(dx + door_width * 0.5f + 0.35f, BY + 2.1f, hd + 0.1f),
+        GameObject porchL = Shapes.Box(home, new Vector3(dx + doorW * 0.5f + 0.35f, BY + 2.1f, hd + 0.1f),
             new Vector3(0.18f, 0.26f, 0.14f), _lampOff, solid: false, name: "PorchLight");
         H.Lit.Add(porchL.GetComponent<Renderer>());
         AddLight(H, home, new Vector3(0, BY + WH - 0.4f, 0), 9f, 1.4f);
-        AddLight(H, home, new Vector3(dx + door_width * 0.5f + 0.35f, BY + 2, hd + 0.5f), 5f, 0.8f);
+        AddLight(H, home, new Vector3(dx + doorW * 0.5f + 0.35f, BY + 2, hd + 0.5f), 5f, 0.8f);
 
         // porch: two steps, a path across the yard, and the mailbox
         Material concrete = Shapes.M("concrete", new Color(0.6f, 0.6f, 0.58f), 0.12f, 0f);
